@@ -1,0 +1,12 @@
+namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
+{
+    public enum ChargingWorkflowTypeEnum
+    {
+        ZE_Ready_61851 = 1,
+        Mitsubishi_iMiEV = 2,
+        /// <summary>
+        /// Universal is the default that VehicleData sets.
+        /// </summary>
+        Universal = 3,
+    }
+}

@@ -1,0 +1,30 @@
+using Zenvibex.ObraNia.ChargingStation.Common.Dal;
+using Utils = Zenvibex.ObraNia.ChargingStation.Common.Dal.Utils;
+using Zenvibex.ObraNia.HomeChargingStation.Ocpp.CentralSystemService1_5Client;
+using Zenvibex.ObraNia.HomeChargingStation.Common.Dal;
+using System;
+using System.Xml.Serialization;
+
+namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
+{
+  /// <summary>
+  /// Settings for one web service call
+  /// </summary>
+  public class OCPP1_5_StopTransactionParameters : WebServiceParameters
+  {
+    public string IdTag;
+    public int MeterValue;
+    public int TransactionId;
+    public DateTime ChargingEnded;
+    public bool IsTemporaryTransactionId = false;
+
+    /// <summary>
+    /// Constructor
+    /// </summary>
+    public OCPP1_5_StopTransactionParameters()
+    {
+      ActionNameForDebug = "OCPP1_5_StopTransaction web request";
+      CommunicationProtocol = CentralSystemCommProtocolEnum.OCPP1_5;
+    }
+  }
+}

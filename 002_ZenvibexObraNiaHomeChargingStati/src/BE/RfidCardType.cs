@@ -1,0 +1,12 @@
+namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
+{
+    public enum RfidCardType
+    {
+        /// <summary>
+        /// Generic is 0, so an unset value reads as Generic.
+        /// </summary>
+        Generic = 0,
+        CalsaZo = 1,
+        Petrol = 2
+    }
+}

@@ -1,0 +1,14 @@
+namespace Zenvibex.ObraNia.HomeChargingStation.Common.DbTasks
+{
+    using System;
+
+    public class DbTaskCalculateChargingSums : DbTaskBase
+    {
+        public DateTime StartOfLastIntervalUTC;
+
+        public DbTaskCalculateChargingSums(DateTime startOfLastIntervalUTC)
+        {
+            this.StartOfLastIntervalUTC = startOfLastIntervalUTC;
+        }
+    }
+}

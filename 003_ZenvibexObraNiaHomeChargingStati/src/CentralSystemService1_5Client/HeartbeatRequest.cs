@@ -1,0 +1,20 @@
+namespace Zenvibex.ObraNia.HomeChargingStation.Ocpp.CentralSystemService1_5Client
+{
+    using System.Xml.Serialization;
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "3.0.0.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.Xml.Serialization.XmlRootAttribute(ElementName="heartbeatRequest", Namespace="urn://Ocpp/Cs/2012/06/")]
+    public class HeartbeatRequest {
+
+        [System.Xml.Serialization.XmlIgnoreAttribute()]
+        public string chargeBoxIdentity;
+
+        public HeartbeatRequest() {
+        }
+
+        public HeartbeatRequest(string chargeBoxIdentity) {
+            this.chargeBoxIdentity = chargeBoxIdentity;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using Zenvibex.ObraNia.ChargingStation.Common.Dal;
+using Zenvibex.ObraNia.HomeChargingStation.Common.BE;
+
+namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
+{
+    /// <summary>
+    /// Single place where callers get an IModbus instance.
+    /// </summary>
+    public static class ModbusFactory
+    {
+        public static IModbus CreateModbus()
+        {
+            return Modbus.Create();
+        }
+    }
+}
