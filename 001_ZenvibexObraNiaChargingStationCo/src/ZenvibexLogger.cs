@@ -15,7 +15,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
         public enum LevelEnum
         {
             Debug = 0,
+            All = Debug,
             Info = 1,
+            info = Info,
             Warn = 2,
             Error = 3,
             Fatal = 4,
@@ -34,7 +36,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
         private long         _estimatedFileSize = 0;
         private DateTime     _lastWrite           = DateTime.Now;
 
-        public static void SetLoggerName(string name, LevelEnum logLevel)
+        public static void SetLoggerName(string name, LevelEnum logLevel = LevelEnum.Debug)
         {
             Console.WriteLine($"*** SetLoggerName({name}, {logLevel})");
 
@@ -440,9 +442,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
 
         private static string GetApplicationPath()
         {
-            // CodeBase is a file URI; Path.GetDirectoryName keeps its "file:" prefix, and
-            // Path.Combine builds the logs path from that string as is.
-            return Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+            // CodeBase is a file URI; its local path is the folder of the program's files.
+            return Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
         }
     }
 }
