@@ -15,7 +15,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
         {
             None = 0,
             PrepareForRestart = 1,
-            RestartRequest = 2
+            RestartRequest = 2,
+            Restart = RestartRequest,
+            OutOfOrder = PrepareForRestart,
+            DeadlockInPossible = 3
         }
 
         public class AlertEventArgs : EventArgs

@@ -27,6 +27,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
             CouldNotSaveFile = 5,
             ErrorDuringExtracting = 6,
             ErrorDuringFileVerification = 7,
+            NoError = OK,
+            ExtractingZipFileFailed = ErrorDuringExtracting,
+            FileVerificationFailed = ErrorDuringFileVerification,
         }
         #endregion
 
@@ -189,7 +192,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
 	            	i++;
 	                if (!zipEntry.IsFile) continue; // Ignore directories
 	
-	                String entryFileName = zipEntry.Name.Replace('/', '\\');
+	                String entryFileName = zipEntry.Name.Replace('/', Path.DirectorySeparatorChar);
 	                if (!IsRelativeEntryPath(entryFileName))
 	                {
 	                	_log.Error("Zip entry " + zipEntry.Name + " points outside of " + outFolder);
@@ -243,7 +246,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
 		{
 			if (entryFileName.Length == 0 || Path.IsPathRooted(entryFileName) || entryFileName.IndexOf(':') >= 0)
 				return false;
-			foreach (string part in entryFileName.Split('\\'))
+			foreach (string part in entryFileName.Split(Path.DirectorySeparatorChar))
 			{
 				if (part.Trim() == "..") return false;
 			}

@@ -19,6 +19,11 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
             ChangeSuccessful = 1,
             ErrorOpeningRegistryKey = 3,
             ChangeFailed = 4,
+            Success = ChangeSuccessful,
+            Changed = ChangeSuccessful,
+            AlreadyCorrect = NoChanges,
+            FailureToOpenRegistryKey = ErrorOpeningRegistryKey,
+            FailureToUpdateCertainValue = ChangeFailed,
         }
 
         static ZenvibexLogger _log = ZenvibexLogger.GetLogger();

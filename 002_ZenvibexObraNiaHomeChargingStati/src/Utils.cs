@@ -276,7 +276,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
         {
             ProcessStartInfo info = new ProcessStartInfo();
             // The path is relative, so it resolves against the device root.
-            info.FileName = @"NANDFlash\Zenvibex\Shutdown\Shutdown.exe";
+            info.FileName = @"NANDFlash/Zenvibex/Shutdown/Shutdown.exe";
             info.Arguments = "s";
 
             if (logger != null)
@@ -501,7 +501,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
             {
                 XmlSerializer formatter = new XmlSerializer(typeof(ServiceInfo[]));
 
-                reader = File.OpenRead(@"NANDFlash\Zenvibex\ChargingStationServices.xml");
+                reader = File.OpenRead(@"NANDFlash/Zenvibex/ChargingStationServices.xml");
 
                 // On any failure, the error is logged and null is returned. The `as` cast also
                 // gives null when the content is not a ServiceInfo array.
@@ -527,7 +527,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
         public static string GetQueuedSwVersion(Zenvibex.ObraNia.ChargingStation.Common.Dal.ZenvibexLogger log)
         {
             string version = "unknown";
-            string path = Path.Combine(@"NANDFlash\Zenvibex\NovaInstalacija\", "version.txt");
+            string path = Path.Combine(@"NANDFlash/Zenvibex/NovaInstalacija/", "version.txt");
             StreamReader reader = null;
             try
             {
@@ -578,14 +578,14 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
                     // Keeps the executable's folder, including its trailing backslash, and appends
                     // "logs". For example, "NANDFlash\Zenvibex\X\X.exe" becomes
                     // "NANDFlash\Zenvibex\X\logs".
-                    _logFileDirs[i] = services[i].Executable.Substring(0, services[i].Executable.LastIndexOf('\\') + 1) + "logs";
+                    _logFileDirs[i] = services[i].Executable.Substring(0, services[i].Executable.LastIndexOfAny(new[] { '\\', '/' }) + 1) + "logs";
                 }
 
                 int index = services.Length;
                 if (includeInstLog)
-                    _logFileDirs[index++] = Path.Combine(@"NANDFlash\Zenvibex\NovaInstalacija\", "logs");
-                _logFileDirs[index++] = @"NANDFlash\Zenvibex\servicestarter\logs";
-                _logFileDirs[index++] = @"NANDFlash\Zenvibex\Landis\logs";
+                    _logFileDirs[index++] = Path.Combine(@"NANDFlash/Zenvibex/NovaInstalacija/", "logs");
+                _logFileDirs[index++] = @"NANDFlash/Zenvibex/servicestarter/logs";
+                _logFileDirs[index++] = @"NANDFlash/Zenvibex/Landis/logs";
             }
             catch (Exception ex)
             {
@@ -773,21 +773,21 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
             try
             {
                 // Logged at error level so the replacement always shows up in the log.
-                Utils.Error(log, "Replacing with original database. Corrupted file will be saved as {0}", @"NANDFlash\Zenvibex\ChStat.corrupted.udb");
+                Utils.Error(log, "Replacing with original database. Corrupted file will be saved as {0}", @"NANDFlash/Zenvibex/ChStat.corrupted.udb");
                 // The previous corrupted copy is deleted first because File.Move fails if the
                 // target exists.
-                if (File.Exists(@"NANDFlash\Zenvibex\ChStat.corrupted.udb"))
-                    File.Delete(@"NANDFlash\Zenvibex\ChStat.corrupted.udb");
+                if (File.Exists(@"NANDFlash/Zenvibex/ChStat.corrupted.udb"))
+                    File.Delete(@"NANDFlash/Zenvibex/ChStat.corrupted.udb");
 
                 // The current file is moved away before the copy because File.Copy without
                 // overwrite fails if ChStat.udb exists. With no current file, the copy simply
                 // creates it.
-                if (File.Exists(@"NANDFlash\Zenvibex\ChStat.udb"))
-                    File.Move(@"NANDFlash\Zenvibex\ChStat.udb", @"NANDFlash\Zenvibex\ChStat.corrupted.udb");
+                if (File.Exists(@"NANDFlash/Zenvibex/ChStat.udb"))
+                    File.Move(@"NANDFlash/Zenvibex/ChStat.udb", @"NANDFlash/Zenvibex/ChStat.corrupted.udb");
 
                 // The original database must exist. Otherwise the copy throws and the failure path
                 // below runs.
-                File.Copy(@"NANDFlash\Zenvibex\ChStat.original.udb", @"NANDFlash\Zenvibex\ChStat.udb");
+                File.Copy(@"NANDFlash/Zenvibex/ChStat.original.udb", @"NANDFlash/Zenvibex/ChStat.udb");
 
                 return true;
             }
@@ -815,7 +815,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
         /// <returns>A SoftwareVersionFolder object</returns>
         public static InstFolder GetInstallationFilesData()
         {
-            string path = Path.Combine(@"NANDFlash\Zenvibex\NovaInstalacija\", "InstallationFiles.xml");
+            string path = Path.Combine(@"NANDFlash/Zenvibex/NovaInstalacija/", "InstallationFiles.xml");
 
             FileStream reader = null;
             InstFolder swVersion = null;

@@ -18,6 +18,20 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         StoppedCharging = 6,
         NotWorking = 7,
         CriticalError = 8,
-        TemporaryError = 9
+        TemporaryError = 9,
+
+        // Names the charging spot and the station use for the states above.
+        PausedCharging = ChargingPaused,
+        ChargingEnded = StoppedCharging,
+        OutOfUse = TemporaryError,
+        Free = ReservedAvailable,
+        Reserved = ReservedBlocked,
+        Authenticate = WaitingForCarReady,
+        IsCharging = Charging,
+        IsPreparing = ChargingPaused,
+        OperationError = TemporaryError,
+        Unavailable = CriticalError,
+        /// <summary>Tested, never returned by GetChSpotStatus.</summary>
+        NotCharging = 10
     }
 }

@@ -18,6 +18,17 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         ReservedBlocked = 7,
         OutOfOrder = 8,
         ChargingPaused = 9,
-        TemporaryError = 10
+        TemporaryError = 10,
+
+        // Names the charging spot reports the states above with.
+        NotCharging = Available,
+        CablePluggedInCar = InPreparationForCharging,
+        InitialCharging = WaitingForCarReady,
+        EndedCharging = StoppedCharging,
+        NotWorking = HasErrors,
+        CableIsPluggedInChargerWaitingForCard = ReservedBlocked,
+        OutOfOperation = OutOfOrder,
+        PausedCharging = ChargingPaused,
+        OutOfUse = TemporaryError
     }
 }

@@ -14,6 +14,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         /// <summary>p.p.t. 2 days 00:00 until 23:59</summary>
         WeekendAndHolidaysSlow = 4,
         /// <summary>p.p.t. no schedule</summary>
-        WeekendAndHolidaysFast = 5
+        WeekendAndHolidaysFast = 5,
+        ManualPlan = UniversalDay
     }
 }

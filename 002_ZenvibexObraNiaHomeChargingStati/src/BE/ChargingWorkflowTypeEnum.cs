@@ -8,5 +8,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         /// Universal is the default that VehicleData sets.
         /// </summary>
         Universal = 3,
+
+        Type1 = ZE_Ready_61851,
+        Type2 = Mitsubishi_iMiEV,
+        Type3 = Universal,
     }
 }

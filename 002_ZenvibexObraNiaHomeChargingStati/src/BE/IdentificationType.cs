@@ -6,6 +6,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         /// Starts at 0, while RFID is 1 in IdentificationTypeEnum.
         /// </summary>
         RFID = 0,
-        CarId = 1
+        CarId = 1,
+        Rfid = RFID
     }
 }

@@ -8,5 +8,6 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         RFID = 1,
         NFC = 2,
         VEHICLE = 3,
+        CardSerial = RFID,
     }
 }

@@ -19,5 +19,18 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         WaitingForAuthentication = 11,
         AuthenticatedWaitingForCable = 12,
         WaitingForResponseFromMonitoring = 14,
+
+        // Names the charging spot and the lights use for the states above.
+        PluggedInWaiting = CablePluggedInStation,
+        CableUnpluggedFromCar = CablePluggedInStation,
+        Error = TemporaryError,
+        Starting = WaitingForCarReady,
+        CarCharged = ChargingNoFeedback,
+        NotWorking = CriticalError,
+        AlreadyOccupied = WaitingForAuthentication,
+        CablePluggedInCar = AuthenticatedWaitingForCable,
+        Authenticating = WaitingForResponseFromMonitoring,
+        Off = 0,
+        Rebooting = 8,
     }
 }

@@ -38,7 +38,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
           {
             // check again as maybe another process has done this first before the lock
             if (_current == null)
-              _current = GetOtherSettings(@"NANDFlash\Zenvibex\OtherSettings.xml");
+              _current = GetOtherSettings(@"NANDFlash/Zenvibex/OtherSettings.xml");
           }
         }
         return _current;
@@ -142,7 +142,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
       OtherSettings res = null;
       try
       {
-        if (File.Exists(@"NANDFlash\Zenvibex\OtherSettings.xml"))
+        if (File.Exists(@"NANDFlash/Zenvibex/OtherSettings.xml"))
         {
           var xmlSerializer = new XmlSerializer(typeof(OtherSettings));
           fs = File.OpenRead(path);
@@ -191,7 +191,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         try
         {
           var xmlSerializer = new XmlSerializer(typeof (OtherSettings));
-          sw = File.CreateText(@"NANDFlash\Zenvibex\OtherSettings.xml");
+          sw = File.CreateText(@"NANDFlash/Zenvibex/OtherSettings.xml");
           xmlSerializer.Serialize(sw, this);
           sw.Flush();
         }

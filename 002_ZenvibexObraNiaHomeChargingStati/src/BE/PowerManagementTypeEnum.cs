@@ -8,6 +8,12 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         LimitedWithMaxPower = 1,
         ManualPlan = 2,
         ServiceProviderPlan = 3,
-        SmartBuildingRegulation = 4
+        SmartBuildingRegulation = 4,
+
+        Limited = LimitedWithMaxPower,
+        Autonomous = LimitedWithMaxPower,
+        Manual = ManualPlan,
+        DistributedPowerMgr = ServiceProviderPlan,
+        PowerSmartBuilding = SmartBuildingRegulation
     }
 }

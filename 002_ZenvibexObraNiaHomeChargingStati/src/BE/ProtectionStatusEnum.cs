@@ -6,6 +6,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         /// Only 1 and 5 are defined; other numbers match no member.
         /// </summary>
         Normal = 1,
-        GeneralFailure = 5
+        GeneralFailure = 5,
+        NotActive = Normal,
+        WasActive = GeneralFailure
     }
 }

@@ -7,6 +7,12 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         /// </summary>
         Generic = 0,
         CalsaZo = 1,
-        Petrol = 2
+        Petrol = 2,
+
+        Mifare = Generic,
+        MIFARE_CLASSIC_1K = Generic,
+        OfflineNT = CalsaZo,
+        MIFARE_DESFIRE = CalsaZo,
+        PETROL = Petrol
     }
 }

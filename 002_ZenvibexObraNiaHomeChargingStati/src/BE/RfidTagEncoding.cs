@@ -6,6 +6,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         /// HexWithDashes is 0 and therefore the default encoding.
         /// </summary>
         HexWithDashes = 0,
-        Hex = 1
+        Hex = 1,
+
+        Standard = HexWithDashes,
+        BeforeOctober2012 = Hex
     }
 }

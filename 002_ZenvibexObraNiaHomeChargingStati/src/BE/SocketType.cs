@@ -7,6 +7,11 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         /// </summary>
         Schuko = 1,
         Mennekes = 2,
-        SAE_J1772 = 3
+        SAE_J1772 = 3,
+
+        Shuko = Schuko,
+        Type2 = Mennekes,
+        AC_Type2_3Phase = Mennekes,
+        AC_Type1_SinglePhase = SAE_J1772
     }
 }

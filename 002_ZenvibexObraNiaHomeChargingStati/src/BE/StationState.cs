@@ -229,7 +229,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
                 try
                 {
                     XmlSerializer xmlSerializer = new XmlSerializer(typeof(StationState));
-                    stream = File.OpenRead("NANDFlash\\Zenvibex\\CurrentState.xml");
+                    stream = File.OpenRead("NANDFlash/Zenvibex/CurrentState.xml");
                     // "as" returns null for a wrong type rather than throwing, and that null is
                     // returned as is.
                     value = xmlSerializer.Deserialize(stream) as StationState;
@@ -380,7 +380,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
                 try
                 {
                     XmlSerializer xmlSerializer = new XmlSerializer(typeof(StationState));
-                    stream = File.CreateText("NANDFlash\\Zenvibex\\CurrentState.xml");
+                    stream = File.CreateText("NANDFlash/Zenvibex/CurrentState.xml");
                     xmlSerializer.Serialize(stream, this);
                     stream.Flush();
                 }

@@ -11,6 +11,19 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         FileError = 3,
         Unzipping = 4,
         PreparationComplete = 5,
-        InstallationFinished = 6
+        InstallationFinished = 6,
+
+        // Names the web app, the station and the installer use for the states above.
+        None = NotDownloading,
+        DownloadingInstallationFile = Downloading,
+        ErrorDuringDownloadOfInstallationFile = DownloadError,
+        DownloadFailed = DownloadError,
+        ErrorInInstallationPackage = FileError,
+        Error = FileError,
+        Extracting = Unzipping,
+        Finished = InstallationFinished,
+        SwInstalationFinished = InstallationFinished,
+        /// <summary>Downloaded, not yet extracted.</summary>
+        DownloadComplete = 7
     }
 }

@@ -176,7 +176,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         try
         {
           var xmlSerializer = new XmlSerializer(typeof (List<TimeZoneRule>));
-          fs = File.OpenRead(@"NANDFlash\Zenvibex\TimeZoneRules.xml");
+          fs = File.OpenRead(@"NANDFlash/Zenvibex/TimeZoneRules.xml");
           rulesFromFile = xmlSerializer.Deserialize(fs) as List<TimeZoneRule>;
           // select mathing region
           rulesSelectedOrdered = rulesFromFile.Where(rule => rule.Region == region).OrderBy(rule => rule.RuleValidFrom).ToList();
@@ -206,7 +206,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
       try
       {
         var xmlSerializer = new XmlSerializer(typeof (List<TimeZoneRule>));
-        sw = File.CreateText(@"NANDFlash\Zenvibex\TimeZoneRules.xml");
+        sw = File.CreateText(@"NANDFlash/Zenvibex/TimeZoneRules.xml");
         xmlSerializer.Serialize(sw, timeZoneRules);
         sw.Flush();
       }

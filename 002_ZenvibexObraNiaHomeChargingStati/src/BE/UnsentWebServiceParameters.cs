@@ -61,7 +61,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
                 try
                 {
                     XmlSerializer xs = new XmlSerializer(typeof(UnsentWebServiceParameters));
-                    fs = File.OpenRead(@"NANDFlash\Zenvibex\UnsentWebServiceParameters.xml");
+                    fs = File.OpenRead(@"NANDFlash/Zenvibex/UnsentWebServiceParameters.xml");
                     obj = xs.Deserialize(fs) as UnsentWebServiceParameters;
                 }
                 catch (Exception)
@@ -91,7 +91,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
                 try
                 {
                     XmlSerializer xmlSerializer = new XmlSerializer(typeof(UnsentWebServiceParameters));
-                    streamWriter = File.CreateText(@"NANDFlash\Zenvibex\UnsentWebServiceParameters.xml");
+                    streamWriter = File.CreateText(@"NANDFlash/Zenvibex/UnsentWebServiceParameters.xml");
                     xmlSerializer.Serialize(streamWriter, _current);
                     streamWriter.Flush();
                 }

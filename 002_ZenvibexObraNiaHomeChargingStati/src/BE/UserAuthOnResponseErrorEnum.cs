@@ -21,6 +21,11 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         OK_StationIsOffline = -9999,
         AuthResponseIsNull = -9998,
         ErrorIsNull = -9997,
-        UnknownErrorCode = -9996
+        UnknownErrorCode = -9996,
+
+        NoError = OK_0,
+        /// <summary>Authorised while the station is offline: the user id is a temporary one.</summary>
+        NoErrorButUserIdIsTemporary = OK_StationIsOffline,
+        NoConnectionToMonitoringCenter = -9995
     }
 }

@@ -52,13 +52,13 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
 		{
 			lock (_lockCurrent)
 			{
-				if (!File.Exists(@"NANDFlash\Zenvibex\UserBlackList.xml")) return new List<Identification>();
+				if (!File.Exists(@"NANDFlash/Zenvibex/UserBlackList.xml")) return new List<Identification>();
 				FileStream fs = null;
 				List<Identification> result = null;
 				try
 				{
 					XmlSerializer ser = new XmlSerializer(typeof(List<Identification>));
-					fs = File.OpenRead(@"NANDFlash\Zenvibex\UserBlackList.xml");
+					fs = File.OpenRead(@"NANDFlash/Zenvibex/UserBlackList.xml");
 					result = ser.Deserialize(fs) as List<Identification>;
 				}
 				catch (Exception exp)
@@ -88,7 +88,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
 				try
 				{
 					XmlSerializer serializer = new XmlSerializer(typeof(List<Identification>));
-					writer = File.CreateText(@"NANDFlash\Zenvibex\UserBlackList.xml");
+					writer = File.CreateText(@"NANDFlash/Zenvibex/UserBlackList.xml");
 					serializer.Serialize(writer, _blackList);
 					writer.Flush();
 				}

@@ -7,6 +7,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         /// </summary>
         Blocked = 0,
         Active = 1,
-        Deleted = 2
+        Deleted = 2,
+        NotActive = Blocked
     }
 }

@@ -1,4 +1,4 @@
-using Zenvibex.ObraNia.HomeChargingStation.Common.Utils;
+using static Zenvibex.ObraNia.HomeChargingStation.Common.Utils;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
 
 namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE

@@ -17,11 +17,11 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
 	class DbAccess : IDisposable
 	{
 		#region fields
-		private const string ConnectionString = "START=\\Windows\\uleng12.exe;dbf=NANDFlash\\Zenvibex\\ChStat.udb;cache_size=512K;UID=DBA;PWD=<password>";
+		private const string ConnectionString = "START=\\Windows\\uleng12.exe;dbf=NANDFlash/Zenvibex/ChStat.udb;cache_size=512K;UID=DBA;PWD=<password>";
 		/// <summary>
 		/// The same as ConnectionString without the password, so it can be written to the log.
 		/// </summary>
-		private const string ConnectionStringForLog = "START=\\Windows\\uleng12.exe;dbf=NANDFlash\\Zenvibex\\ChStat.udb;cache_size=512K;UID=DBA";
+		private const string ConnectionStringForLog = "START=\\Windows\\uleng12.exe;dbf=NANDFlash/Zenvibex/ChStat.udb;cache_size=512K;UID=DBA";
 		private static ZenvibexLogger _log = ZenvibexLogger.GetLogger();
 		private DbConnection _connection = null;
 		private static int _openConnectionsCount = 0;

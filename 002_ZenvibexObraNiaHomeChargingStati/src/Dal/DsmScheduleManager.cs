@@ -126,7 +126,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
 
         private string GetFileName(string socketCode)
         {
-            string fileName =  @"NANDFlash\Zenvibex\DsmSchedule_" + socketCode +  ".xml";
+            string fileName =  @"NANDFlash/Zenvibex/DsmSchedule_" + socketCode +  ".xml";
             return fileName;
         }
 

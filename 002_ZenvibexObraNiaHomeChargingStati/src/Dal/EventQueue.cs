@@ -78,8 +78,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                             string sss = "null";
                             if (cse.SocketStatus != null) 
                                 sss = ((ChargingStatusEnum)cse.SocketStatus).ToString();
-                            if (eventValue.Length >= 2) eventValue.Replace("\r\n", "", 0, 2);
-                            if (eventValue.Length >= 2) eventValue.Replace("\r\n", "", eventValue.Length - 2, 2);
+                            if (eventValue.Length >= Environment.NewLine.Length) eventValue.Replace(Environment.NewLine, "", 0, Environment.NewLine.Length);
+                            if (eventValue.Length >= Environment.NewLine.Length) eventValue.Replace(Environment.NewLine, "", eventValue.Length - Environment.NewLine.Length, Environment.NewLine.Length);
                             cse.EventValue = eventValue.ToString();
                             cse.ChStatCode = chStatCode;
                             cseList.Add(cse);

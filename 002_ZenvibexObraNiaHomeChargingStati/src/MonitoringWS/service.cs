@@ -471,6 +471,11 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.MonitoringWS {
     [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://zenvibex.obrania.monitoring/ws")]
     public class UserAuthOnResponse{
         
+        /// <summary>Error codes, as in UserAuthOnResponseErrorEnum.</summary>
+        public const int NO_ERROR = 0;
+        public const int ERROR_UNKNOWN_USER = 1;
+        public const int USER_IDENTIFICATION_BLANK = 0;
+        
         private System.Nullable<int> errorField;
         
         private System.Nullable<int> userIdField;

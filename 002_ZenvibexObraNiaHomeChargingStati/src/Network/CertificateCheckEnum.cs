@@ -7,6 +7,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Network
         /// </summary>
         NetFrameworkDefault = 0,
         TrustAllCertificates = 1,
-        MatchServerPublicKey = 2
+        MatchServerPublicKey = 2,
+        OwnCertificate = MatchServerPublicKey
     }
 }

@@ -510,7 +510,12 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Network
 		{
 			NoChange,
 			MadeChanges,
-			ChangesRequireRestart
+			ChangesRequireRestart,
+			SavedAndRestartRequired = ChangesRequireRestart,
+			SettingsUpdatedMustRestartStation = ChangesRequireRestart,
+			ChangeSuccessful = ChangesRequireRestart,
+			SettingsUpdatedNoNeedForRestart = MadeChanges,
+			ErrorChangingSettings = 3
 		}
 
 		private enum SettingsResult

@@ -340,9 +340,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Resources
             // Single-socket files carry ".SS" before the extension, for example
             // "LanguageRes.en-GB.SS.xml".
             if (isSingleSocketVersion)
-                path = @"NANDFlash\Zenvibex\LanguageRes\LanguageRes." + cultureName + ".SS.xml";
+                path = @"NANDFlash/Zenvibex/LanguageRes/LanguageRes." + cultureName + ".SS.xml";
             else
-                path = @"NANDFlash\Zenvibex\LanguageRes\LanguageRes." + cultureName + ".xml";
+                path = @"NANDFlash/Zenvibex/LanguageRes/LanguageRes." + cultureName + ".xml";
 
             return path;
         }

@@ -1,0 +1,7 @@
+namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
+{
+    public enum P2PErrorCode
+    {
+        Success = 0
+    }
+}

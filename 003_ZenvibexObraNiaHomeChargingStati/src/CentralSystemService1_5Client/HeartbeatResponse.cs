@@ -1,0 +1,20 @@
+namespace Zenvibex.ObraNia.HomeChargingStation.Ocpp.CentralSystemService1_5Client
+{
+    using System.Xml.Serialization;
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "3.0.0.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.Xml.Serialization.XmlRootAttribute(ElementName="heartbeatResponse", Namespace="urn://Ocpp/Cs/2012/06/")]
+    public class HeartbeatResponse {
+
+        [System.Xml.Serialization.XmlElementAttribute(Namespace="urn://Ocpp/Cs/2012/06/", Order=0)]
+        public System.DateTime currentTime;
+
+        public HeartbeatResponse() {
+        }
+
+        public HeartbeatResponse(System.DateTime currentTime) {
+            this.currentTime = currentTime;
+        }
+    }
+}
