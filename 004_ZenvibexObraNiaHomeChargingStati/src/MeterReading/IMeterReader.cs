@@ -24,7 +24,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.MeterReading
              
     }
 
-    public enum TaskPriority { Low, High }
+    public enum TaskPriority { Low, High, None = Low }
 
     /// <summary>
     /// Only ReadMeterValue, ReadCurrentOnePhase and ReadVoltage have a request built in the reader;

@@ -107,6 +107,11 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.MeterReading
             if (!_disposed) _dbUpdateTimer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
+        public void StartTimer()
+        {
+            if (!_disposed) _dbUpdateTimer.Change(GetNextTimerTick(), Timeout.Infinite);
+        }
+
         /// <summary>
         /// Returns the cost of the given energy at the low tariff for id 2 and the high tariff for
         /// any other id. Null energy costs 0.

@@ -4,7 +4,7 @@ using System.Text;
 
 using System.Diagnostics;
 using Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom;
-using Zenvibex.ObraNia.HomeChargingStation.Common.BE.ChStatSettings;
+using static Zenvibex.ObraNia.HomeChargingStation.Common.BE.ChStatSettings;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
 
 namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.MeterReading

@@ -7,7 +7,7 @@ using System;
 
 using System.Diagnostics;
 
-using Zenvibex.ObraNia.HomeChargingStation.Common.BE.ChStatSettings;
+using static Zenvibex.ObraNia.HomeChargingStation.Common.BE.ChStatSettings;
 
 using Zenvibex.ObraNia.HomeChargingStation.Common.BE;
 

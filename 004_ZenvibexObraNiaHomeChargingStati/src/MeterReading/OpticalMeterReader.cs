@@ -1,7 +1,7 @@
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
 using Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom;
 using System;
-using Zenvibex.ObraNia.HomeChargingStation.Common.BE.ChStatSettings;
+using static Zenvibex.ObraNia.HomeChargingStation.Common.BE.ChStatSettings;
 
 namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.MeterReading {
     /// <summary>

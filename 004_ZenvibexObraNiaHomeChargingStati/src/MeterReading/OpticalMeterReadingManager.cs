@@ -1,7 +1,7 @@
 using System;
 using Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom;
 using Zenvibex.ObraNia.HomeChargingStation.Common;
-using Zenvibex.ObraNia.HomeChargingStation.Common.BE.ChStatSettings;
+using static Zenvibex.ObraNia.HomeChargingStation.Common.BE.ChStatSettings;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
 using System.Diagnostics;
 

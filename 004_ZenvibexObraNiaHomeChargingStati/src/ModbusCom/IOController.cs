@@ -30,6 +30,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
         {
             Home = 1,
             Public = 2,
+            MultiPhaseOne_SinglePowerOne = 3,
         }
 
         public enum MeterTypeEnum : int
@@ -38,7 +39,12 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
             ForLong_1phase = 1,
             ForLong_3phase = 2,
             LandisZenvibex = 3,
-            Algodue = 4
+            Algodue = 4,
+            B23casheed_230 = 5,
+            B23vbvb_230 = 6,
+            B24eltip_230 = 7,
+            B24meterwatt_230 = 8,
+            ZMBGD_415 = 9
         }
 
         public class IOConfiguration

@@ -10,6 +10,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
     {
         public static IModbus CreateModbus()
         {
+            if (ChStatSettings.Current.ModbusPort == "ModbusSimulator")
+                return ModbusSimulator.Create();
             return Modbus.Create();
         }
     }

@@ -210,7 +210,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
 			UnstableReading,
 			StableReading,
 			StableReading2,
-			NoFaking
+			NoFaking,
+			NotFound = BadReading,
+			SendBlankString = NoFaking
 		}
 
 		private FakingIecProblemsEnum _fakeIecProblems = FakingIecProblemsEnum.NoFaking;
@@ -1788,6 +1790,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
 			Feedback = 3,
 			Error = 4,
 			AdcError = 6,
+			IsCablePluggedInStationFlag = PluggedInStation,
+			IsCablePluggedInCarFlag = PluggedInCar,
+			DiodeState = Feedback,
+			AdcErrorFlag = AdcError,
 		}
 
 		private enum IECReadingStatusEnum

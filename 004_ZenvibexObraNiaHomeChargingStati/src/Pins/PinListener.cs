@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Threading;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
 using Zenvibex.WinCE.GPIO;
-using Zenvibex.ObraNia.HomeChargingStation.Common.Utils;
+using static Zenvibex.ObraNia.HomeChargingStation.Common.Utils;
 using Zenvibex.ObraNia.HomeChargingStation.Common.BE;
 
 namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.Pins
