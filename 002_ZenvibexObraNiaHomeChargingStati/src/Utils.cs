@@ -470,8 +470,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
             {
                 ProcessStartInfo info = new ProcessStartInfo()
                 {
-                    FileName = exePath,
-                    Arguments = arguments,
+                    // A managed program runs under mono here.
+                    FileName = "mono",
+                    Arguments = "\"" + exePath + "\" " + arguments,
                     UseShellExecute = false
                 };
 

@@ -74,10 +74,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Installer
 
                 var root = Utils.GetInstallationFilesData();
                 var sourceRoot = root.FullName;
-                // The trailing backslash is trimmed so that stripping the root from a child path
-                // leaves a leading backslash, which keeps the result an absolute path.
-                if (sourceRoot.EndsWith("\\"))
-                    sourceRoot = sourceRoot.Substring(0, sourceRoot.Length - 1);
+                // The root keeps a trailing separator so that stripping it from a child path
+                // leaves a path relative to the current directory, which is the device's root.
+                if (!sourceRoot.EndsWith("/"))
+                    sourceRoot = sourceRoot + "/";
 
                 for (int i = 0; i < root.Folders.Count; i++)
                 {
@@ -243,11 +243,11 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Installer
             {
                 // Both files are removed so that events and web service parameters queued for the
                 // old backend are not sent. A failure on the first delete skips the second.
-                if (File.Exists("NANDFlash\\Zenvibex\\EventList.xml"))
-                    File.Delete("NANDFlash\\Zenvibex\\EventList.xml");
+                if (File.Exists("NANDFlash/Zenvibex/EventList.xml"))
+                    File.Delete("NANDFlash/Zenvibex/EventList.xml");
 
-                if (File.Exists("NANDFlash\\Zenvibex\\UnsentWebServiceParameters.xml"))
-                    File.Delete("NANDFlash\\Zenvibex\\UnsentWebServiceParameters.xml");
+                if (File.Exists("NANDFlash/Zenvibex/UnsentWebServiceParameters.xml"))
+                    File.Delete("NANDFlash/Zenvibex/UnsentWebServiceParameters.xml");
 
                 _log.Info("mitaDor: both files were deleted:");
             }
@@ -264,7 +264,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Installer
         {
             try
             {
-                string updatedSettingsFile = Path.Combine("NANDFlash\\Zenvibex\\NovaInstalacija\\", "UpdatedSettings.txt");
+                string updatedSettingsFile = Path.Combine("NANDFlash/Zenvibex/NovaInstalacija/", "UpdatedSettings.txt");
                 if (!File.Exists(updatedSettingsFile))
                 {
                     _log.Info("UpdateChStatSettings: " + updatedSettingsFile + " not found.");
@@ -399,7 +399,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Installer
                 // within that window clears _shouldReset and disarms the timer.
                 _resetTimer.Change(10000, Timeout.Infinite);
 
-                Console.ReadLine();
+                // With no input left (a script's stdin at its end) nobody can press ENTER, so the
+                // reset is left to the timer.
+                if (Console.ReadLine() == null)
+                    Thread.Sleep(Timeout.Infinite);
                 // If ENTER arrives after Reset has already run, the restart command has already
                 // been sent.
                 _shouldReset = false;
@@ -427,6 +430,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Installer
                 Utils.SuspendWindows(_log);
 
                 _resetTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                // The device is reset now; nothing of this program runs after it.
+                Environment.Exit(0);
             }
         }
 
@@ -510,7 +515,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Installer
                         // "<name>.old", and the new file is then copied under the original name.
                         // Any earlier .old file is deleted first, because MoveTo fails when the
                         // target exists.
-                        if (destFile.Contains("servicestarter\\"))
+                        if (destFile.Contains("servicestarter/"))
                         {
                             // we rename it to *.old and copy a new one
                             string destFileOld = destFile + ".old";

@@ -58,7 +58,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.ServiceStarter
                     // Install .NETCF v3.5 messages cab first
                     try
                     {
-                        string assemblyFilePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+                        string assemblyFilePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                         string netCfv35CabFilePath = Path.Combine(assemblyFilePath, "NETCFv35.Messages.EN.cab");
                         // A missing cab file is only logged and the flag is left unset, so the
                         // check repeats on later boots.
@@ -293,11 +293,11 @@ namespace Zenvibex.ObraNia.HomeChargingStation.ServiceStarter
                 // reaches this branch.
                 if (!restartRequired)
                 {
-                    // A finished software installation hands control to installer.exe instead of
+                    // A prepared software installation hands control to installer.exe instead of
                     // starting services; this process does not wait for it.
-                    if (StationState.Current.SwInstallation.Status == SwInstallationStatusEnum.Finished)
+                    if (StationState.Current.SwInstallation.Status == SwInstallationStatusEnum.PreparationComplete)
                     {
-                        string installerPath = @"NANDFlash\Zenvibex\NovaInstalacija\"; 
+                        string installerPath = @"NANDFlash/Zenvibex/NovaInstalacija/"; 
                         installerPath = Path.Combine(installerPath, "installer.exe"); 
                         var proc = Utils.CreateProcess(_log, installerPath, "");
                         proc.Start(); 
