@@ -179,9 +179,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
             SetChargingStatus(status, reason, silent, true, eventType, eventMessage);
         }
 
-        internal void SetChargingStatus(ChargingStatusEnum status, string reason,
-            bool silent, bool changeLightUi, EventType? eventType, string eventMessage)
+        internal void SetChargingStatus(ChargingStatusEnum status, string reason = null,
+            bool silent = false, bool changeLightUi = true, EventType? eventType = null, string eventDesc = null)
         {
+            string eventMessage = eventDesc;
             // Each step appends a letter to path, so a logged exception shows how far the method
             // got.
             string path = "";
@@ -1359,6 +1360,18 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
             }
         }
 
+        public void PutInOperation()
+        {
+            lock (_startStopChargingLock)
+            {
+                if (ChargingStatus != ChargingStatusEnum.OutOfOperation)
+                    return;
+                SetChargingStatus(Socket.IsCablePluggedInCar ? ChargingStatusEnum.CablePluggedInCar : ChargingStatusEnum.NotCharging,
+                    "PutInOperation was called.");
+                this._loadProfile.StartTimer();
+            }
+        }
+
         public void PowerLoss()
         {
             _log.Info("Charging spot {0} Power Loss procedure started", this.Socket.SocketCode);
@@ -1672,7 +1685,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
         }
         #endregion
         
-        public bool StopCharging(EventType? errorEventType, string errorEventMessage)
+        public bool StopCharging(EventType? errorEventType = null, string errorEventMessage = null)
         {
             // The session is captured before any state change because SetChargingStatus and the
             // later steps clear this.UserSession. The end-of-charging message still needs it.
@@ -3054,7 +3067,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                 // This marks the next touch UI change as server-initiated so it passes the touch
                 // lock.
                 _isServerRequestedChangeMode = true;
-                _lui.SetRemoteChargingMode(chargingMode);
+                if (_lui != null) _lui.SetRemoteChargingMode(chargingMode);
             }
         }
 

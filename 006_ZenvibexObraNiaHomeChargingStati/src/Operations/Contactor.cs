@@ -12,7 +12,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
 {
     enum SocketLocking {
         Lock,
-        Unlock
+        Unlock,
+        UnlockClear = Unlock
     }
     /// <summary>
     /// Drives one socket's output register over Modbus and turns feedback changes into events.
@@ -416,7 +417,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                 localStopWatch.Start();
                 if (resultReadRegisters && data != null && data.Length == 2) {
                     // here use data[1] for charging point 1 and data[0] for charging point 2.
-                    byte controlValue = data[1];
+                    byte controlValue = data[_flagPosition];
                     State.SetFeedbackState(controlValue, localStopWatch);
                     result = true;
                 } else result = false;

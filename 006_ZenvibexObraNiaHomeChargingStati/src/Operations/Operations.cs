@@ -149,8 +149,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
             {
                 // The copy is made only once, on the first start. Later edits to the live settings
                 // never overwrite the first backup.
-                if (!System.IO.File.Exists(@"NANDFlash\Zenvibex\ChargingStationSettings.original.xml"))
-                    System.IO.File.Copy(@"NANDFlash\Zenvibex\ChargingStationSettings.xml", @"NANDFlash\Zenvibex\ChargingStationSettings.original.xml");
+                if (!System.IO.File.Exists("NANDFlash/Zenvibex/ChargingStationSettings.original.xml"))
+                    System.IO.File.Copy("NANDFlash/Zenvibex/ChargingStationSettings.xml", "NANDFlash/Zenvibex/ChargingStationSettings.original.xml");
             }
             catch (Exception ex)
             {
@@ -204,7 +204,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
             bool success = false;
             for (int i = 0; i < 3; i++)
             {
-                success = _modbus.GetRawVersionOfSlave(ChStatSettings.Current.IEC61851SlaveNumber, ref ret);
+                success = _modbus.GetRawVersionOfSlave(ChStatSettings.Current.IEC61851SlaveNumber, out ret);
 
                 if (success)
                     break;
@@ -464,8 +464,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
         {
             this.Text = "Simulate PowerLoss...";
             Application.DoEvents();
-            // A Low value on the power-loss pin drives the same path as a real power failure.
-            Program.PowerLoss(Zenvibex.WinCE.GPIO.PinValue.Low);
+            // A High value on the power-loss pin drives the same path as a real power failure.
+            Program.PowerLoss(Zenvibex.WinCE.GPIO.PinValue.High);
 
         }
 
@@ -575,7 +575,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
         private void mnuSetMaxCurrent_Click(object sender, EventArgs e)
         {
             SetMaxCurrent sm = new SetMaxCurrent();
-            if (sm.DialogResult == DialogResult.OK)
+            if (sm.ShowDialog() == DialogResult.OK)
             {
                 bool result = Station.Instance._chargingSpots[0].SetMaxCurrent(sm.MaxCurrent);
 
@@ -676,7 +676,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
         {
             // This reading includes the station's own usage, as the message says.
             float? I =
-                Station.Instance._chargingSpots[0].MeterReadingManager.ReadCurrent(TaskPriority.None, true);
+                Station.Instance._chargingSpots[0].MeterReadingManager.ReadCurrent(TaskPriority.None, true, null, null);
 
             string message = "";
             if (I == null)

@@ -198,6 +198,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
 
         public void Quit(bool hasPowerFailed, string caller)
         {
+            bool isFirstQuit = false;
             try
             {
                 // Quit can be reached from several callers; the lock together with _isStopped lets
@@ -206,6 +207,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                 {
                     if (!_isStopped)
                     {
+                        isFirstQuit = true;
                         _log.Info("OperationsManager.Quit from " + caller);
                         StopWeb();
                         // On power loss the station gets PowerLoss instead of an orderly Stop, and
@@ -242,7 +244,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
             }
             finally
             {
-                Application.Exit();
+                // Mono's Application.Exit runs the window's Closing handler again, which quits
+                // again; only the first Quit exits, as the reentrant Exit does nothing on .NET.
+                if (isFirstQuit)
+                    Application.Exit();
             }
         }
 

@@ -58,6 +58,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
             }
             else
             {
+                Peripherals.Pins.PinListener.Instance.AddPin(PowerSensePin, PowerSense_PowerOn, PowerLoss, true, PowerSenseTimeTreshold);
+                Peripherals.Pins.PinListener.Instance.Start();
                 Application.Run(new Operations()); // to thread obstane
             }
 

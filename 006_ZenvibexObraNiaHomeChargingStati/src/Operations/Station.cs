@@ -24,6 +24,7 @@ using Zenvibex.ObraNia.HomeChargingStation.WS;
 using Zenvibex.ObraNia.HomeChargingStation.WS.DTO;
 using Zenvibex.WinCE.GPIO;
 using Timer = System.Threading.Timer;
+using CurrentChargingData = Zenvibex.ObraNia.HomeChargingStation.Common.BE.CurrentChargingData;
 
 namespace Zenvibex.ObraNia.HomeChargingStation.Operations
 {
@@ -235,7 +236,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
             _lui = lightUi;
             _ioController = ioController;
             _requiresAuthentication = ChStatSettings.Current.RequiresAuthentication;
-
+            _authenticationTimer = new Timer(AuthenticationTimer_Tick, null, -1, -1);
 
             DatabaseQueue dbQueue = DatabaseQueue.Instance;
             if (dbQueue.HasShutDown)
@@ -278,7 +279,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
             {
                 try
                 {
-                    if (chSpotSettingsArray[i].SocketTypeEnum == SocketType.Shuko)
+                    if (chSpotSettingsArray[i].SocketTypeEnum == SocketType.Shuko || chSpotSettingsArray[i].SocketTypeEnum == SocketType.Type2)
                     {
                         _useModbusListener = true;
                     }
@@ -987,7 +988,6 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
             else
                 MonitoringHelper.StoreEvent(EventType.StationStartup, "", "2.2.3.0 Home", _chargingSpots[0].ChargingStatus);
 
-            _authenticationTimer = new Timer(AuthenticationTimer_Tick, null, -1, -1);
             if (_useModbusListener && _modbusListener != null)
             {
                 _log.Info("IEC controller version :: " + _modbusListener.GetIecVersion());
@@ -1448,7 +1448,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
         public void DeleteOldLogFiles()
         {
             _log.Info("Deleting old log files...");
-            string[] dirs = Utils.GetLogFileDirs(_log, deleteAllLogs: false);
+            string[] dirs = Utils.GetLogFileDirs(_log, includeInstLog: false);
             int lastDirIndex = dirs.Length - 1;
             TimeSpan keepFor = new TimeSpan(30, 0, 0, 0);
             TimeSpan keepFor1Day = new TimeSpan(1, 0, 0, 0);
@@ -1493,7 +1493,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
         public void DeleteAllLogFiles()
         {
             _log.Info("Deleting ALL log files...");
-            string[] dirs = Utils.GetLogFileDirs(_log, deleteAllLogs: true);
+            string[] dirs = Utils.GetLogFileDirs(_log, includeInstLog: true);
             int lastDirIndex = dirs.Length - 1;
             TimeSpan keepFor30days = new TimeSpan(30, 0, 0, 0);
             TimeSpan keepFor1Day = new TimeSpan(1, 0, 0, 0);
@@ -1605,7 +1605,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                 ChargingSpot chargingSpot = _chargingSpots[0];
                 chargingReport.ChargingStatus = chargingSpot.ChargingStatus;
 
-                chargingReport.TouchUiStatus = _lui.GetLastState();
+                if (_lui != null) chargingReport.TouchUiStatus = _lui.GetLastState();
                 chargingReport.PowerManagementType = chargingSpot.ActivePowerManagementType;
 
                 if ((chargingReport.ChargingStatus == ChargingStatusEnum.IsCharging
@@ -2058,6 +2058,49 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
             }
         }
 
+        internal int TakeOutOfOperation(TakeOutOfOperationRequest request)
+        {
+            if (request.ChStatCode.ToLower() != ChStatSettings.Current.StationCode.ToLower())
+                return (int)RestartStationRetcodeEnum.IlegalCode;
+            TakeOutOfOrder(false, null, null);
+            return 0;
+        }
+
+        /// <summary>
+        /// Undoes TakeOutOfOperation: the station takes cards again and charging spots that are
+        /// out of operation become free.
+        /// </summary>
+        internal int PutInOperation(Common.BE.PutInOperationRequest request)
+        {
+            if (request.ChStatCode.ToLower() != ChStatSettings.Current.StationCode.ToLower())
+                return (int)RestartStationRetcodeEnum.IlegalCode;
+            try
+            {
+                lock (_lockTakeOutOfOrder)
+                {
+                    Utils.Info(_log, "PutInOperation Started");
+                    for (int i = 0; i < _chargingSpots.Length; i++)
+                    {
+                        if (_chargingSpots[i] != null)
+                            _chargingSpots[i].PutInOperation();
+                    }
+                    _isOutOfOrder = false;
+                    if (_modbusListener != null)
+                        _modbusListener.IsStationOutOfOrder = false;
+                    if (RfidReader != null && !RfidReader.IsListening)
+                        RfidReader.StartListening("PutInOperation");
+                }
+                MonitoringHelper.StoreEvent(EventType.PutInOperationSuccessful, "", "", _chargingSpots[0].ChargingStatus);
+                return 0;
+            }
+            catch (Exception exc)
+            {
+                _log.ErrorException("PutInOperation failed", exc);
+                MonitoringHelper.StoreEvent(EventType.PutInOperationFailed, "", exc.Message, _chargingSpots[0].ChargingStatus);
+                return (int)RestartStationRetcodeEnum.Periphery;
+            }
+        }
+
         public void Stop(bool beginStoppingModbus)
         {
             Utils.Info(_log, "Station Stopping");
@@ -2116,7 +2159,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
         }
 
         object _lockRestartDevice = new object();
-        public void RestartDevice(bool dueToError, string explanation, bool forceNrOfRestartsIncrement)
+        public void RestartDevice(bool dueToError, string explanation, bool forceNrOfRestartsIncrement = false)
         {
             lock (_lockRestartDevice)
             {

@@ -14,6 +14,7 @@ using Zenvibex.ObraNia.HomeChargingStation.Common.Messaging;
 using Zenvibex.ObraNia.HomeChargingStation.Common.Network;
 using Zenvibex.ObraNia.HomeChargingStation.Operations.Web;
 using Zenvibex.ObraNia.HomeChargingStation.WS.DTO;
+using CurrentChargingData = Zenvibex.ObraNia.HomeChargingStation.WS.DTO.CurrentChargingData;
 using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json;
@@ -929,7 +930,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                                 break;
                             case "vehicleSett[batteryType]":
                                 if (pair.Value.ToLower() == "liion")
-                                    settings.Vehicle.BatteryType = BatteryTypeEnum.LiIon;
+                                    settings.Vehicle.BatteryType = BatteryTypeEnum.LIion;
                                 break;
                             case "vehicleSett[chargingWorkflowType]":
                                 int intType = Convert.ToInt32(pair.Value);
@@ -2261,7 +2262,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                         if (type == "NFC")
                             idType = IdentificationTypeEnum.NFC;
                         if (type == "VEHICLE")
-                            idType = IdentificationTypeEnum.Vehicle;
+                            idType = IdentificationTypeEnum.VEHICLE;
 
                         User user = new User();
                         user.UserId = userId;
@@ -2529,7 +2530,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                     OpenNETCF.Net.NetworkInformation.WEPStatus encryptionLevel = GetEncryption(encryption);
                     Boolean isAdhoc = (isAdHoc.ToLower() == "true");
 
-                    if ((authMode != OpenNETCF.Net.NetworkInformation.AuthenticationMode.WPA2_PSK) && (authMode != OpenNETCF.Net.NetworkInformation.AuthenticationMode.Open))
+                    if ((authMode != OpenNETCF.Net.NetworkInformation.AuthenticationMode.WPA2PSK) && (authMode != OpenNETCF.Net.NetworkInformation.AuthenticationMode.Open))
                     {
 
                         _log.Info("AuthenticationMode " + authMode.ToString() + " is not supported");
@@ -2660,16 +2661,16 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                             return OpenNETCF.Net.NetworkInformation.AuthenticationMode.WPA;
                         else
                             if (authModeId == "4")
-                                return OpenNETCF.Net.NetworkInformation.AuthenticationMode.WPA_PSK;
+                                return OpenNETCF.Net.NetworkInformation.AuthenticationMode.WPAPSK;
                             else
                                 if (authModeId == "5")
-                                    return OpenNETCF.Net.NetworkInformation.AuthenticationMode.WPA_None;
+                                    return OpenNETCF.Net.NetworkInformation.AuthenticationMode.WPAAdHoc;
                                 else
                                     if (authModeId == "6")
                                         return OpenNETCF.Net.NetworkInformation.AuthenticationMode.WPA2;
                                     else
                                         if (authModeId == "7")
-                                            return OpenNETCF.Net.NetworkInformation.AuthenticationMode.WPA2_PSK;
+                                            return OpenNETCF.Net.NetworkInformation.AuthenticationMode.WPA2PSK;
                                         else
                                             return (OpenNETCF.Net.NetworkInformation.AuthenticationMode)(-1);
         }

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using Socket = System.Net.Sockets.Socket;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
@@ -751,7 +752,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                 string jsonPMessage = "";
                 string jsonP = "";
                 string contentMessage = "";
-                string actionResultString = "";
+                int actionResultString = 0;
                 ActionResult actionResult;
 
                 string callback = "";
@@ -793,7 +794,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                         returnData = HomeWebServerImpl.CreateStackedGraph(qs, ReportTypeEnum.Energy, sessionId);
                         break;
                     case "costanalysisgraphdata.parseme":
-                        returnData = HomeWebServerImpl.CreateStackedGraph(qs, ReportTypeEnum.Cost, sessionId);
+                        returnData = HomeWebServerImpl.CreateStackedGraph(qs, ReportTypeEnum.Costs, sessionId);
                         break;
                     case "chargingslistdata.parseme":
                         returnData = HomeWebServerImpl.CreateChargingList(false, qs, sessionId);

@@ -1,0 +1,276 @@
+using System;
+using System.Data.Common;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using iAnywhere.Data.UltraLite;
+using Xunit;
+using Zenvibex.ObraNia.HomeChargingStation.Common.BE;
+using Zenvibex.ObraNia.HomeChargingStation.Common.Dal;
+using Zenvibex.ObraNia.HomeChargingStation.Common.DbTasks;
+using Zenvibex.ObraNia.HomeChargingStation.Operations;
+using Zenvibex.ObraNia.HomeChargingStation.Peripherals.Lights;
+using Zenvibex.ObraNia.HomeChargingStation.Peripherals.Rfid;
+using Zenvibex.WinCE.GPIO;
+
+namespace Zenvibex.ObraNia.Tests
+{
+    /// <summary>
+    /// The station's jobs on the Modbus simulator. Each test runs in an application domain of its
+    /// own (the station, listener, simulator and database queue are singletons) with a fresh copy
+    /// of the station folder Operations ships, and starts the program through its Main.
+    /// </summary>
+    public class OperationsTests
+    {
+        const string Card = "04-A1-B2-C3";
+
+        /// <summary>
+        /// Outside a station domain: runs the calling test in a new one and returns true.
+        /// Inside it: returns false, so the test's body runs there.
+        /// </summary>
+        static bool InStation([CallerMemberName] string test = null)
+        {
+            if (AppDomain.CurrentDomain.GetData("test") != null)
+                return false;
+            string bin = Path.GetDirectoryName(typeof(OperationsTests).Assembly.Location);
+            string folder = Path.Combine(Path.GetTempPath(), "obrania-operations-" + Guid.NewGuid().ToString("N"));
+            CopyFolder(Path.Combine(bin, "NANDFlash"), Path.Combine(folder, "NANDFlash"));
+            Environment.CurrentDirectory = folder;
+
+            AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
+            setup.ApplicationBase = bin;
+            AppDomain domain = AppDomain.CreateDomain(test, null, setup);
+            string failure;
+            try
+            {
+                domain.SetData("test", test);
+                domain.DoCallBack(RunTest);
+                failure = (string)domain.GetData("failure");
+            }
+            finally
+            {
+                try { AppDomain.Unload(domain); } catch (CannotUnloadAppDomainException) { }
+                Environment.CurrentDirectory = bin;
+                try { Directory.Delete(folder, true); } catch (IOException) { }
+            }
+            if (failure != null)
+                Assert.Fail(failure);
+            return true;
+        }
+
+        static void RunTest()
+        {
+            AppDomain domain = AppDomain.CurrentDomain;
+            try
+            {
+                typeof(OperationsTests).GetMethod((string)domain.GetData("test")).Invoke(new OperationsTests(), null);
+            }
+            catch (Exception ex)
+            {
+                domain.SetData("failure", (ex is TargetInvocationException ? ex.InnerException : ex).ToString());
+            }
+            finally
+            {
+                // The window's Kill button path: web servers, station, database queue, Modbus.
+                OperationsManager.Instance.Quit(false, "test finished");
+                if (_program != null)
+                    _program.Join(20000);
+            }
+        }
+
+        static void CopyFolder(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (string dir in Directory.GetDirectories(from))
+                CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
+        }
+
+        static Thread _program;
+
+        /// <summary>Runs the program's Main and waits for the station and the simulated cable in the car.</summary>
+        static Station StartStation()
+        {
+            MethodInfo main = typeof(OperationsManager).Assembly.GetType("Zenvibex.ObraNia.HomeChargingStation.Operations.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            _program = new Thread(() => main.Invoke(null, new object[] { new string[0] }));
+            _program.Start();
+            Until(() => OperationsManager.Instance.IsWebStarted, "the station has started");
+            Station station = Station.Instance;
+            Until(() => station._chargingSpots[0].Socket.IsCablePluggedInCar, "the simulated cable is in the car");
+            return station;
+        }
+
+        static void Until(Func<bool> condition, string what, int seconds = 20)
+        {
+            for (int i = 0; i < seconds * 10 && !condition(); i++)
+                Thread.Sleep(100);
+            Assert.True(condition(), "timed out waiting until " + what);
+        }
+
+        static void AddLocalUser(string card, string name)
+        {
+            var user = new User { Name = name, IdentificationType = IdentificationTypeEnum.RFID, IdentificationCode = card, Status = UserStatusEnum.Active, CreatedOn = DateTime.Now };
+            using (var task = new DbTaskAddOrUpdateUser { User = user })
+            {
+                DatabaseQueue.Instance.ExecuteAsync(task, DbTaskPriority.OnWebServerRequest);
+                task.WaitForTaskToComplete();
+                Assert.True(task.Result);
+            }
+        }
+
+        static void SavePlan(int amps)
+        {
+            int[] hours = new int[24];
+            for (int h = 0; h < 24; h++)
+                hours[h] = amps;
+            using (var task = new DbTaskSaveChargingSchedule(ChargingScheduleTypeEnum.ManualPlan, hours))
+            {
+                DatabaseQueue.Instance.ExecuteAsync(task, DbTaskPriority.OnWebServerRequest);
+                task.WaitForTaskToComplete();
+                Assert.True(task.Result);
+            }
+        }
+
+        /// <summary>What the RFID reader's CardSwiped event hands the station.</summary>
+        static void Swipe(Station station, string card)
+        {
+            typeof(Station).GetMethod("RfidReader_CardSwiped", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(station, new object[] { null, new CardSwipedArgs { CardNumber = card } });
+        }
+
+        static long Scalar(string sql)
+        {
+            using (DbConnection c = new ULConnection("dbf=NANDFlash/Zenvibex/ChStat.udb"))
+            {
+                c.Open();
+                using (DbCommand cmd = c.CreateCommand())
+                {
+                    cmd.CommandText = sql;
+                    return Convert.ToInt64(cmd.ExecuteScalar());
+                }
+            }
+        }
+
+        /// <summary>Starts charging for the local user of Card and waits until it charges.</summary>
+        static ChargingSpot StartCharging(Station station)
+        {
+            ChargingSpot spot = station._chargingSpots[0];
+            AddLocalUser(Card, "Ana");
+            Swipe(station, Card);
+            Until(() => spot.ChargingStatus == ChargingStatusEnum.Charging, "the spot charges");
+            return spot;
+        }
+
+        [Fact]
+        public void CardOfALocalUserStartsCharging()
+        {
+            if (InStation()) return;
+            Station station = StartStation();
+            ChargingSpot spot = station._chargingSpots[0];
+            Swipe(station, "00-00-00-00");
+            Thread.Sleep(1000);
+            Assert.NotEqual(ChargingStatusEnum.Charging, spot.ChargingStatus);
+
+            StartCharging(station);
+            Assert.Equal("Ana", spot.UserSession.FirstName);
+            Until(() => Scalar("select count(*) from Charging c join \"User\" u on u.UserId = c.UserId where u.Name = 'Ana' and c.\"End\" is null") == 1, "the charging is recorded");
+        }
+
+        [Fact]
+        public void CableOutOfTheCarStopsChargingAndRecordsTheSession()
+        {
+            if (InStation()) return;
+            ChargingSpot spot = StartCharging(StartStation());
+
+            // The listener hands the socket the IEC "cable in car" flag going off.
+            spot.Socket.SimulateCablePluggedOut();
+            Until(() => spot.ChargingStatus == ChargingStatusEnum.NotCharging, "the spot is free");
+            Assert.Null(spot.UserSession);
+            Assert.Equal(1, Scalar("select count(*) from Charging c join \"User\" u on u.UserId = c.UserId where u.Name = 'Ana' and c.\"End\" is not null"));
+            Assert.Empty(StationState.Current.CurrentChargingData);
+        }
+
+        [Fact]
+        public void CurrentFollowsTheLocalPlan()
+        {
+            if (InStation()) return;
+            StationState.Current.ChargingMode = ChargingModeEnum.LowPriority;
+            Station station = StartStation();
+            SavePlan(10);
+            ChargingSpot spot = StartCharging(station);
+            Assert.Equal(10, spot.UserSession.LastSetCurrent);
+
+            // Below the minimum current the plan pauses the charging; above it, charging resumes.
+            SavePlan(5);
+            station.UpdateUserChargingPlan("test");
+            Until(() => spot.ChargingStatus == ChargingStatusEnum.PausedCharging, "the plan pauses charging");
+            SavePlan(12);
+            station.UpdateUserChargingPlan("test");
+            Until(() => spot.ChargingStatus == ChargingStatusEnum.Charging && spot.UserSession.LastSetCurrent == 12, "the plan resumes charging at 12 A");
+        }
+
+        [Fact]
+        public void LoadGuardHoldsTheCurrentAtTheMinimumWhenTheHouseTakesTheConnection()
+        {
+            if (InStation()) return;
+            // The simulated house draws more than the 14 A a 11 kW connection leaves.
+            ChStatSettings.Current.PowerManagement.LoadGuard.Enabled = true;
+            ChargingSpot spot = StartCharging(StartStation());
+            Until(() => spot.UserSession.LastSetCurrent == 6, "the load guard sets the minimum current");
+        }
+
+        [Fact]
+        public void TakenOutOfOperationTheStationRefusesCardsUntilPutBackIn()
+        {
+            if (InStation()) return;
+            Station station = StartStation();
+            ChargingSpot spot = StartCharging(station);
+            string code = ChStatSettings.Current.StationCode;
+
+            Assert.Equal(1, station.TakeOutOfOperation(new TakeOutOfOperationRequest { ChStatCode = "another station" }));
+            Assert.Equal(ChargingStatusEnum.Charging, spot.ChargingStatus);
+            Assert.Equal(0, station.TakeOutOfOperation(new TakeOutOfOperationRequest { ChStatCode = code }));
+            Assert.Equal(ChargingStatusEnum.OutOfOperation, spot.ChargingStatus);
+            Assert.Equal(1, Scalar("select count(*) from Charging where \"End\" is not null"));
+            Swipe(station, Card);
+            Thread.Sleep(1000);
+            Assert.Equal(ChargingStatusEnum.OutOfOperation, spot.ChargingStatus);
+
+            Assert.Equal(0, station.PutInOperation(new PutInOperationRequest { ChStatCode = code }));
+            Assert.Equal(ChargingStatusEnum.CablePluggedInCar, spot.ChargingStatus);
+            Swipe(station, Card);
+            Until(() => spot.ChargingStatus == ChargingStatusEnum.Charging, "the spot charges again");
+            Assert.Equal(1, Scalar("select count(*) from Events where EventType = " + (int)EventType.PutInOperationSuccessful));
+        }
+
+        [Fact]
+        public void PowerLossOnTheSensePinStopsTheProgramAndKeepsTheSessionToResume()
+        {
+            if (InStation()) return;
+            StartCharging(StartStation());
+
+            new Pin("G", 10, PinConfiguration.Input).Value = PinValue.High;
+            Assert.True(_program.Join(20000), "the program has not ended");
+            Assert.Single(StationState.Current.CurrentChargingData);
+            Assert.Equal(1, Scalar("select count(*) from Charging where \"End\" is null"));
+        }
+
+        [Fact]
+        public void ChargingStatusDrivesTheLcdTextAndTheTouchUi()
+        {
+            if (InStation()) return;
+            ChargingSpot spot = StartCharging(StartStation());
+            string text;
+            Assert.Equal(ChSpotAvailabilityEnum.Charging, spot.GetStatusForLcd(out text));
+            Assert.Equal("Charging progress: 0.0 kWh", text);
+            Assert.Equal(LightUIStateEnum.Charging, LightUI.Create(null).GetLastState());
+
+            spot.SetChargingStatus(ChargingStatusEnum.NotWorking, "test");
+            Assert.Equal(ChSpotAvailabilityEnum.NotWorking, spot.GetStatusForLcd(out text));
+            Assert.Equal("Charging station is not working.", text);
+            Assert.Equal(LightUIStateEnum.NotWorking, LightUI.Create(null).GetLastState());
+        }
+    }
+}
