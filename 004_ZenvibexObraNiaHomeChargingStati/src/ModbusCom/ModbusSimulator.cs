@@ -244,6 +244,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
             /// <param name="values">the byte of the registers</param>
             public void Read(int register, ushort nrOfRegisters, out byte[] values)
             {
+                // IO controller status: 0x04 is the healthy state the listener expects
+                _regArray[0] = 0x04;
                 // IEC status
                 _regArray[5] = (byte)(int)_iecSimulator.IecStatus;
                 // The byte pairs set to 1,0 stand in for slave blocks that are not simulated.
