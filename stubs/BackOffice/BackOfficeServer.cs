@@ -3,7 +3,8 @@
 // with WS-Addressing, urn://Ocpp/Cs/2012/06/) and the OneWay 1.0 JSON service. All three listen on
 // one HttpListener at http://127.0.0.1:<port>/, told apart by the request's content type. It
 // authorises the cards it is given and refuses others, hands out user, transaction and charging
-// ids, and keeps (and prints) every call it receives, events and meter values included.
+// ids, and keeps (and prints) every call it receives, events and meter values included. A GET
+// for a software package is answered with the file from the folder ZIP in the current directory.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -126,6 +127,31 @@ namespace Zenvibex.ObraNia.BackOffice
             return r;
         }
 
+        /// <summary>
+        /// A software package the station downloads after QueueSwInstall (&lt;address folder&gt;/ZIP/&lt;file&gt;),
+        /// read from the folder ZIP in the current directory.
+        /// </summary>
+        private void ServePackage(HttpListenerContext context)
+        {
+            string file = Path.Combine("ZIP", Path.GetFileName(context.Request.Url.AbsolutePath));
+            try
+            {
+                bool found = File.Exists(file);
+                byte[] bytes = found ? File.ReadAllBytes(file) : new byte[0];
+                Record("HTTP", null, "GET", null, found ? bytes.Length + " bytes" : "not found", "url", context.Request.Url.AbsolutePath);
+                context.Response.StatusCode = found ? 200 : 404;
+                context.Response.ContentType = "application/zip";
+                context.Response.ContentLength64 = bytes.Length;
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+            catch (Exception ex)
+            {
+                if (_output != null)
+                    _output.WriteLine("Could not answer: " + ex.Message);
+            }
+        }
+
         private void Serve()
         {
             while (_listener.IsListening)
@@ -138,6 +164,11 @@ namespace Zenvibex.ObraNia.BackOffice
                 catch (Exception)
                 {
                     return;
+                }
+                if (context.Request.HttpMethod == "GET")
+                {
+                    ServePackage(context);
+                    continue;
                 }
                 int status = 200;
                 string contentType = context.Request.ContentType ?? "";

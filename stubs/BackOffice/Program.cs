@@ -3,8 +3,9 @@
 //   mono BackOffice.exe <port> [card ...] [Setting=Value ...]
 // it listens on 127.0.0.1:<port>, authorises the cards it is given, hands the OneWay settings given
 // as Setting=Value to the station, and prints every call it receives until Ctrl+C.
-// Requests to the station itself (its port 8001) are not sent yet; a class for them would sit
-// beside BackOfficeServer and be started from here.
+// Started as
+//   mono BackOffice.exe send <stationUrl> <stationCode> <request> [args]
+// it sends one request to the station's own listener instead (see StationClient) and prints the reply.
 using System;
 using System.Linq;
 using System.Threading;
@@ -15,6 +16,8 @@ namespace Zenvibex.ObraNia.BackOffice
     {
         public static int Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "send")
+                return Send(args);
             int port;
             if (args.Length < 1 || !int.TryParse(args[0], out port))
             {
@@ -37,6 +40,27 @@ namespace Zenvibex.ObraNia.BackOffice
                 stop.WaitOne();
             }
             return 0;
+        }
+
+        private static int Send(string[] args)
+        {
+            if (args.Length < 4)
+            {
+                Console.Error.WriteLine("usage: BackOffice.exe send <stationUrl> <stationCode> <request> [args]\n" + StationClient.Usage);
+                return 1;
+            }
+            int status;
+            string reply = StationClient.Send(args[1], args[2], args[3], args.Skip(4).ToArray(), out status);
+            Console.WriteLine("HTTP " + status);
+            try
+            {
+                Console.WriteLine(System.Xml.Linq.XDocument.Parse(reply));
+            }
+            catch (System.Xml.XmlException)
+            {
+                Console.WriteLine(reply);
+            }
+            return status == 200 ? 0 : 2;
         }
     }
 }

@@ -422,6 +422,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Ocpp.ChargePointService
                 case OcppFaultEnum.Receiver_NotSupported:
                     type = "Receiver"; subType = "NotSupported"; defaultMessage = "The receiver does not support the requested operation.";
                     break;
+                case OcppFaultEnum.PropertyConstraintViolation:
+                    type = "Sender"; subType = "PropertyConstraintViolation"; defaultMessage = "Payload is syntactically correct but at least one field contains an invalid value.";
+                    break;
                 // An unlisted fault type leaves type, subType and the default text empty, so the
                 // Code value becomes just "soap:".
                 default:

@@ -284,7 +284,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
             int responseValue = 0;
             Utils.KillProcess("winvnc.exe", _log);
 
-            string vncFullPath = "winCeVncServer\\winvnc.exe";
+            string vncFullPath = "winCeVncServer/winvnc.exe";
 
             Process process;
             process = Utils.CreateProcess(_log, vncFullPath, "");
