@@ -7,13 +7,10 @@ var settingsLoaded = false;
 function $(id) { return document.getElementById(id); }
 function val(id) { return $(id).value; }
 
-// The station unescapes the whole query before splitting it on '&' and '=', and finds the end of
-// the request path at the first "HTTP" in the request line, so values may not hold '&' or '=',
-// and an 'H' starting "HTTP" is sent escaped.
+// The station finds the end of the request path at the first "HTTP" in the request line, so an
+// 'H' starting "HTTP" in a value is sent escaped.
 function enc(v) {
-  v = String(v);
-  if (/[&=]/.test(v)) throw new Error('Values must not contain & or =: ' + v);
-  return encodeURIComponent(v).replace(/H(?=TTP)/g, '%48');
+  return encodeURIComponent(String(v)).replace(/H(?=TTP)/g, '%48');
 }
 
 function url(action, params) {
@@ -31,7 +28,7 @@ function call(action, params, done) {
   var answered = false;
   params.callback = name;
   params._ = new Date().getTime();
-  try { script.src = url(action, params); } catch (e) { done(null, e.message); return; }
+  script.src = url(action, params);
   window[name] = function (data) { answered = true; done(data, null); };
   function finish(error) {
     if (!answered) done(null, error);

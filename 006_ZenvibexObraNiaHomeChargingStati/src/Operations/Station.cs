@@ -1687,7 +1687,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                 if (queueSwInstallRequest.Url != null && queueSwInstallRequest.Url != "")
                 {
                     try { 
-                        Downloader downloader = new Downloader(queueSwInstallRequest.Url, "NANDFlash\\Zenvibex\\NovaInstalacija\\");
+                        Downloader downloader = new Downloader(queueSwInstallRequest.Url, "NANDFlash/Zenvibex/NovaInstalacija/");
                         downloader.DownloadStopped += Downloader_DownloadStopped;
                         ret = downloader.BeginZipDownload();
                         if (ret != (int)QueueSwInstallResponseRetcode.Ok)
@@ -1745,7 +1745,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                     StationState.Current.SwInstallation.Status = SwInstallationStatusEnum.DownloadComplete;
                     StationState.Current.WriteToFile(_log);
                     Utils.Info(_log, "File saved: {0}. Extracting...", eventArgs.ZipFileName);
-                    bool success = Downloader.ExtractZipFile(eventArgs.ZipFileName, "", "NANDFlash\\Zenvibex\\NovaInstalacija\\");
+                    bool success = Downloader.ExtractZipFile(eventArgs.ZipFileName, "", "NANDFlash/Zenvibex/NovaInstalacija/");
                     bool filesVerified = true;
                     if (success)
                     {

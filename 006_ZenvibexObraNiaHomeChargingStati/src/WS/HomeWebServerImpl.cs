@@ -25,8 +25,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
     {
         private static Timer _increasedLogsTimer = new Timer(DecreaseLogs, null, Timeout.Infinite, Timeout.Infinite);
 
-        const string DeployDir = "NANDFlash\\Zenvibex\\";
-        public const string MyWebServerRoot = DeployDir + @"\operations\wwwroot\";
+        const string DeployDir = "NANDFlash/Zenvibex/";
+        public const string MyWebServerRoot = DeployDir + @"operations/wwwroot/";
         //in order not to mix with error codes returned from actions!!!
         public const int ErrorCode_InvalidSession = 100;
 
@@ -60,7 +60,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
 
                 try
                 {
-                    objReader = new StreamReader(MyWebServerRoot + @"data\VDirs.Dat");
+                    objReader = new StreamReader(MyWebServerRoot + @"data/VDirs.Dat");
 
                     while ((sLine = objReader.ReadLine()) != null)
                     {
@@ -104,7 +104,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
 
             try
             {
-                objReader = new StreamReader(@"data\Default.Dat");
+                objReader = new StreamReader(MyWebServerRoot + @"data/Default.Dat");
 
                 while ((sLine = objReader.ReadLine()) != null)
                 {
@@ -144,7 +144,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
 
             try
             {
-                objReader = new StreamReader(MyWebServerRoot + @"data\Mime.Dat");
+                objReader = new StreamReader(MyWebServerRoot + @"data/Mime.Dat");
 
                 while ((sLine = objReader.ReadLine()) != null)
                 {
@@ -1773,17 +1773,17 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
 
                 _log.Debug("Receive software: found start of the file");
 
-                if (Directory.Exists(@"NANDFlash\Zenvibex\NovaInstalacija\"))
-                    Utils.DeleteRecursively(@"NANDFlash\Zenvibex\NovaInstalacija\");
+                if (Directory.Exists(@"NANDFlash/Zenvibex/NovaInstalacija/"))
+                    Utils.DeleteRecursively(@"NANDFlash/Zenvibex/NovaInstalacija/");
 
-                Directory.CreateDirectory(@"NANDFlash\Zenvibex\NovaInstalacija\");
+                Directory.CreateDirectory(@"NANDFlash/Zenvibex/NovaInstalacija/");
 
                 boundarry = "\r\n" + boundarry;
 
                 UTF8Encoding encoding = new UTF8Encoding();
                 byte[] boundaryBytes = encoding.GetBytes(boundarry);
 
-                string fileName = Path.Combine(@"NANDFlash\Zenvibex\NovaInstalacija\", "instalacija.zip");
+                string fileName = Path.Combine(@"NANDFlash/Zenvibex/NovaInstalacija/", "instalacija.zip");
                 bool saved = SaveStreamToFile(httpStream, fileName, boundaryBytes);
 
                 if (saved)
@@ -1963,13 +1963,13 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                 int level = 5; // default value 
                 zipStream.SetLevel(level);
 
-                string[] logsPath = { DeployDir + @"servicestarter\logs",
-                                        DeployDir + "operations\\logs",
-                                        DeployDir + "NovaInstalacija\\logs" };
+                string[] logsPath = { DeployDir + @"servicestarter/logs",
+                                        "logs",
+                                        DeployDir + "NovaInstalacija/logs" };
 
                 foreach (string path in logsPath)
                 {
-                    int folderOffset = path.Length + (path.EndsWith("\\") ? 0 : 1);
+                    int folderOffset = path.Length + (path.EndsWith("/") ? 0 : 1);
                     try
                     {
                         if (!CompressFolder(path, zipStream, folderOffset))
@@ -2452,9 +2452,11 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                     {
                         errorCode = 1; // wifi not initialized
                     }
-
-                    ret = wifiAdapter.GetConnectionStatus();
-                    errorCode = 0;
+                    else
+                    {
+                        ret = wifiAdapter.GetConnectionStatus();
+                        errorCode = 0;
+                    }
                 }
                 catch (Exception ex)
                 {

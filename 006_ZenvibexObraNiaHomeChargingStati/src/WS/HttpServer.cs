@@ -969,18 +969,16 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
             if (string.IsNullOrEmpty(rawQueryString))
                 return new Dictionary<string, string>();
 
-            rawQueryString = Uri.UnescapeDataString(rawQueryString);
-
             string[] pairPairs = rawQueryString.Split(new char[] { '&' });
 
             Dictionary<string, string> coll = new Dictionary<string, string>(pairPairs.Length);
             foreach (var pairString in pairPairs)
             {
                 string[] nameAndValue = pairString.Split(new char[] { '=' });
-                string name = nameAndValue[0];
+                string name = Uri.UnescapeDataString(nameAndValue[0].Replace('+', ' '));
                 string value = "";
                 if (nameAndValue.Length > 1)
-                    value = nameAndValue[1];
+                    value = Uri.UnescapeDataString(nameAndValue[1].Replace('+', ' '));
                 if (coll.ContainsKey(name))
                     coll[name] = value;
                 else
@@ -1176,6 +1174,12 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                         break;
                     case "ClearLoadProfile":
                         responseBodyStr = WebServiceImpl.ClearLoadProfile(requestMethod, methodNode);
+                        break;
+                    case "TakeOutOfOperation":
+                        responseBodyStr = WebServiceImpl.TakeOutOfOperation(requestMethod, methodNode);
+                        break;
+                    case "PutInOperation":
+                        responseBodyStr = WebServiceImpl.PutInOperation(requestMethod, methodNode);
                         break;
                     default:
                         throw new ApplicationException("No such web service method: " + requestMethod);
