@@ -123,80 +123,13 @@ namespace Zenvibex.ObraNia.Tests
             settings.WriteToFile();
             StationState.Current.ChargingMode = ChargingModeEnum.LowPriority;
 
-            MethodInfo main = typeof(OperationsManager).Assembly.GetType("Zenvibex.ObraNia.HomeChargingStation.Operations.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-            _program = new Thread(() => main.Invoke(null, new object[] { new string[0] }));
-            _program.Start();
-            Until(() => OperationsManager.Instance.IsWebStarted, "the station has started");
+            StationDomain.StartProgram();
             Until(() => Station.Instance._chargingSpots[0].Socket.IsCablePluggedInCar, "the simulated cable is in the car");
             return backOffice;
         }
 
-        static Thread _program;
+        static void Until(Func<bool> condition, string what, int seconds = 20) => StationDomain.Until(condition, what, seconds);
 
-        static void Until(Func<bool> condition, string what, int seconds = 20)
-        {
-            for (int i = 0; i < seconds * 10 && !condition(); i++)
-                Thread.Sleep(100);
-            Assert.True(condition(), "timed out waiting until " + what);
-        }
-
-        /// <summary>
-        /// Outside a station domain: runs the calling test in a new one, in a temporary copy of the
-        /// station folder, and returns true. Inside it: returns false, so the test's body runs there.
-        /// </summary>
-        static bool InStation([CallerMemberName] string test = null)
-        {
-            if (AppDomain.CurrentDomain.GetData("test") != null)
-                return false;
-            string bin = Path.GetDirectoryName(typeof(BackOfficeListenerTests).Assembly.Location);
-            string folder = Path.Combine(Path.GetTempPath(), "obrania-backoffice-" + Guid.NewGuid().ToString("N"));
-            CopyFolder(Path.Combine(bin, "NANDFlash"), Path.Combine(folder, "NANDFlash"));
-            Environment.CurrentDirectory = folder;
-            AppDomain domain = AppDomain.CreateDomain(test, null, AppDomain.CurrentDomain.SetupInformation);
-            string failure;
-            try
-            {
-                domain.SetData("test", test);
-                domain.DoCallBack(RunTest);
-                failure = (string)domain.GetData("failure");
-            }
-            finally
-            {
-                try { AppDomain.Unload(domain); } catch (CannotUnloadAppDomainException) { }
-                Environment.CurrentDirectory = bin;
-                try { Directory.Delete(folder, true); } catch (IOException) { }
-            }
-            if (failure != null)
-                Assert.Fail(failure);
-            return true;
-        }
-
-        static void RunTest()
-        {
-            AppDomain domain = AppDomain.CurrentDomain;
-            try
-            {
-                typeof(BackOfficeListenerTests).GetMethod((string)domain.GetData("test")).Invoke(new BackOfficeListenerTests(), null);
-            }
-            catch (Exception ex)
-            {
-                domain.SetData("failure", (ex is TargetInvocationException ? ex.InnerException : ex).ToString());
-            }
-            finally
-            {
-                OperationsManager.Instance.Quit(false, "test finished");
-                if (_program != null)
-                    _program.Join(20000);
-            }
-        }
-
-        static void CopyFolder(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from))
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-            foreach (string dir in Directory.GetDirectories(from))
-                CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
-        }
+        static bool InStation([CallerMemberName] string test = null) => StationDomain.InStation(typeof(BackOfficeListenerTests), test);
     }
 }

@@ -25,88 +25,17 @@ namespace Zenvibex.ObraNia.Tests
     {
         const string Card = "04-A1-B2-C3";
 
-        /// <summary>
-        /// Outside a station domain: runs the calling test in a new one and returns true.
-        /// Inside it: returns false, so the test's body runs there.
-        /// </summary>
-        static bool InStation([CallerMemberName] string test = null)
-        {
-            if (AppDomain.CurrentDomain.GetData("test") != null)
-                return false;
-            string bin = Path.GetDirectoryName(typeof(OperationsTests).Assembly.Location);
-            string folder = Path.Combine(Path.GetTempPath(), "obrania-operations-" + Guid.NewGuid().ToString("N"));
-            CopyFolder(Path.Combine(bin, "NANDFlash"), Path.Combine(folder, "NANDFlash"));
-            Environment.CurrentDirectory = folder;
+        static bool InStation([CallerMemberName] string test = null) => StationDomain.InStation(typeof(OperationsTests), test);
 
-            AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
-            setup.ApplicationBase = bin;
-            AppDomain domain = AppDomain.CreateDomain(test, null, setup);
-            string failure;
-            try
-            {
-                domain.SetData("test", test);
-                domain.DoCallBack(RunTest);
-                failure = (string)domain.GetData("failure");
-            }
-            finally
-            {
-                try { AppDomain.Unload(domain); } catch (CannotUnloadAppDomainException) { }
-                Environment.CurrentDirectory = bin;
-                try { Directory.Delete(folder, true); } catch (IOException) { }
-            }
-            if (failure != null)
-                Assert.Fail(failure);
-            return true;
-        }
-
-        static void RunTest()
-        {
-            AppDomain domain = AppDomain.CurrentDomain;
-            try
-            {
-                typeof(OperationsTests).GetMethod((string)domain.GetData("test")).Invoke(new OperationsTests(), null);
-            }
-            catch (Exception ex)
-            {
-                domain.SetData("failure", (ex is TargetInvocationException ? ex.InnerException : ex).ToString());
-            }
-            finally
-            {
-                // The window's Kill button path: web servers, station, database queue, Modbus.
-                OperationsManager.Instance.Quit(false, "test finished");
-                if (_program != null)
-                    _program.Join(20000);
-            }
-        }
-
-        static void CopyFolder(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from))
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-            foreach (string dir in Directory.GetDirectories(from))
-                CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
-        }
-
-        static Thread _program;
+        static void Until(Func<bool> condition, string what, int seconds = 20) => StationDomain.Until(condition, what, seconds);
 
         /// <summary>Runs the program's Main and waits for the station and the simulated cable in the car.</summary>
         static Station StartStation()
         {
-            MethodInfo main = typeof(OperationsManager).Assembly.GetType("Zenvibex.ObraNia.HomeChargingStation.Operations.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-            _program = new Thread(() => main.Invoke(null, new object[] { new string[0] }));
-            _program.Start();
-            Until(() => OperationsManager.Instance.IsWebStarted, "the station has started");
+            StationDomain.StartProgram();
             Station station = Station.Instance;
             Until(() => station._chargingSpots[0].Socket.IsCablePluggedInCar, "the simulated cable is in the car");
             return station;
-        }
-
-        static void Until(Func<bool> condition, string what, int seconds = 20)
-        {
-            for (int i = 0; i < seconds * 10 && !condition(); i++)
-                Thread.Sleep(100);
-            Assert.True(condition(), "timed out waiting until " + what);
         }
 
         static void AddLocalUser(string card, string name)
@@ -252,7 +181,7 @@ namespace Zenvibex.ObraNia.Tests
             StartCharging(StartStation());
 
             new Pin("G", 10, PinConfiguration.Input).Value = PinValue.High;
-            Assert.True(_program.Join(20000), "the program has not ended");
+            Assert.True(StationDomain.Program.Join(20000), "the program has not ended");
             Assert.Single(StationState.Current.CurrentChargingData);
             Assert.Equal(1, Scalar("select count(*) from Charging where \"End\" is null"));
         }

@@ -29,76 +29,13 @@ namespace Zenvibex.ObraNia.Tests
     {
         const string Inst = "NANDFlash/Zenvibex/NovaInstalacija/";
         static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1");
-        static Thread _program;
         static TcpIpServer _server;
         static int _port;
         static string _session = "";
 
-        static bool InStation([CallerMemberName] string test = null)
-        {
-            if (AppDomain.CurrentDomain.GetData("test") != null)
-                return false;
-            string bin = Path.GetDirectoryName(typeof(WebAppTests).Assembly.Location);
-            string folder = Path.Combine(Path.GetTempPath(), "obrania-web-" + Guid.NewGuid().ToString("N"));
-            CopyFolder(Path.Combine(bin, "NANDFlash"), Path.Combine(folder, "NANDFlash"));
-            Environment.CurrentDirectory = folder;
-            AppDomain domain = AppDomain.CreateDomain(test, null, AppDomain.CurrentDomain.SetupInformation);
-            string failure;
-            try
-            {
-                domain.SetData("test", test);
-                domain.DoCallBack(RunTest);
-                failure = (string)domain.GetData("failure");
-            }
-            finally
-            {
-                try { AppDomain.Unload(domain); } catch (CannotUnloadAppDomainException) { }
-                Environment.CurrentDirectory = bin;
-                try { Directory.Delete(folder, true); } catch (IOException) { }
-            }
-            if (failure != null)
-                Assert.Fail(failure);
-            return true;
-        }
+        static bool InStation([CallerMemberName] string test = null) => StationDomain.InStation(typeof(WebAppTests), test);
 
-        static void RunTest()
-        {
-            AppDomain domain = AppDomain.CurrentDomain;
-            try
-            {
-                typeof(WebAppTests).GetMethod((string)domain.GetData("test")).Invoke(new WebAppTests(), null);
-            }
-            catch (Exception ex)
-            {
-                domain.SetData("failure", (ex is TargetInvocationException ? ex.InnerException : ex).ToString());
-            }
-            finally
-            {
-                if (_server != null)
-                    _server.Stop();
-                if (_program != null)
-                {
-                    OperationsManager.Instance.Quit(false, "test finished");
-                    _program.Join(20000);
-                }
-            }
-        }
-
-        static void CopyFolder(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from))
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-            foreach (string dir in Directory.GetDirectories(from))
-                CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
-        }
-
-        static void Until(Func<bool> condition, string what, int seconds = 20)
-        {
-            for (int i = 0; i < seconds * 10 && !condition(); i++)
-                Thread.Sleep(100);
-            Assert.True(condition(), "timed out waiting until " + what);
-        }
+        static void Until(Func<bool> condition, string what, int seconds = 20) => StationDomain.Until(condition, what, seconds);
 
         static int FreePort()
         {
@@ -118,16 +55,14 @@ namespace Zenvibex.ObraNia.Tests
             object sessions = new WebSessionManager(), watchdog = null;
             if (station)
             {
-                MethodInfo main = typeof(OperationsManager).Assembly.GetType("Zenvibex.ObraNia.HomeChargingStation.Operations.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-                _program = new Thread(() => main.Invoke(null, new object[] { new string[0] }));
-                _program.Start();
-                Until(() => OperationsManager.Instance.IsWebStarted, "the station has started");
+                StationDomain.StartProgram();
                 const BindingFlags field = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
                 sessions = typeof(OperationsManager).GetField("_sessionManager", field).GetValue(OperationsManager.Instance);
                 watchdog = typeof(OperationsManager).GetField("_wifiWatchdog", field).GetValue(OperationsManager.Instance);
             }
             _port = FreePort();
             _server = new TcpIpServer((WebSessionManager)sessions, false, false, (WifiWatchdog)watchdog);
+            StationDomain.BeforeQuit = _server.Stop;
             _server.Start(_port);
             Until(() => { try { new TcpClient("127.0.0.1", _port).Close(); return true; } catch (SocketException) { return false; } }, "the web server listens");
         }
