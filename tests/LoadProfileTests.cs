@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.IO;
+using System.Reflection;
+using iAnywhere.Data.UltraLite;
+using Xunit;
+using Zenvibex.ObraNia.HomeChargingStation.Common.BE;
+using Zenvibex.ObraNia.HomeChargingStation.Common.DbTasks;
+using Zenvibex.ObraNia.HomeChargingStation.Peripherals.MeterReading;
+using Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom;
+
+namespace Zenvibex.ObraNia.Tests
+{
+    [Collection("Station database")]
+    public class LoadProfileTests
+    {
+        /// <summary>A DRT301C-II meter at slave 7: answers reads of its energy register 1560.</summary>
+        private class MeterOnBus : IModbus
+        {
+            public float Register;
+            public void BuildMessage(byte address, byte type, ushort start, ushort registers, ref byte[] message)
+            {
+                message[0] = address; message[1] = type; message[2] = (byte)(start >> 8); message[3] = (byte)start;
+            }
+            public bool ReadRegisters(byte[] message, ushort nrOfRegisters, out byte[] values)
+            {
+                values = null;
+                if (message[0] != 7 || message[1] != 4 || (message[2] << 8) + message[3] != 1560) return false;
+                values = BitConverter.GetBytes(Register);
+                Array.Reverse(values);
+                return true;
+            }
+            public bool Close() { return true; }
+            public void Dispose() { }
+            public string GetFormattedVersionOfSlave(byte slaveAddress) { return ""; }
+            public bool GetRawVersionOfSlave(byte slaveAddress, out VersionInfo versionInfo) { versionInfo = new VersionInfo(); return false; }
+            public void LogStatistics() { }
+            public bool MakeVerboseLogs { get; set; }
+            public bool EnableLogging { get; set; }
+            public bool Open(string portName, int baudRate, int databits, System.IO.Ports.Parity parity, System.IO.Ports.StopBits stopBits, System.IO.Ports.Handshake handshake, int readTimeout, int writeTimeout) { return true; }
+            public bool PresetSingleRegister(byte slaveAddress, ushort registerAddress, ushort data) { return false; }
+            public bool ReadRegistersSlower(byte slaveAddress, ushort startingRegister, ushort nrOfRegisters, out byte[] values) { values = null; return false; }
+            public void BeginStopping() { }
+        }
+
+        /// <summary>A spot that is charging, so the worker leaves the sums to the charging's end.</summary>
+        private class ChargingSpot : IChargingSpot
+        {
+            public ChargingStatusEnum ChargingStatus { get { return default(ChargingStatusEnum); } }
+            public bool IsChargingSessionActive() { return true; }
+        }
+
+        private static List<object[]> Rows(string sql, params object[] args)
+        {
+            var rows = new List<object[]>();
+            using (DbConnection c = new ULConnection("dbf=NANDFlash/Zenvibex/ChStat.udb"))
+            {
+                c.Open();
+                using (DbCommand cmd = c.CreateCommand())
+                {
+                    cmd.CommandText = sql;
+                    foreach (object a in args)
+                    {
+                        DbParameter p = cmd.CreateParameter();
+                        p.Value = a;
+                        cmd.Parameters.Add(p);
+                    }
+                    using (DbDataReader r = cmd.ExecuteReader())
+                        for (object[] row; r.Read(); rows.Add(row))
+                            r.GetValues(row = new object[r.FieldCount]);
+                }
+            }
+            return rows;
+        }
+
+        /// <summary>
+        /// Restart after a break: the state file holds meter value 1232.0 from an interval 5 days
+        /// ago, the meter now shows 1234.5, so 2.5 kWh is booked to that old interval. The open charging
+        /// is handed over, the meter reaches 1238.25 and the next tick books 3.75 kWh to the current
+        /// interval under the charging's id, at the low tariff 0.20 + 0.05.
+        /// </summary>
+        [Fact]
+        public void EnergyBetweenMeterReadingsIsBookedToItsInterval()
+        {
+            File.WriteAllText(Path.Combine("NANDFlash", "Zenvibex", "ChargingStationSettings.xml"), "<ChStatSettings><LowTariff><EnergyPrice>0.2</EnergyPrice><DistributionCharge>0.05</DistributionCharge></LowTariff></ChStatSettings>");
+            ChStatSettings.ReloadCurrent();
+            // Through the queue first: it replaces the fixture's damaged database file when it starts.
+            int chargingId = StationDatabase.Run(new DbTaskGetChargingId(1)).Result;
+            long before = StationDatabase.Scalar("SELECT IFNULL(MAX(ConsumedEnergyId), 0) FROM ConsumedEnergy");
+            var bus = new MeterOnBus { Register = 123450f };
+            var meter = new MeterReadingManagerDrt301cII(new ChStatSettings.ChSpotSettings { SocketCode = "1", MeterSlaveNumber = 7, Drt301MeterValueCorrection = 100 }, bus);
+            DateTime persisted = TimeZoneRules.NowUTC().Date.AddDays(-5).AddHours(9).AddMinutes(37);
+            var state = new LoadProfileData { MeterValueForLoadProfile = 1232.0f, MeterValueTimestampUTC = persisted };
+
+            var worker = new LoadProfileWorker(new ChargingSpot(), meter, state, new DayOfWeek[0]);
+            try
+            {
+                worker.LastChargingId = chargingId;
+                bus.Register = 123825f;
+                // The worker's timer callback, run now instead of at the next quarter hour.
+                typeof(LoadProfileWorker).GetMethod("AddOrUpdateLoadProfileData", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(worker, new object[] { null });
+
+                var rows = Rows("SELECT ChargingId, TStamp, EnergyActive, TariffTypeId, Cost FROM ConsumedEnergy WHERE ConsumedEnergyId > ? ORDER BY ConsumedEnergyId", before);
+                Assert.Equal(2, rows.Count);
+                Assert.Equal(DBNull.Value, rows[0][0]);
+                Assert.Equal(persisted.AddMinutes(-7), Convert.ToDateTime(rows[0][1]));
+                Assert.Equal(2.5, Convert.ToDouble(rows[0][2]));
+                Assert.Equal(2L, Convert.ToInt64(rows[0][3]));
+                Assert.Equal(0.625, Convert.ToDouble(rows[0][4]), 4);
+
+                Assert.Equal((long)chargingId, Convert.ToInt64(rows[1][0]));
+                DateTime booked = Convert.ToDateTime(rows[1][1]);
+                Assert.Equal(worker.GetStartOfLoadProfileInterval(booked), booked);
+                Assert.InRange(booked, TimeZoneRules.NowUTC().AddMinutes(-15), TimeZoneRules.NowUTC());
+                Assert.Equal(3.75, Convert.ToDouble(rows[1][2]));
+                Assert.Equal(0.9375, Convert.ToDouble(rows[1][4]), 4);
+            }
+            finally
+            {
+                worker.Dispose();
+                // The other station database cases count all energy and chargings.
+                Rows("DELETE FROM ConsumedEnergy WHERE ConsumedEnergyId > ?", before);
+                Rows("DELETE FROM Charging WHERE ChargingId = ?", chargingId);
+            }
+        }
+    }
+}
