@@ -15,35 +15,6 @@ namespace Zenvibex.ObraNia.Tests
     [Collection("Station database")]
     public class LoadProfileTests
     {
-        /// <summary>A DRT301C-II meter at slave 7: answers reads of its energy register 1560.</summary>
-        private class MeterOnBus : IModbus
-        {
-            public float Register;
-            public void BuildMessage(byte address, byte type, ushort start, ushort registers, ref byte[] message)
-            {
-                message[0] = address; message[1] = type; message[2] = (byte)(start >> 8); message[3] = (byte)start;
-            }
-            public bool ReadRegisters(byte[] message, ushort nrOfRegisters, out byte[] values)
-            {
-                values = null;
-                if (message[0] != 7 || message[1] != 4 || (message[2] << 8) + message[3] != 1560) return false;
-                values = BitConverter.GetBytes(Register);
-                Array.Reverse(values);
-                return true;
-            }
-            public bool Close() { return true; }
-            public void Dispose() { }
-            public string GetFormattedVersionOfSlave(byte slaveAddress) { return ""; }
-            public bool GetRawVersionOfSlave(byte slaveAddress, out VersionInfo versionInfo) { versionInfo = new VersionInfo(); return false; }
-            public void LogStatistics() { }
-            public bool MakeVerboseLogs { get; set; }
-            public bool EnableLogging { get; set; }
-            public bool Open(string portName, int baudRate, int databits, System.IO.Ports.Parity parity, System.IO.Ports.StopBits stopBits, System.IO.Ports.Handshake handshake, int readTimeout, int writeTimeout) { return true; }
-            public bool PresetSingleRegister(byte slaveAddress, ushort registerAddress, ushort data) { return false; }
-            public bool ReadRegistersSlower(byte slaveAddress, ushort startingRegister, ushort nrOfRegisters, out byte[] values) { values = null; return false; }
-            public void BeginStopping() { }
-        }
-
         /// <summary>A spot that is charging, so the worker leaves the sums to the charging's end.</summary>
         private class ChargingSpot : IChargingSpot
         {
@@ -88,7 +59,8 @@ namespace Zenvibex.ObraNia.Tests
             // Through the queue first: it replaces the fixture's damaged database file when it starts.
             int chargingId = StationDatabase.Run(new DbTaskGetChargingId(1)).Result;
             long before = StationDatabase.Scalar("SELECT IFNULL(MAX(ConsumedEnergyId), 0) FROM ConsumedEnergy");
-            var bus = new MeterOnBus { Register = 123450f };
+            var bus = new MeterOnBus { Slave = 7 };
+            bus.Registers[1560] = new[] { 123450f };
             var meter = new MeterReadingManagerDrt301cII(new ChStatSettings.ChSpotSettings { SocketCode = "1", MeterSlaveNumber = 7, Drt301MeterValueCorrection = 100 }, bus);
             DateTime persisted = TimeZoneRules.NowUTC().Date.AddDays(-5).AddHours(9).AddMinutes(37);
             var state = new LoadProfileData { MeterValueForLoadProfile = 1232.0f, MeterValueTimestampUTC = persisted };
@@ -97,7 +69,7 @@ namespace Zenvibex.ObraNia.Tests
             try
             {
                 worker.LastChargingId = chargingId;
-                bus.Register = 123825f;
+                bus.Registers[1560] = new[] { 123825f };
                 // The worker's timer callback, run now instead of at the next quarter hour.
                 typeof(LoadProfileWorker).GetMethod("AddOrUpdateLoadProfileData", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(worker, new object[] { null });
 

@@ -168,54 +168,6 @@ namespace Zenvibex.ObraNia.Tests
             Assert.Equal(expected, card);
         }
 
-        /// <summary>
-        /// A meter on the bus: answers input-register reads (function 4) of one slave from a
-        /// register map of big-endian floats.
-        /// </summary>
-        private class MeterOnBus : IModbus
-        {
-            public byte Slave;
-            public System.Collections.Generic.Dictionary<int, float[]> Registers = new System.Collections.Generic.Dictionary<int, float[]>();
-
-            public void BuildMessage(byte address, byte type, ushort start, ushort registers, ref byte[] message)
-            {
-                message[0] = address;
-                message[1] = type;
-                message[2] = (byte)(start >> 8);
-                message[3] = (byte)start;
-                message[4] = (byte)(registers >> 8);
-                message[5] = (byte)registers;
-            }
-
-            public bool ReadRegisters(byte[] message, ushort nrOfRegisters, out byte[] values)
-            {
-                values = null;
-                float[] floats;
-                if (message[0] != Slave || message[1] != 4 || !Registers.TryGetValue((message[2] << 8) + message[3], out floats) || floats.Length * 2 != nrOfRegisters)
-                    return false;
-                values = new byte[floats.Length * 4];
-                for (int i = 0; i < floats.Length; i++)
-                {
-                    byte[] b = BitConverter.GetBytes(floats[i]);
-                    Array.Reverse(b);
-                    b.CopyTo(values, i * 4);
-                }
-                return true;
-            }
-
-            public bool Close() { return true; }
-            public void Dispose() { }
-            public string GetFormattedVersionOfSlave(byte slaveAddress) { return ""; }
-            public bool GetRawVersionOfSlave(byte slaveAddress, out VersionInfo versionInfo) { versionInfo = new VersionInfo(); return false; }
-            public void LogStatistics() { }
-            public bool MakeVerboseLogs { get; set; }
-            public bool EnableLogging { get; set; }
-            public bool Open(string portName, int baudRate, int databits, System.IO.Ports.Parity parity, System.IO.Ports.StopBits stopBits, System.IO.Ports.Handshake handshake, int readTimeout, int writeTimeout) { return true; }
-            public bool PresetSingleRegister(byte slaveAddress, ushort registerAddress, ushort data) { return false; }
-            public bool ReadRegistersSlower(byte slaveAddress, ushort startingRegister, ushort nrOfRegisters, out byte[] values) { values = null; return false; }
-            public void BeginStopping() { }
-        }
-
         [Fact]
         public void Drt301MeterValuesAreParsedFromItsRegisters()
         {
@@ -233,5 +185,53 @@ namespace Zenvibex.ObraNia.Tests
             bus.Registers.Clear();
             Assert.Null(meter.ReadMeterValue(TaskPriority.Low));
         }
+    }
+
+    /// <summary>
+    /// A meter on the bus: answers input-register reads (function 4) of one slave from a
+    /// register map of big-endian floats.
+    /// </summary>
+    internal class MeterOnBus : IModbus
+    {
+        public byte Slave;
+        public System.Collections.Generic.Dictionary<int, float[]> Registers = new System.Collections.Generic.Dictionary<int, float[]>();
+
+        public void BuildMessage(byte address, byte type, ushort start, ushort registers, ref byte[] message)
+        {
+            message[0] = address;
+            message[1] = type;
+            message[2] = (byte)(start >> 8);
+            message[3] = (byte)start;
+            message[4] = (byte)(registers >> 8);
+            message[5] = (byte)registers;
+        }
+
+        public bool ReadRegisters(byte[] message, ushort nrOfRegisters, out byte[] values)
+        {
+            values = null;
+            float[] floats;
+            if (message[0] != Slave || message[1] != 4 || !Registers.TryGetValue((message[2] << 8) + message[3], out floats) || floats.Length * 2 != nrOfRegisters)
+                return false;
+            values = new byte[floats.Length * 4];
+            for (int i = 0; i < floats.Length; i++)
+            {
+                byte[] b = BitConverter.GetBytes(floats[i]);
+                Array.Reverse(b);
+                b.CopyTo(values, i * 4);
+            }
+            return true;
+        }
+
+        public bool Close() { return true; }
+        public void Dispose() { }
+        public string GetFormattedVersionOfSlave(byte slaveAddress) { return ""; }
+        public bool GetRawVersionOfSlave(byte slaveAddress, out VersionInfo versionInfo) { versionInfo = new VersionInfo(); return false; }
+        public void LogStatistics() { }
+        public bool MakeVerboseLogs { get; set; }
+        public bool EnableLogging { get; set; }
+        public bool Open(string portName, int baudRate, int databits, System.IO.Ports.Parity parity, System.IO.Ports.StopBits stopBits, System.IO.Ports.Handshake handshake, int readTimeout, int writeTimeout) { return true; }
+        public bool PresetSingleRegister(byte slaveAddress, ushort registerAddress, ushort data) { return false; }
+        public bool ReadRegistersSlower(byte slaveAddress, ushort startingRegister, ushort nrOfRegisters, out byte[] values) { values = null; return false; }
+        public void BeginStopping() { }
     }
 }

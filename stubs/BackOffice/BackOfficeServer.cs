@@ -134,13 +134,28 @@ namespace Zenvibex.ObraNia.BackOffice
         private void ServePackage(HttpListenerContext context)
         {
             string file = Path.Combine("ZIP", Path.GetFileName(context.Request.Url.AbsolutePath));
+            bool found = File.Exists(file);
+            byte[] bytes;
             try
             {
-                bool found = File.Exists(file);
-                byte[] bytes = found ? File.ReadAllBytes(file) : new byte[0];
-                Record("HTTP", null, "GET", null, found ? bytes.Length + " bytes" : "not found", "url", context.Request.Url.AbsolutePath);
-                context.Response.StatusCode = found ? 200 : 404;
-                context.Response.ContentType = "application/zip";
+                bytes = found ? File.ReadAllBytes(file) : new byte[0];
+            }
+            catch (Exception ex)
+            {
+                if (_output != null)
+                    _output.WriteLine("Could not answer: " + ex.Message);
+                return;
+            }
+            Record("HTTP", null, "GET", null, found ? bytes.Length + " bytes" : "not found", "url", context.Request.Url.AbsolutePath);
+            Answer(context, found ? 200 : 404, "application/zip", bytes);
+        }
+
+        private void Answer(HttpListenerContext context, int status, string contentType, byte[] bytes)
+        {
+            try
+            {
+                context.Response.StatusCode = status;
+                context.Response.ContentType = contentType;
                 context.Response.ContentLength64 = bytes.Length;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
@@ -199,20 +214,7 @@ namespace Zenvibex.ObraNia.BackOffice
                     if (_output != null)
                         _output.WriteLine("Error: " + ex.Message);
                 }
-                try
-                {
-                    byte[] bytes = Encoding.UTF8.GetBytes(reply);
-                    context.Response.StatusCode = status;
-                    context.Response.ContentType = contentType.Split(';')[0] + "; charset=utf-8";
-                    context.Response.ContentLength64 = bytes.Length;
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
-                }
-                catch (Exception ex)
-                {
-                    if (_output != null)
-                        _output.WriteLine("Could not answer: " + ex.Message);
-                }
+                Answer(context, status, contentType.Split(';')[0] + "; charset=utf-8", Encoding.UTF8.GetBytes(reply));
             }
         }
     }

@@ -141,7 +141,13 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
         public static UserChargStartResponse GetStartChargingData(string socketCode, int userIdentificationId, int userId,
             bool isTemporaryUserId, float meterValue, DateTime chargingStarted, long? reservationId, out bool isTemporaryChargingId)
         {
-            GetStartChargingDataParameters p = new GetStartChargingDataParameters();
+            return StartCharging(new GetStartChargingDataParameters(), socketCode, userIdentificationId, userId, isTemporaryUserId,
+                meterValue, chargingStarted, reservationId, out isTemporaryChargingId);
+        }
+
+        private static UserChargStartResponse StartCharging(GetStartChargingDataParameters p, string socketCode, int? userIdentificationId,
+            int userId, bool isTemporaryUserId, float meterValue, DateTime chargingStarted, long? reservationId, out bool isTemporaryChargingId)
+        {
             p.SocketCode = socketCode;
             p.UserIdentificationId = userIdentificationId;
             p.UserId = userId;
@@ -185,29 +191,15 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
             GetStartChargingDataParameters p = new GetStartChargingDataParameters();
             p.CommunicationProtocol = CentralSystemCommProtocolEnum.ZenvibexOneWay1_0;
             p.ActionNameForDebug = "OneWay.StartCharging web request";
-            p.SocketCode = socketCode;
-            p.UserIdentificationId = userIdentificationId;
-            p.UserId = userId ?? 0;
-            p.IsTemporaryUserId = isTemporaryUserId;
-            p.MeterValue = meterValue;
-            p.ChargingStarted = Utils.GetTimeStamp();
-            p.ReservationId = reservationId;
-            return StartCharging(p, out isTemporaryChargingId);
+            return StartCharging(p, socketCode, userIdentificationId, userId ?? 0, isTemporaryUserId, meterValue,
+                Utils.GetTimeStamp(), reservationId, out isTemporaryChargingId);
         }
 
         public static void SendAfterFinishedCharging(string socketCode, int chargingId, bool isTemporaryChargingId,
             float meterValue, DateTime chargingEnded, long? reservationId)
         {
-            AfterFinishedChargingParameters p = new AfterFinishedChargingParameters();
-            p.SocketCode = socketCode;
-            p.ChargingId = chargingId;
-            p.IsTemporaryChargingId = isTemporaryChargingId;
-            p.MeterValue = meterValue;
-            p.ChargingEnded = chargingEnded;
-            p.ReservationId = reservationId;
-            p.ActionParametersForDebug = chargingId.ToString();
-            lock (_lockSend)
-                SendOrKeep(p, isTemporaryChargingId, null);
+            SendAfterFinishedCharging(new AfterFinishedChargingParameters(), socketCode, chargingId, isTemporaryChargingId,
+                meterValue, chargingEnded, reservationId);
         }
 
         public static void OneWay1_0_SendAfterFinishedCharging(string socketCode, int chargingId, bool isTemporaryChargingId,
@@ -216,6 +208,12 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
             AfterFinishedChargingParameters p = new AfterFinishedChargingParameters();
             p.CommunicationProtocol = CentralSystemCommProtocolEnum.ZenvibexOneWay1_0;
             p.ActionNameForDebug = "OneWay.StopCharging web request";
+            SendAfterFinishedCharging(p, socketCode, chargingId, isTemporaryChargingId, meterValue, chargingEnded, reservationId);
+        }
+
+        private static void SendAfterFinishedCharging(AfterFinishedChargingParameters p, string socketCode, int chargingId,
+            bool isTemporaryChargingId, float meterValue, DateTime chargingEnded, long? reservationId)
+        {
             p.SocketCode = socketCode;
             p.ChargingId = chargingId;
             p.IsTemporaryChargingId = isTemporaryChargingId;
