@@ -195,6 +195,18 @@ namespace Zenvibex.ObraNia.Tests
         }
 
         [Fact]
+        public void ACertificateCheckAloneIsSaved()
+        {
+            NewStation(SwInstallationStatusEnum.PreparationComplete, 6);
+            QueuePackage(false, "MonitoringWSCertificateCheck=OwnCertificate");
+
+            Run(Inst + "installer.exe");
+
+            ChStatSettings.ReloadCurrent();
+            Assert.Equal(CertificateCheckEnum.OwnCertificate, ChStatSettings.Current.MonitoringWSCertificateCheck);
+        }
+
+        [Fact]
         public void AFailedCopyFailsTheInstallation()
         {
             NewStation(SwInstallationStatusEnum.PreparationComplete, 6);

@@ -334,10 +334,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Installer
                             try
                             {
                                 // An unparsable value is only logged, leaving the setting
-                                // unchanged. Control then breaks out of the switch and returns
-                                // false, so on its own this setting never triggers a save.
+                                // unchanged; control then breaks out of the switch and returns false.
                                 CertificateCheckEnum ccErn = (CertificateCheckEnum)Enum.Parse(typeof(CertificateCheckEnum), value, true);
                                 sett.MonitoringWSCertificateCheck = ccErn;
+                                return true;
                             }
                             catch (Exception)
                             {
