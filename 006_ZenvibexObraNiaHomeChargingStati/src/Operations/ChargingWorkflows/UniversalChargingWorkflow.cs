@@ -192,7 +192,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                     }
                     else
                     {
-                        LcdHelper.WriteFullScreen(_defaultLanguage.CultureName, _defaultLanguage.FullLcd_WaitingForCarReady);
+                        LcdHelper.WriteFullScreen(_defaultLanguage.FullLcd_WaitingForCarReady);
                         LcdHelper.TurnOnHalfScreenDisplay();
                         _chargingSpot.IsWaitingForCarReady = true;
                         _log.Debug("PrepareForCharging is ending with IsWaitingForCarReady = true ");
@@ -728,14 +728,14 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                 var eventType = EventType.ModbusSignalCarReadyError;
                 var desc = "Modbus PresetSingleRegister failed.";
                 _chargingSpot.SetChargingStatus(ChargingStatusEnum.NotCharging, "HandleCarReadyLossDuringStartCharging: could not send SignalCarToGetReady to modbus slave", eventType: eventType, eventDesc: desc);
-                LcdHelper.WriteFullScreen(_defaultLanguage.CultureName, _defaultLanguage.FullLcd_SocketErrorTryAgain);
+                LcdHelper.WriteFullScreen(_defaultLanguage.FullLcd_SocketErrorTryAgain);
                 MonitoringHelper.StoreEvent(eventType, _chargingSpot.Socket.SocketCode, desc, ChargingStatusEnum.NotCharging);
                 _chargingSpot.UserSession = null;
                 LcdHelper.TurnOnHalfScreenDisplay();
                 return;
             }
 
-            LcdHelper.WriteFullScreen(_defaultLanguage.CultureName, _defaultLanguage.FullLcd_WaitingForCarReady);
+            LcdHelper.WriteFullScreen(_defaultLanguage.FullLcd_WaitingForCarReady);
             LcdHelper.TurnOnHalfScreenDisplay();
             _chargingSpot.IsWaitingForCarReady = true;
             _log.Debug("_isWaitingForCarReady = true HandleCarReadyLossDuringStartCharging");
@@ -754,7 +754,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
         {
             _chargingSpot.Contactor.TurnOff(SocketLocking.Unlock, "HandleCableLossDuringStartCharging");
             _chargingSpot.SetChargingStatus(ChargingStatusEnum.NotCharging, "Cable unplugged during StartCharging");
-            LcdHelper.WriteFullScreen(_defaultLanguage.CultureName, _defaultLanguage.FullLcd_PlugInCable);
+            LcdHelper.WriteFullScreen(_defaultLanguage.FullLcd_PlugInCable);
             _modbusListener.SetMaximumAllowedCurrent(_chargingSpot.Socket.SocketCode, 0);
             _chargingSpot.SendEndOfChargingMessage(_chargingSpot.UserSession, "Cable unplugged during StartCharging");
             _chargingSpot.UserSession = null;
