@@ -68,6 +68,11 @@ namespace Zenvibex.ObraNia.Tests
             var worker = new LoadProfileWorker(new ChargingSpot(), meter, state, new DayOfWeek[0]);
             try
             {
+                // The timer's next tick is never due before the next quarter hour starts.
+                int tick = (int)typeof(LoadProfileWorker).GetMethod("GetNextTimerTick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(worker, null);
+                DateTime now = TimeZoneRules.NowUTC();
+                Assert.True(now.AddMilliseconds(tick) >= worker.GetStartOfLoadProfileInterval(now).AddMinutes(15), tick + " ms from " + now.ToString("HH:mm:ss.fff"));
+
                 worker.LastChargingId = chargingId;
                 bus.Registers[1560] = new[] { 123825f };
                 // The worker's timer callback, run now instead of at the next quarter hour.

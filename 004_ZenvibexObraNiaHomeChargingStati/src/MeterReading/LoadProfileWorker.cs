@@ -95,10 +95,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.MeterReading
             // Example: at 10:07:30 the interval starts at 10:00:00, so the next tick is at
             // 10:15:00, which is 450000 ms away.
             DateTime nextIntervalStart = GetStartOfLoadProfileInterval(TimeZoneRules.NowUTC()).AddMinutes(15);
-            // The cast applies before the multiply, so the seconds are truncated to a whole number
-            // first and the tick can fire up to a second early. Duration() keeps the value
-            // non-negative.
-            int nextTick = (int)nextIntervalStart.Subtract(TimeZoneRules.NowUTC()).Duration().TotalSeconds * 1000;
+            // The seconds are rounded up to a whole number, so the tick never fires before the
+            // interval starts. Duration() keeps the value non-negative.
+            int nextTick = (int)Math.Ceiling(nextIntervalStart.Subtract(TimeZoneRules.NowUTC()).Duration().TotalSeconds) * 1000;
             return nextTick;
         }
 
