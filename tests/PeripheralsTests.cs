@@ -114,11 +114,10 @@ namespace Zenvibex.ObraNia.Tests
                 modbus.PresetSingleRegister(settings.IEC61851SlaveNumber, settings.ChargingSpots[0].ContactorOutputRegister, 0x00);
                 Assert.True(carReady.WaitFor(false));
 
-                // Phase currents: the simulator puts 22 into bytes 42-47 high byte first; the
-                // listener reads each pair low byte first in hundredths of an ampere (0x1600 = 56.32 A),
-                // above the 20 A limit of a 14 kW connection, so the load guard raises its alert.
+                // Phase currents: the simulator's 22 A per phase is above the 20 A limit of a
+                // 14 kW connection, so the load guard raises its alert.
                 Assert.True(alert.WaitOne(10000));
-                Assert.Equal(56.32f, loadGuard.CurrentConsumptionAmps, 2);
+                Assert.Equal(22f, loadGuard.CurrentConsumptionAmps, 2);
                 Assert.Equal(-127, listener.Temperature);
             }
             finally

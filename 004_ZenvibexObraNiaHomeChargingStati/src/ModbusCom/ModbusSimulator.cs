@@ -264,14 +264,14 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
                 _regArray[41] = _iecSimulator.FeedbackFlags;
 
                 // Load Guard values
-                _regArray[42] = (byte)(_lgSimulator.Current1 >> 8);
-                // Each load guard current is stored big-endian across two bytes. The default 22
-                // gives bytes 0x00, 0x16.
-                _regArray[43] = (byte)(_lgSimulator.Current1);
-                _regArray[44] = (byte)(_lgSimulator.Current2 >> 8);
-                _regArray[45] = (byte)(_lgSimulator.Current2);
-                _regArray[46] = (byte)(_lgSimulator.Current3 >> 8);
-                _regArray[47] = (byte)(_lgSimulator.Current3);
+                _regArray[42] = (byte)(_lgSimulator.Current1 * 100);
+                // Each load guard current is stored little-endian across two bytes, in hundredths
+                // of an ampere, as the listener reads it. The default 22 gives bytes 0x98, 0x08.
+                _regArray[43] = (byte)(_lgSimulator.Current1 * 100 >> 8);
+                _regArray[44] = (byte)(_lgSimulator.Current2 * 100);
+                _regArray[45] = (byte)(_lgSimulator.Current2 * 100 >> 8);
+                _regArray[46] = (byte)(_lgSimulator.Current3 * 100);
+                _regArray[47] = (byte)(_lgSimulator.Current3 * 100 >> 8);
 
                 
 
