@@ -73,7 +73,12 @@ namespace Zenvibex.ObraNia.Tests
                 Assert.Equal(new[] { Const.SoftwareVersion, KnownCard }, server.Received.Where(r => r.Action == "Event").Select(r => r["EventValue"]));
                 Assert.Equal(((int)EventType.CardSwipedOnStation).ToString(), server.Received.Last()["EventType"]);
 
-                Assert.True(Report(protocol));
+                // The station's clock keeps local time: the back office's time reaches it as local
+                // time (OneWay's goes through the station's own zone rules instead).
+                DateTime? time = Report(protocol);
+                Assert.True(time.HasValue);
+                if (protocol != P.ZenvibexOneWay1_0)
+                    Assert.True(time.Value.Kind == DateTimeKind.Local && (time.Value - DateTime.Now).Duration() < TimeSpan.FromSeconds(5), time.Value.Kind + " " + time);
             }
         }
 
@@ -103,7 +108,7 @@ namespace Zenvibex.ObraNia.Tests
             Assert.True(temporary);
             Assert.True(start.ChargId < 0);
             Stop(protocol, start.ChargId, true, 20.25f);
-            Assert.False(Report(protocol));
+            Assert.Null(Report(protocol));
             MonitoringHelper.StoreEvent(EventType.StationStartup, "", Const.SoftwareVersion);
             MonitoringHelper.FlushEvents();
             Assert.Single(EventQueue.LoadEventsFromFile());
@@ -193,14 +198,21 @@ namespace Zenvibex.ObraNia.Tests
                 MonitoringHelper.OneWay1_0_SendAfterFinishedCharging("1", chargingId, temporary, meter, DateTime.Now, null);
         }
 
-        /// <summary>The periodic report; true when the back office answered with its time.</summary>
-        static bool Report(P protocol)
+        /// <summary>The periodic report; the back office's time as the station takes it, null without an answer.</summary>
+        static DateTime? Report(P protocol)
         {
             if (protocol == P.Zenvibex1_0)
-                return MonitoringHelper.SendStationStatus(new ChStatStatus { Code = Station, Tstamp = DateTime.Now }) != null;
+            {
+                ChStatStatusResponse response = MonitoringHelper.SendStationStatus(new ChStatStatus { Code = Station, Tstamp = DateTime.Now });
+                return response == null ? null : response.TstampSynch;
+            }
             if (protocol == P.OCPP1_5)
-                return MonitoringHelper.OCPP1_5_SendBootNotification() & MonitoringHelper.OCPP1_5_GetCentralSystemTime().HasValue;
-            return MonitoringHelper.OneWay1_0_StatusUpdate("1", ChargingStatusEnum.NotCharging.ToString(), 0, 0, ChargingModeEnum.Immediate).TimeSync.HasValue;
+            {
+                bool booted = MonitoringHelper.OCPP1_5_SendBootNotification();
+                DateTime? time = MonitoringHelper.OCPP1_5_GetCentralSystemTime();
+                return booted ? time : null;
+            }
+            return MonitoringHelper.OneWay1_0_StatusUpdate("1", ChargingStatusEnum.NotCharging.ToString(), 0, 0, ChargingModeEnum.Immediate).TimeSync;
         }
     }
 }

@@ -42,7 +42,7 @@ namespace Zenvibex.ObraNia.BackOffice
                     break;
                 case "StoreChStatStatus":
                     result = new XElement(Ws + "StoreChStatStatusResult",
-                        new XElement(Ws + "TstampSynch", XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc)));
+                        new XElement(Ws + "TstampSynch", XmlConvert.ToString(DateTime.Now, XmlDateTimeSerializationMode.Local)));
                     break;
                 case "StoreChStatEvents":
                     foreach (XElement e in call.Descendants(Ws + "ChStatEvent"))

@@ -306,7 +306,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                 if (!p.WasConnectionSuccessful)
                     return null;
                 SendQueuedEvents();
-                return p.Result;
+                // OCPP's currentTime is UTC; the station's clock keeps local time.
+                return p.Result.ToLocalTime();
             }
         }
 
