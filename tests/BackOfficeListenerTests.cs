@@ -9,6 +9,8 @@ using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 using Zenvibex.ObraNia.BackOffice;
+using Zenvibex.ObraNia.ChargingStation.Common.Dal;
+using Zenvibex.ObraNia.HomeChargingStation.Common;
 using Zenvibex.ObraNia.HomeChargingStation.Common.BE;
 using Zenvibex.ObraNia.HomeChargingStation.Common.Dal;
 using Zenvibex.ObraNia.HomeChargingStation.Operations;
@@ -58,6 +60,22 @@ namespace Zenvibex.ObraNia.Tests
                 Assert.Equal("1", Result(Send(code, "StartCharging")));
                 Assert.Equal("0", Result(Send(code, "PutInOperation")));
                 Assert.Equal(ChargingStatusEnum.CablePluggedInCar, spot.ChargingStatus);
+
+                // RestartVnc ends the VNC server that runs and starts a new one.
+                Directory.CreateDirectory("winCeVncServer");
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "winvnc.exe"), "winCeVncServer/winvnc.exe");
+                try
+                {
+                    Assert.Equal("0", Result(Send(code, "RestartVnc")));
+                    Until(() => Utils.GetProcessIds("winvnc.exe").Length == 1, "the VNC server runs");
+                    uint first = Utils.GetProcessIds("winvnc.exe")[0];
+                    Assert.Equal("0", Result(Send(code, "RestartVnc")));
+                    Until(() => { uint[] ids = Utils.GetProcessIds("winvnc.exe"); return ids.Length == 1 && ids[0] != first; }, "a new VNC server runs in place of the first");
+                }
+                finally
+                {
+                    Utils.KillProcess("winvnc.exe", ZenvibexLogger.GetLogger());
+                }
             }
         }
 
