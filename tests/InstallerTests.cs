@@ -272,6 +272,49 @@ namespace Zenvibex.ObraNia.Tests
             }
         }
 
+        /// <summary>A value of the station's registry: HKLM's key, or the user hive's where user is set.</summary>
+        private static string RegistryValue(string key, string name, bool user = false)
+        {
+            string hive = user ? "home/.mono/registry/CurrentUser/" : "registry/LocalMachine/";
+            return XDocument.Load(hive + key.ToLower().Replace('\\', '/') + "/values.xml").Root.Elements("value")
+                .Single(v => (string)v.Attribute("name") == name).Value;
+        }
+
+        [Fact]
+        public void FirstBootOnTheShippedRegistryWritesTheDeviceSettingsAndRestarts()
+        {
+            NewStation(SwInstallationStatusEnum.None, 0);
+            Directory.Delete("registry", true);
+            string shipped = Path.Combine(Bin, "registry");
+            foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+            {
+                string copy = "registry" + file.Substring(shipped.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            ChStatSettings.ReloadCurrent();
+            ChStatSettings settings = ChStatSettings.Current;
+            settings.NetworkName = "GarageCharger";
+            settings.EthernetAdapter = new NetworkAdapterSettings { EnableDHCP = false, MyIP = "10.20.30.40", Subnetmask = "255.255.0.0", DefaultGateway = "10.20.0.1", DNS = "10.20.0.2", MacAddress = "32.4.9.24.0.5" };
+            settings.WriteToFile();
+            CopyProgram("ServiceStarter.exe", "ServiceStarter.exe", true);
+            WriteServices();
+
+            Run("ServiceStarter.exe", "", 90000);
+
+            string log = File.ReadAllText(Directory.GetFiles("logs").Single());
+            Assert.False(log.Contains("Exception"), log);
+            Assert.Equal("ZenvibexGpioDriver.dll", RegistryValue(@"Drivers\BuiltIn\ZenvibexGpioDriver", "Dll"));
+            Assert.Equal("0", RegistryValue(@"Software\Microsoft\Clock", "AutoDst"));
+            Assert.Equal("1", RegistryValue(@"Software\Zenvibex", "IsTimeZoneSet", true));
+            Assert.Equal("GarageCharger", RegistryValue("Ident", "Name"));
+            Assert.Equal(new[] { "0", "10.20.30.40", "255.255.0.0", "10.20.0.1", "10.20.0.2" },
+                new[] { "EnableDHCP", "IpAddress", "Subnetmask", "DefaultGateway", "DNS" }.Select(name => RegistryValue(@"Comm\DM9CE1\Parms\TcpIp", name)));
+            // The new driver and settings are loaded by a restart.
+            WaitFor(Zen + "Shutdown/Shutdown.log");
+            Assert.Contains("asked: s", File.ReadAllText(Zen + "Shutdown/Shutdown.log"));
+        }
+
         [Fact]
         public void ServiceStarterReplacesACorruptedDatabaseWithTheOriginal()
         {
