@@ -285,13 +285,7 @@ namespace Zenvibex.ObraNia.Tests
         {
             NewStation(SwInstallationStatusEnum.None, 0);
             Directory.Delete("registry", true);
-            string shipped = Path.Combine(Bin, "registry");
-            foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
-            {
-                string copy = "registry" + file.Substring(shipped.Length);
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(file, copy);
-            }
+            StationDomain.CopyFolder(Path.Combine(Bin, "registry"), "registry");
             ChStatSettings.ReloadCurrent();
             ChStatSettings settings = ChStatSettings.Current;
             settings.NetworkName = "GarageCharger";

@@ -77,7 +77,7 @@ namespace Zenvibex.ObraNia.Tests
             }
         }
 
-        static void CopyFolder(string from, string to)
+        internal static void CopyFolder(string from, string to)
         {
             Directory.CreateDirectory(to);
             foreach (string file in Directory.GetFiles(from))
