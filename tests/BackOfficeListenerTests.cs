@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -60,6 +58,7 @@ namespace Zenvibex.ObraNia.Tests
                 Assert.Equal("1", Result(Send(code, "StartCharging")));
                 Assert.Equal("0", Result(Send(code, "PutInOperation")));
                 Assert.Equal(ChargingStatusEnum.CablePluggedInCar, spot.ChargingStatus);
+                Until(() => StationDatabase.Scalar("select count(*) from Events where EventType = ?", (int)EventType.PutInOperationSuccessful) == 1, "the event is stored");
 
                 // RestartVnc ends the VNC server that runs and starts a new one.
                 Directory.CreateDirectory("winCeVncServer");
@@ -126,10 +125,7 @@ namespace Zenvibex.ObraNia.Tests
         /// </summary>
         static BackOfficeServer StartStation(CentralSystemCommProtocolEnum protocol)
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = StationDomain.FreePort();
             BackOfficeServer backOffice = new BackOfficeServer(port, new[] { Card }, null);
             backOffice.Start();
 

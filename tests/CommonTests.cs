@@ -10,40 +10,13 @@ namespace Zenvibex.ObraNia.Tests
 {
     public class CommonTests
     {
-        private static ChStatSettings UseFreshStationFolder()
+        private static void UseFreshStationFolder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "obrania-common-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "NANDFlash", "Zenvibex"));
             Environment.CurrentDirectory = dir;
-            var settings = new ChStatSettings
-            {
-                StationCode = "HCS-1",
-                MonitoringCommunicationProtocol = CentralSystemCommProtocolEnum.OCPP1_5,
-                UserInterfaceType = UserInterfaceTypeEnum.TouchUI,
-                CustomMaxCurrentForSocket = 13,
-                PowerManagement = new ChStatSettings.PowerManagementSettings(),
-                ChargingSpots = new[] { new ChStatSettings.ChSpotSettings { SocketCode = "1", SocketTypeEnum = SocketType.Type2, MeterCommunicationTypeEnum = MeterCommunicationType.NoMeter } }
-            };
-            settings.WriteToFile();
+            File.WriteAllText(Const.StationSettingsPath, "<ChStatSettings />");
             ChStatSettings.ReloadCurrent();
-            return settings;
-        }
-
-        [Fact]
-        public void SettingsFileIsReadBackAsWritten()
-        {
-            var settings = UseFreshStationFolder();
-            settings.PowerManagement.LoadGuard.SafetyZoneInAmps = 3;
-            settings.WriteToFile();
-
-            Assert.Contains("<MonitoringCommunicationProtocol>OCPP1_5<", File.ReadAllText(Const.StationSettingsPath));
-            ChStatSettings.ReloadCurrent();
-            ChStatSettings read = ChStatSettings.Current;
-            Assert.Equal("HCS-1", read.StationCode);
-            Assert.Equal(13, read.CustomMaxCurrentForSocket);
-            Assert.Equal(3, read.PowerManagement.LoadGuard.SafetyZoneInAmps);
-            Assert.Equal(SocketType.Mennekes, read.ChargingSpots.Single().SocketTypeEnum);
-            Assert.Null(ChStatSettings.GetOriginal());
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
 using System.Linq;
@@ -44,18 +45,33 @@ namespace Zenvibex.ObraNia.Tests
             return task;
         }
 
-        /// <summary>Reads one number from the station database beside the queue's connection.</summary>
-        public static long Scalar(string sql)
+        /// <summary>Reads one number from the station database beside the queue's connection; args fill the ?s.</summary>
+        public static long Scalar(string sql, params object[] args)
         {
+            return Convert.ToInt64(Rows(sql, args)[0][0]);
+        }
+
+        public static List<object[]> Rows(string sql, params object[] args)
+        {
+            var rows = new List<object[]>();
             using (DbConnection c = new ULConnection("dbf=NANDFlash/Zenvibex/ChStat.udb"))
             {
                 c.Open();
                 using (DbCommand cmd = c.CreateCommand())
                 {
                     cmd.CommandText = sql;
-                    return Convert.ToInt64(cmd.ExecuteScalar());
+                    foreach (object a in args)
+                    {
+                        DbParameter p = cmd.CreateParameter();
+                        p.Value = a;
+                        cmd.Parameters.Add(p);
+                    }
+                    using (DbDataReader r = cmd.ExecuteReader())
+                        for (object[] row; r.Read(); rows.Add(row))
+                            r.GetValues(row = new object[r.FieldCount]);
                 }
             }
+            return rows;
         }
 
         public void Dispose()
@@ -182,7 +198,7 @@ namespace Zenvibex.ObraNia.Tests
                 DatabaseQueue.Instance.ExecuteAsync(new DbTaskStoreEvent(100 + i % 7, "SOCKET1", "event " + i), DbTaskPriority.Low);
             StationDatabase.Run(new DbTaskStoreEvent(42, "SOCKET1", "last event"), DbTaskPriority.Low);
             long last = StationDatabase.Scalar("SELECT MAX(ID) FROM Events");
-            Assert.Equal(42, StationDatabase.Scalar("SELECT EventType FROM Events WHERE ID = " + last));
+            Assert.Equal(42, StationDatabase.Scalar("SELECT EventType FROM Events WHERE ID = ?", last));
             Assert.True(StationDatabase.Scalar("SELECT COUNT(*) FROM Events") > 7000);
 
             StationDatabase.Run(new DbTaskDeleteOldRecords(TimeZoneRules.NowUTC().AddYears(-1)));

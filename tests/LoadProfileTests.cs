@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Generic;
-using System.Data.Common;
 using System.IO;
 using System.Reflection;
-using iAnywhere.Data.UltraLite;
 using Xunit;
 using Zenvibex.ObraNia.HomeChargingStation.Common.BE;
 using Zenvibex.ObraNia.HomeChargingStation.Common.DbTasks;
@@ -20,29 +17,6 @@ namespace Zenvibex.ObraNia.Tests
         {
             public ChargingStatusEnum ChargingStatus { get { return default(ChargingStatusEnum); } }
             public bool IsChargingSessionActive() { return true; }
-        }
-
-        private static List<object[]> Rows(string sql, params object[] args)
-        {
-            var rows = new List<object[]>();
-            using (DbConnection c = new ULConnection("dbf=NANDFlash/Zenvibex/ChStat.udb"))
-            {
-                c.Open();
-                using (DbCommand cmd = c.CreateCommand())
-                {
-                    cmd.CommandText = sql;
-                    foreach (object a in args)
-                    {
-                        DbParameter p = cmd.CreateParameter();
-                        p.Value = a;
-                        cmd.Parameters.Add(p);
-                    }
-                    using (DbDataReader r = cmd.ExecuteReader())
-                        for (object[] row; r.Read(); rows.Add(row))
-                            r.GetValues(row = new object[r.FieldCount]);
-                }
-            }
-            return rows;
         }
 
         /// <summary>
@@ -78,7 +52,7 @@ namespace Zenvibex.ObraNia.Tests
                 // The worker's timer callback, run now instead of at the next quarter hour.
                 typeof(LoadProfileWorker).GetMethod("AddOrUpdateLoadProfileData", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(worker, new object[] { null });
 
-                var rows = Rows("SELECT ChargingId, TStamp, EnergyActive, TariffTypeId, Cost FROM ConsumedEnergy WHERE ConsumedEnergyId > ? ORDER BY ConsumedEnergyId", before);
+                var rows = StationDatabase.Rows("SELECT ChargingId, TStamp, EnergyActive, TariffTypeId, Cost FROM ConsumedEnergy WHERE ConsumedEnergyId > ? ORDER BY ConsumedEnergyId", before);
                 Assert.Equal(2, rows.Count);
                 Assert.Equal(DBNull.Value, rows[0][0]);
                 Assert.Equal(persisted.AddMinutes(-7), Convert.ToDateTime(rows[0][1]));
@@ -97,8 +71,8 @@ namespace Zenvibex.ObraNia.Tests
             {
                 worker.Dispose();
                 // The other station database cases count all energy and chargings.
-                Rows("DELETE FROM ConsumedEnergy WHERE ConsumedEnergyId > ?", before);
-                Rows("DELETE FROM Charging WHERE ChargingId = ?", chargingId);
+                StationDatabase.Rows("DELETE FROM ConsumedEnergy WHERE ConsumedEnergyId > ?", before);
+                StationDatabase.Rows("DELETE FROM Charging WHERE ChargingId = ?", chargingId);
             }
         }
     }

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Xml.Serialization;
 using Xunit;
 using Zenvibex.ObraNia.BackOffice;
@@ -54,7 +52,7 @@ namespace Zenvibex.ObraNia.Tests
                 Received started = server.Received.Single(r => r.Action == startAction);
                 Assert.Equal(startMeter, started[startMeterKey]);
                 if (protocol == P.OCPP1_5)
-                    Assert.Equal(KnownCard, started["idTag"]);
+                    Assert.Equal(new[] { KnownCard, Station }, new[] { started["idTag"], started.Station });
                 else
                     Assert.Equal(user.UserIdentificationId.ToString(), started[protocol == P.Zenvibex1_0 ? "userIdentificationId" : "identificationId"]);
                 Received stopped = server.Received.Single(r => r.Action == stopAction);
@@ -142,10 +140,7 @@ namespace Zenvibex.ObraNia.Tests
         /// </summary>
         static int UseStation(P protocol)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = StationDomain.FreePort();
             string dir = Path.Combine(Path.GetTempPath(), "obrania-monitoring-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "NANDFlash", "Zenvibex"));
             Directory.SetCurrentDirectory(dir);

@@ -1,17 +1,12 @@
 using System;
-using System.Data.Common;
-using System.IO;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using iAnywhere.Data.UltraLite;
 using Xunit;
 using Zenvibex.ObraNia.HomeChargingStation.Common.BE;
 using Zenvibex.ObraNia.HomeChargingStation.Common.Dal;
 using Zenvibex.ObraNia.HomeChargingStation.Common.DbTasks;
 using Zenvibex.ObraNia.HomeChargingStation.Operations;
 using Zenvibex.ObraNia.HomeChargingStation.Peripherals.Lights;
-using Zenvibex.ObraNia.HomeChargingStation.Peripherals.Rfid;
 using Zenvibex.WinCE.GPIO;
 
 namespace Zenvibex.ObraNia.Tests
@@ -62,32 +57,12 @@ namespace Zenvibex.ObraNia.Tests
             }
         }
 
-        /// <summary>What the RFID reader's CardSwiped event hands the station.</summary>
-        static void Swipe(Station station, string card)
-        {
-            typeof(Station).GetMethod("RfidReader_CardSwiped", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(station, new object[] { null, new CardSwipedArgs { CardNumber = card } });
-        }
-
-        static long Scalar(string sql)
-        {
-            using (DbConnection c = new ULConnection("dbf=NANDFlash/Zenvibex/ChStat.udb"))
-            {
-                c.Open();
-                using (DbCommand cmd = c.CreateCommand())
-                {
-                    cmd.CommandText = sql;
-                    return Convert.ToInt64(cmd.ExecuteScalar());
-                }
-            }
-        }
-
         /// <summary>Starts charging for the local user of Card and waits until it charges.</summary>
         static ChargingSpot StartCharging(Station station)
         {
             ChargingSpot spot = station._chargingSpots[0];
             AddLocalUser(Card, "Ana");
-            Swipe(station, Card);
+            StationDomain.Swipe(Card);
             Until(() => spot.ChargingStatus == ChargingStatusEnum.Charging, "the spot charges");
             return spot;
         }
@@ -98,13 +73,13 @@ namespace Zenvibex.ObraNia.Tests
             if (InStation()) return;
             Station station = StartStation();
             ChargingSpot spot = station._chargingSpots[0];
-            Swipe(station, "00-00-00-00");
+            StationDomain.Swipe("00-00-00-00");
             Thread.Sleep(1000);
             Assert.NotEqual(ChargingStatusEnum.Charging, spot.ChargingStatus);
 
             StartCharging(station);
             Assert.Equal("Ana", spot.UserSession.FirstName);
-            Until(() => Scalar("select count(*) from Charging c join \"User\" u on u.UserId = c.UserId where u.Name = 'Ana' and c.\"End\" is null") == 1, "the charging is recorded");
+            Until(() => StationDatabase.Scalar("select count(*) from Charging c join \"User\" u on u.UserId = c.UserId where u.Name = 'Ana' and c.\"End\" is null") == 1, "the charging is recorded");
         }
 
         [Fact]
@@ -117,7 +92,7 @@ namespace Zenvibex.ObraNia.Tests
             spot.Socket.SimulateCablePluggedOut();
             Until(() => spot.ChargingStatus == ChargingStatusEnum.NotCharging, "the spot is free");
             Assert.Null(spot.UserSession);
-            Assert.Equal(1, Scalar("select count(*) from Charging c join \"User\" u on u.UserId = c.UserId where u.Name = 'Ana' and c.\"End\" is not null"));
+            Assert.Equal(1, StationDatabase.Scalar("select count(*) from Charging c join \"User\" u on u.UserId = c.UserId where u.Name = 'Ana' and c.\"End\" is not null"));
             Assert.Empty(StationState.Current.CurrentChargingData);
         }
 
@@ -151,30 +126,6 @@ namespace Zenvibex.ObraNia.Tests
         }
 
         [Fact]
-        public void TakenOutOfOperationTheStationRefusesCardsUntilPutBackIn()
-        {
-            if (InStation()) return;
-            Station station = StartStation();
-            ChargingSpot spot = StartCharging(station);
-            string code = ChStatSettings.Current.StationCode;
-
-            Assert.Equal(1, station.TakeOutOfOperation(new TakeOutOfOperationRequest { ChStatCode = "another station" }));
-            Assert.Equal(ChargingStatusEnum.Charging, spot.ChargingStatus);
-            Assert.Equal(0, station.TakeOutOfOperation(new TakeOutOfOperationRequest { ChStatCode = code }));
-            Assert.Equal(ChargingStatusEnum.OutOfOperation, spot.ChargingStatus);
-            Assert.Equal(1, Scalar("select count(*) from Charging where \"End\" is not null"));
-            Swipe(station, Card);
-            Thread.Sleep(1000);
-            Assert.Equal(ChargingStatusEnum.OutOfOperation, spot.ChargingStatus);
-
-            Assert.Equal(0, station.PutInOperation(new PutInOperationRequest { ChStatCode = code }));
-            Assert.Equal(ChargingStatusEnum.CablePluggedInCar, spot.ChargingStatus);
-            Swipe(station, Card);
-            Until(() => spot.ChargingStatus == ChargingStatusEnum.Charging, "the spot charges again");
-            Assert.Equal(1, Scalar("select count(*) from Events where EventType = " + (int)EventType.PutInOperationSuccessful));
-        }
-
-        [Fact]
         public void PowerLossOnTheSensePinStopsTheProgramAndKeepsTheSessionToResume()
         {
             if (InStation()) return;
@@ -183,7 +134,7 @@ namespace Zenvibex.ObraNia.Tests
             new Pin("G", 10, PinConfiguration.Input).Value = PinValue.High;
             Assert.True(StationDomain.Program.Join(20000), "the program has not ended");
             Assert.Single(StationState.Current.CurrentChargingData);
-            Assert.Equal(1, Scalar("select count(*) from Charging where \"End\" is null"));
+            Assert.Equal(1, StationDatabase.Scalar("select count(*) from Charging where \"End\" is null"));
         }
 
         [Fact]

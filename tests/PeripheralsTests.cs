@@ -195,14 +195,17 @@ namespace Zenvibex.ObraNia.Tests
         public byte Slave;
         public System.Collections.Generic.Dictionary<int, float[]> Registers = new System.Collections.Generic.Dictionary<int, float[]>();
 
+        /// <summary>The station's Modbus master, only to frame requests (its constructor would open the port).</summary>
+        private static readonly Modbus Framing = (Modbus)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Modbus));
+
+        static MeterOnBus()
+        {
+            GC.SuppressFinalize(Framing);
+        }
+
         public void BuildMessage(byte address, byte type, ushort start, ushort registers, ref byte[] message)
         {
-            message[0] = address;
-            message[1] = type;
-            message[2] = (byte)(start >> 8);
-            message[3] = (byte)start;
-            message[4] = (byte)(registers >> 8);
-            message[5] = (byte)registers;
+            Framing.BuildMessage(address, type, start, registers, ref message);
         }
 
         public bool ReadRegisters(byte[] message, ushort nrOfRegisters, out byte[] values)

@@ -1,9 +1,12 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Xunit;
 using Zenvibex.ObraNia.HomeChargingStation.Operations;
+using Zenvibex.ObraNia.HomeChargingStation.Peripherals.Rfid;
 
 namespace Zenvibex.ObraNia.Tests
 {
@@ -93,6 +96,23 @@ namespace Zenvibex.ObraNia.Tests
             Program = new Thread(() => main.Invoke(null, new object[] { new string[0] }));
             Program.Start();
             Until(() => OperationsManager.Instance.IsWebStarted, "the station has started");
+        }
+
+        /// <summary>What the RFID reader's CardSwiped event hands the station.</summary>
+        internal static void Swipe(string card)
+        {
+            typeof(Station).GetMethod("RfidReader_CardSwiped", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(Station.Instance, new object[] { null, new CardSwipedArgs { CardNumber = card } });
+        }
+
+        /// <summary>A local port that nothing listens on.</summary>
+        internal static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         internal static void Until(Func<bool> condition, string what, int seconds = 20)
