@@ -1,7 +1,7 @@
 // Stand-in for the OCPP 1.5 central system service (SOAP 1.2 with WS-Addressing 1.0, body in
 // urn://Ocpp/Cs/2012/06/): Authorize, StartTransaction, StopTransaction, Heartbeat, MeterValues,
-// BootNotification, StatusNotification, Firmware/DiagnosticsStatusNotification and DataTransfer
-// (the station sends its events as DataTransfer messages "StationEvent"). Others get a SOAP fault.
+// BootNotification and DataTransfer (the station sends its events as DataTransfer messages
+// "StationEvent"). Others get a SOAP fault.
 using System;
 using System.Linq;
 using System.Xml;
@@ -69,11 +69,6 @@ namespace Zenvibex.ObraNia.BackOffice
                         server.Record(Protocol, station, "Event", null, null, parts.SelectMany((part, i) => new[] { keys[i], part }).ToArray());
                     }
                     answer = new[] { new XElement(Cs + "status", "Accepted") };
-                    break;
-                case "statusNotificationRequest":
-                case "firmwareStatusNotificationRequest":
-                case "diagnosticsStatusNotificationRequest":
-                    answer = new XElement[0];
                     break;
                 default:
                     status = 500;

@@ -46,11 +46,6 @@ namespace Zenvibex.WinCE.GPIO
 
         public string Port { get; private set; }
         public int Number { get; private set; }
-
-        public override string ToString()
-        {
-            return Port + Number;
-        }
     }
 
     public class Pin : IDisposable

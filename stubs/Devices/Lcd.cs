@@ -1,7 +1,7 @@
 // Stand-in for the Zenvibex.WinCE.Lcd library, which drives the station's HD44780 character LCD
 // (20 x 4) through GPIO pins. There is no display here: LcdDisplay keeps the cursor position like
 // the controller does and writes each piece of text, with the display row it lands on, to the log.
-// Custom characters are kept but not drawn.
+// Custom characters are only counted in the log.
 using System;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
 using Zenvibex.WinCE.GPIO;
@@ -65,16 +65,13 @@ namespace Zenvibex.WinCE.Lcd
     {
         private static ZenvibexLogger _log = ZenvibexLogger.GetLogger();
 
-        private readonly GpioLcdTransferProvider _provider;
         private readonly object _lock = new object();
         private int _columns = 20;
         private int _rows = 4;
         private int _address = 0;
-        private CharMap[] _charMaps = new CharMap[0];
 
         public LcdDisplay(GpioLcdTransferProvider provider)
         {
-            _provider = provider;
         }
 
         public void Begin(int columns, int rows)
@@ -117,9 +114,7 @@ namespace Zenvibex.WinCE.Lcd
 
         public void DefineLocalCharacters(CharMap[] charMaps, string cultureName, bool isInitialization, ZenvibexLogger log)
         {
-            lock (_lock)
-                _charMaps = charMaps ?? new CharMap[0];
-            log.Debug("LCD: {0} custom characters for {1}", _charMaps.Length, cultureName);
+            log.Debug("LCD: {0} custom characters for {1}", charMaps == null ? 0 : charMaps.Length, cultureName);
         }
     }
 

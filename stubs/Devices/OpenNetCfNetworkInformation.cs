@@ -3,8 +3,8 @@
 // network: the Ethernet adapter DM9CE1 and the Wi-Fi adapter VNUWLC61.
 // As on Windows CE, an adapter's TCP/IP settings (EnableDHCP, IpAddress, Subnetmask) are kept
 // under HKLM\Comm\<adapter>\Parms\TcpIp (Mono's own file-backed registry), so they outlast a
-// restart, and Rebind puts them into effect; if that registry cannot be used they are held in
-// memory. A DHCP adapter gets a fixed address from a made-up network of its own.
+// restart, and Rebind puts them into effect. A DHCP adapter gets a fixed address from a made-up
+// network of its own.
 // The Wi-Fi adapter sees a fixed set of nearby access points, holds its preferred networks and
 // its association in memory, and is associated with the first preferred network that is in range;
 // without an association it has no address (0.0.0.0).
@@ -201,7 +201,6 @@ namespace OpenNETCF.Net.NetworkInformation
         protected readonly object _lock = new object();
         private readonly string _keyPath;
         private readonly IPAddress _dhcpAddress;
-        private readonly Dictionary<string, object> _heldSettings = new Dictionary<string, object>();
         private IPAddress _ipAddress;
         private IPAddress _subnetMask;
 
@@ -275,34 +274,14 @@ namespace OpenNETCF.Net.NetworkInformation
 
         private object ReadSetting(string name)
         {
-            try
-            {
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(_keyPath))
-                    return key == null ? null : key.GetValue(name);
-            }
-            catch (Exception)
-            {
-                lock (_heldSettings)
-                {
-                    object value;
-                    _heldSettings.TryGetValue(name, out value);
-                    return value;
-                }
-            }
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(_keyPath))
+                return key == null ? null : key.GetValue(name);
         }
 
         private void WriteSetting(string name, object value)
         {
-            try
-            {
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(_keyPath))
-                    key.SetValue(name, value);
-            }
-            catch (Exception)
-            {
-                lock (_heldSettings)
-                    _heldSettings[name] = value;
-            }
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(_keyPath))
+                key.SetValue(name, value);
         }
 
         // Windows CE keeps addresses as multi-strings; the first one counts.

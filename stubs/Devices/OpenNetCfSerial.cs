@@ -1,8 +1,7 @@
-// Stand-in for OpenNETCF.IO.Serial (the OpenNETCF serial port library for Windows CE). Port
-// hands its work on to System.IO.Ports.SerialPort; the detailed settings it has no use for are
-// only kept.
+// Stand-in for OpenNETCF.IO.Serial (the OpenNETCF serial port library for Windows CE), with the
+// members PortWrapper names. Port hands its work on to System.IO.Ports.SerialPort; the detailed
+// settings it has no use for are only kept.
 using System;
-using System.Collections.Generic;
 using System.IO.Ports;
 
 namespace OpenNETCF.IO.Serial
@@ -96,21 +95,12 @@ namespace OpenNETCF.IO.Serial
         }
     }
 
-    /// <summary>
-    /// Device control block: the port's line settings as last applied.
-    /// </summary>
     public struct DCB
     {
-        public UInt32 BaudRate;
-        public byte ByteSize;
-        public byte Parity;
-        public byte StopBits;
     }
 
     public struct CommCapabilities
     {
-        public UInt32 MaxTxQueue;
-        public UInt32 MaxRxQueue;
     }
 
     public class Port : IDisposable
@@ -130,54 +120,15 @@ namespace OpenNETCF.IO.Serial
         public event CommChangeEvent RLSDChange;
         public event CommErrorEvent OnError;
 
-        // Open ports by handle, for GetAllSettings.
-        private static readonly Dictionary<IntPtr, Port> _openPorts = new Dictionary<IntPtr, Port>();
-        private static int _lastHandle = 0;
-
         private readonly SerialPort _port = new SerialPort();
-        private readonly int _rxBufferSize;
-        private readonly int _txBufferSize;
-        private IntPtr _handle = IntPtr.Zero;
 
         public Port(string portName, int rxBufferSize, int txBufferSize)
         {
             PortName = portName;
-            _rxBufferSize = rxBufferSize;
-            _txBufferSize = txBufferSize;
+            _port.ReadBufferSize = rxBufferSize;
+            _port.WriteBufferSize = txBufferSize;
             DetailedSettings = new HandshakeNone();
-            InputLen = 0;
-
-            _port.DataReceived += (s, e) =>
-            {
-                if (e.EventType == SerialData.Eof)
-                {
-                    if (FlagCharReceived != null) FlagCharReceived();
-                }
-                else if (DataReceived != null) DataReceived();
-                if (HighWater != null && _port.IsOpen && _port.BytesToRead >= _rxBufferSize) HighWater();
-            };
-            _port.PinChanged += (s, e) =>
-            {
-                switch (e.EventType)
-                {
-                    case SerialPinChange.CtsChanged:
-                        if (CTSChange != null) CTSChange(_port.CtsHolding);
-                        break;
-                    case SerialPinChange.DsrChanged:
-                        if (DSRChange != null) DSRChange(_port.DsrHolding);
-                        break;
-                    case SerialPinChange.Ring:
-                        if (RingChange != null) RingChange(true);
-                        break;
-                    case SerialPinChange.CDChanged:
-                        if (RLSDChange != null) RLSDChange(_port.CDHolding);
-                        break;
-                }
-            };
-            _port.ErrorReceived += (s, e) =>
-            {
-                if (OnError != null) OnError(e.EventType.ToString());
-            };
+            _port.DataReceived += (s, e) => { if (DataReceived != null) DataReceived(); };
         }
 
         public string PortName { get; set; }
@@ -194,9 +145,12 @@ namespace OpenNETCF.IO.Serial
             get { return _port.IsOpen; }
         }
 
+        /// <summary>
+        /// No native handle here.
+        /// </summary>
         public IntPtr PortHandle
         {
-            get { return _handle; }
+            get { return IntPtr.Zero; }
         }
 
         /// <summary>
@@ -209,8 +163,6 @@ namespace OpenNETCF.IO.Serial
             {
                 DetailedPortSettings d = DetailedSettings;
                 _port.PortName = PortName;
-                _port.ReadBufferSize = _rxBufferSize;
-                _port.WriteBufferSize = _txBufferSize;
                 _port.BaudRate = (int)d.BasicSettings.BaudRate;
                 _port.DataBits = d.BasicSettings.ByteSize;
                 _port.Parity = (System.IO.Ports.Parity)d.BasicSettings.Parity;
@@ -218,17 +170,9 @@ namespace OpenNETCF.IO.Serial
                     : d.BasicSettings.StopBits == StopBits.onePointFive ? System.IO.Ports.StopBits.OnePointFive
                     : System.IO.Ports.StopBits.One;
                 _port.Handshake = d.Handshake;
-                _port.DtrEnable = d.DTRControl != DTRControlFlows.disable;
-                _port.ParityReplace = d.ReplaceErrorChar ? (byte)d.ErrorChar : (byte)0;
                 _port.ReadTimeout = (int)d.ReadTimeout;
                 _port.WriteTimeout = (int)d.WriteTimeout;
                 _port.Open();
-
-                lock (_openPorts)
-                {
-                    _handle = new IntPtr(++_lastHandle);
-                    _openPorts[_handle] = this;
-                }
                 return true;
             }
             catch (Exception ex)
@@ -240,17 +184,11 @@ namespace OpenNETCF.IO.Serial
 
         public void Close()
         {
-            lock (_openPorts)
-            {
-                _openPorts.Remove(_handle);
-                _handle = IntPtr.Zero;
-            }
             _port.Close();
         }
 
         public void Dispose()
         {
-            Close();
             _port.Dispose();
         }
 
@@ -267,11 +205,9 @@ namespace OpenNETCF.IO.Serial
         {
             get
             {
-                int available = _port.BytesToRead;
-                int count = InputLen > 0 ? Math.Min(InputLen, available) : available;
+                int count = InputLen > 0 ? Math.Min(InputLen, _port.BytesToRead) : _port.BytesToRead;
                 byte[] data = new byte[count];
-                int read = 0;
-                while (read < count)
+                for (int read = 0; read < count; )
                     read += _port.Read(data, read, count - read);
                 return data;
             }
@@ -279,11 +215,7 @@ namespace OpenNETCF.IO.Serial
 
         public byte[] Output
         {
-            set
-            {
-                _port.Write(value, 0, value.Length);
-                if (TxDone != null) TxDone();
-            }
+            set { _port.Write(value, 0, value.Length); }
         }
 
         public int InBufferCount
@@ -297,22 +229,11 @@ namespace OpenNETCF.IO.Serial
         }
 
         /// <summary>
-        /// Fills in the line settings and queue sizes of the open port with the given handle.
+        /// Windows CE's GetCommState and GetCommProperties, which no port here has.
         /// </summary>
         public static void GetAllSettings(IntPtr handle, ref DCB dcb, ref CommCapabilities capabilities)
         {
-            Port port;
-            lock (_openPorts)
-            {
-                if (!_openPorts.TryGetValue(handle, out port))
-                    throw new ArgumentException("No open port has this handle.", "handle");
-            }
-            dcb.BaudRate = (UInt32)port._port.BaudRate;
-            dcb.ByteSize = (byte)port._port.DataBits;
-            dcb.Parity = (byte)port._port.Parity;
-            dcb.StopBits = (byte)port.Settings.StopBits;
-            capabilities.MaxRxQueue = (UInt32)port._rxBufferSize;
-            capabilities.MaxTxQueue = (UInt32)port._txBufferSize;
+            throw new NotSupportedException("No Windows CE port handles on this machine.");
         }
     }
 }

@@ -9,7 +9,6 @@ namespace iAnywhere.Data.UltraLite
 {
 	public enum ULSQLCode
 	{
-		Ok = 0,
 		SqlError = -300,
 		DiskFull = -108,
 		CannotOpenDatabase = -305,

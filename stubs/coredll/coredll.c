@@ -3,7 +3,7 @@
  * [DllImport("coredll")]. Built as libcoredll.so, which Mono loads for those imports.
  * It does no harm to this machine: the clock, time zone and power state are never changed;
  * the calls report success so the callers go on. The memory report reads this machine's figures.
- * The GPIO driver (device "EGP1:") is played here: its buzzer state is held in memory.
+ * The GPIO driver (device "EGP1:") is played here: it takes the buzzer on and off calls.
  */
 #include <stdint.h>
 #include <string.h>
@@ -25,7 +25,7 @@ typedef struct {
 #define IO_CTL_PIN_B0_OFF 12
 
 /* The GPIO device; its address serves as the handle. */
-static struct { int buzzer_on; } gpio_device;
+static char gpio_device;
 
 static uint32_t clamp32(unsigned long long value)
 {
@@ -98,10 +98,7 @@ int32_t DeviceIoControl(void *hDevice, uint32_t dwIoControlCode, void *lpInBuffe
         return 0;
     switch (dwIoControlCode) {
     case IO_CTL_PIN_B0_ON:
-        gpio_device.buzzer_on = 1;
-        break;
     case IO_CTL_PIN_B0_OFF:
-        gpio_device.buzzer_on = 0;
         break;
     default:
         return 0;
