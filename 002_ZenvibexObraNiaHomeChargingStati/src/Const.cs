@@ -12,7 +12,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
 
         /// <summary>
         /// Every path below is built by appending to this prefix, so it must keep its trailing
-        /// backslash.
+        /// slash.
         /// </summary>
         private const string ProgramFiles = @"NANDFlash/Zenvibex/";
 
@@ -38,12 +38,12 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
         /// <summary>
         /// Path to folder containing language resource files
         /// </summary>
-        public const string LanguageResourcesPath = ProgramFiles + @"LanguageRes/";
+        public const string LanguageResourcesPath = ProgramFiles + @"LanguageRes\";
 
         /// <summary>
         /// Path to folder where Zip file containing new firmware will be downloaded
         /// </summary>
-        public const string ZipDownloadFolder = ProgramFiles + @"NovaInstalacija/";
+        public const string ZipDownloadFolder = ProgramFiles + @"NovaInstalacija\";
 
         /// <summary>
         /// File name of Zip file containing new firmware
@@ -53,7 +53,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
         /// <summary>
         /// Path to folder where Landis w/o Wan will copy license files from the web server
         /// </summary>
-        public const string LocalLicenceFolder = ProgramFiles + @"Landis/";
+        public const string LocalLicenceFolder = ProgramFiles + @"Landis\";
 
         /// <summary>
         /// Path to folder (relative to Landis w/o Wan website) containing Landis license files
@@ -78,27 +78,27 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
         /// <summary>
         /// Path to shutdown program
         /// </summary>
-        public const string ShutdownPath = ProgramFiles + @"Shutdown/Shutdown.exe";
+        public const string ShutdownPath = ProgramFiles + @"Shutdown\Shutdown.exe";
 
         /// <summary>
         /// This folder sits inside ZipDownloadFolder, so clearing the download folder also removes
         /// these logs.
         /// </summary>
-        public const string NewInstallationLogs = ProgramFiles + @"NovaInstalacija/logs";
+        public const string NewInstallationLogs = ProgramFiles + @"NovaInstalacija\logs";
 
-        public const string OperationsLogs = ProgramFiles + @"operations/logs";
+        public const string OperationsLogs = ProgramFiles + @"operations\logs";
 
-        public const string ServiceStarterLogs = ProgramFiles + @"servicestarter/logs";
+        public const string ServiceStarterLogs = ProgramFiles + @"servicestarter\logs";
 
-        public const string ServiceStarterExePath = ProgramFiles + @"servicestarter/servicestarter.exe";
+        public const string ServiceStarterExePath = ProgramFiles + @"servicestarter\servicestarter.exe";
 
         /// <summary>
         /// This folder sits inside LocalLicenceFolder, so clearing licence files there also affects
         /// these logs.
         /// </summary>
-        public const string LandisLogs = ProgramFiles + @"Landis/logs";
+        public const string LandisLogs = ProgramFiles + @"Landis\logs";
 
-        public const string ZenvibexWebServerRoot = ProgramFiles + @"operations/wwwroot/";
+        public const string ZenvibexWebServerRoot = ProgramFiles + @"\operations\wwwroot\";
 
         public const string DsmSchedulePath = ProgramFiles + @"DsmSchedule";
 

@@ -576,8 +576,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
 
                 for (int i = 0; i < services.Length; i++)
                 {
-                    // Keeps the executable's folder, including its trailing backslash, and appends
-                    // "logs". For example, "NANDFlash\Zenvibex\X\X.exe" becomes
+                    // Keeps the executable's folder, including its trailing backslash or slash, and
+                    // appends "logs". For example, "NANDFlash\Zenvibex\X\X.exe" becomes
                     // "NANDFlash\Zenvibex\X\logs".
                     _logFileDirs[i] = services[i].Executable.Substring(0, services[i].Executable.LastIndexOfAny(new[] { '\\', '/' }) + 1) + "logs";
                 }

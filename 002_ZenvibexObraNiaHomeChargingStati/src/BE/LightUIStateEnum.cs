@@ -3,7 +3,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
     public enum LightUIStateEnum
     {
         /// <summary>
-        /// Values 8, 10 and 13 are not assigned, and 0 matches no state.
+        /// Values 10 and 13 are not assigned.
         /// </summary>
         Available = 1,
         CablePluggedInStation = 2,

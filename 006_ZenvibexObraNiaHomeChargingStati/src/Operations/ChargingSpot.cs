@@ -180,9 +180,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
         }
 
         internal void SetChargingStatus(ChargingStatusEnum status, string reason = null,
-            bool silent = false, bool changeLightUi = true, EventType? eventType = null, string eventDesc = null)
+            bool silent = false, bool changeLightUi = true, EventType? eventType = null, string eventMessage = null)
         {
-            string eventMessage = eventDesc;
             // Each step appends a letter to path, so a logged exception shows how far the method
             // got.
             string path = "";

@@ -72,7 +72,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                             _log.Error("PrepareForCharging: UserSession was null, but authentication is required.");
                             var eventType = EventType.Error;
                             var desc = string.Format("UserSession was null, but authentication is required.");
-                            _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, "from PrepareForCharging: UserSession was null, but authentication is required.", eventType: eventType, eventDesc: desc);
+                            _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, "from PrepareForCharging: UserSession was null, but authentication is required.", eventType: eventType, eventMessage: desc);
                             MonitoringHelper.StoreEvent(eventType, _chargingSpot.Socket.SocketCode, desc, _chargingSpot.ChargingStatus);
                             return false;
                         }
@@ -88,7 +88,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                             _log.Error("PrepareForCharging: UserSession.UserId was null, but authentication is required.");
                             var eventType = EventType.Error;
                             var desc = string.Format("UserId was null, but authentication is required.");
-                            _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, "from PrepareForCharging: UserSession.UserId was null, but authentication is required.", eventType: eventType, eventDesc: desc);
+                            _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, "from PrepareForCharging: UserSession.UserId was null, but authentication is required.", eventType: eventType, eventMessage: desc);
                             MonitoringHelper.StoreEvent(eventType, _chargingSpot.Socket.SocketCode, desc, _chargingSpot.ChargingStatus);
                             return false;
                         }
@@ -203,7 +203,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                     _log.ErrorException("", ex);
                     var eventType = EventType.UnknownError;
                     var desc = "Exception occurred while preparing for charging";
-                    _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, "Exception in PrepareForCharging", eventType: eventType, eventDesc: desc);
+                    _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, "Exception in PrepareForCharging", eventType: eventType, eventMessage: desc);
                     _modbusListener.SetMaximumAllowedCurrent(_chargingSpot.Socket.SocketCode, 0);
                     MonitoringHelper.StoreEvent(eventType, _chargingSpot.Socket.SocketCode, desc, _chargingSpot.ChargingStatus);
                     _chargingSpot.SendEndOfChargingMessage(_chargingSpot.UserSession, "PrepareForCharging exception");
@@ -330,7 +330,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                             _log.Error("StartCharging: UserSession was null, but authentication is required.");
                             var eventType = EventType.Error;
                             var errorDesc = string.Format("UserSession was null, but authentication is required.");
-                            _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, "from StartCharging: UserSession was null, but authentication is required.", eventType: eventType, eventDesc: errorDesc);
+                            _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, "from StartCharging: UserSession was null, but authentication is required.", eventType: eventType, eventMessage: errorDesc);
                             MonitoringHelper.StoreEvent(eventType, _chargingSpot.Socket.SocketCode, errorDesc, _chargingSpot.ChargingStatus);
                             return;
                         }
@@ -469,7 +469,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                             desc = "Some phases don't have feedback after turning contactor on.";
                         }
                         _chargingSpot.Contactor.TurnOff(SocketLocking.Unlock, reason);
-                        _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, "StartCharging: " + desc, eventType: eventType, eventDesc: desc);
+                        _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, "StartCharging: " + desc, eventType: eventType, eventMessage: desc);
                         LcdHelper.WriteFullScreen(_defaultLanguage.FullLcd_StationError);
                         MonitoringHelper.StoreEvent(eventType, _chargingSpot.Socket.SocketCode, desc, _chargingSpot.ChargingStatus);
                         _modbusListener.SetMaximumAllowedCurrent(_chargingSpot.Socket.SocketCode, 0);
@@ -537,7 +537,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                     {
                         var eventType = EventType.ModbusCommError;
                         desc = "Modbus PresetSingleRegister failed.";
-                        _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, "StartCharging: SetMaxCurrent couldn't write to IEC", eventType: eventType, eventDesc: desc);
+                        _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, "StartCharging: SetMaxCurrent couldn't write to IEC", eventType: eventType, eventMessage: desc);
                         LcdHelper.WriteFullScreen(_defaultLanguage.FullLcd_StationError);
                         MonitoringHelper.StoreEvent(eventType, _chargingSpot.Socket.SocketCode, desc, _chargingSpot.ChargingStatus);
                         _chargingSpot.UserSession = null;
@@ -617,7 +617,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                     {
                         var eventType = EventType.UnknownError;
                         desc = "ChargingId was 0. This could mean there is a problem with database and the charging record could not be written.";
-                        _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, "from StartCharging: Got CarReady flag, but ChargingId was 0. This could mean there is a problem with database and the charging record could not be written.", eventType: eventType, eventDesc: desc);
+                        _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, "from StartCharging: Got CarReady flag, but ChargingId was 0. This could mean there is a problem with database and the charging record could not be written.", eventType: eventType, eventMessage: desc);
                         _chargingSpot.UserSession = null;
                         MonitoringHelper.StoreEvent(eventType, _chargingSpot.Socket.SocketCode, desc, _chargingSpot.ChargingStatus);
                     }
@@ -676,7 +676,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                     var eventType = EventType.UnknownError;
                     var desc = "Exception while starting charging";
                     _chargingSpot.Contactor.TurnOff(SocketLocking.Unlock, reason);
-                    _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, reason, eventType: eventType, eventDesc: desc);
+                    _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, reason, eventType: eventType, eventMessage: desc);
                     _modbusListener.SetMaximumAllowedCurrent(_chargingSpot.Socket.SocketCode, 0);
                     LcdHelper.WriteFullScreen(_defaultLanguage.FullLcd_StationError);
                     _chargingSpot.SendEndOfChargingMessage(_chargingSpot.UserSession, "StartCharging exception 2");
@@ -727,7 +727,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                 _chargingSpot.Contactor.TurnOff(SocketLocking.Unlock, "HandleCarReadyLossDuringStartCharging: could not send SignalCarToGetReady to modbus slave");
                 var eventType = EventType.ModbusSignalCarReadyError;
                 var desc = "Modbus PresetSingleRegister failed.";
-                _chargingSpot.SetChargingStatus(ChargingStatusEnum.NotCharging, "HandleCarReadyLossDuringStartCharging: could not send SignalCarToGetReady to modbus slave", eventType: eventType, eventDesc: desc);
+                _chargingSpot.SetChargingStatus(ChargingStatusEnum.NotCharging, "HandleCarReadyLossDuringStartCharging: could not send SignalCarToGetReady to modbus slave", eventType: eventType, eventMessage: desc);
                 LcdHelper.WriteFullScreen(_defaultLanguage.FullLcd_SocketErrorTryAgain);
                 MonitoringHelper.StoreEvent(eventType, _chargingSpot.Socket.SocketCode, desc, ChargingStatusEnum.NotCharging);
                 _chargingSpot.UserSession = null;
