@@ -541,13 +541,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
             else if (p is OneWayAuthenticateRequestParameters)
             {
                 OneWayAuthenticateRequestParameters a = (OneWayAuthenticateRequestParameters)p;
-                AuthenticateResponse answer = JsonWebServiceCall.Post<OneWayAuthenticateRequest, AuthenticateResponse>(
-                    OneWayUrl("Authenticate"), p.CommunicationTimeoutSeconds, a.Request);
+                AuthenticateResponse answer = PostOneWay<OneWayAuthenticateRequest, AuthenticateResponse>("Authenticate", p, a.Request);
                 AuthorizationAnswered(ToUserAuthOnResponse(a.Result), ToUserAuthOnResponse(answer),
                     ToIdentificationType(a.Request.IdentificationType), a.Request.IdentificationCode);
                 a.Result = answer;
-                if (answer != null && answer.cfgUpdate)
-                    UpdateConfiguration();
             }
             else if (p is OCPP1_5_AuthorizeParameters)
             {
@@ -566,8 +563,6 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                     request.userId = s.IsTemporaryUserId ? null : (int?)s.UserId;
                     request.identificationId = userIdentificationId;
                     OneWayChargingResponse reply = PostOneWay<OneWayChargingRequest, OneWayChargingResponse>("StartCharging", p, request);
-                    if (reply != null && reply.cfgUpdate)
-                        UpdateConfiguration();
                     answer = null;
                     if (reply != null && reply.error == 0 && reply.chargingId.HasValue)
                     {
@@ -593,8 +588,6 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                     OneWayChargingRequest request = NewOneWayChargingRequest(f.SocketCode, f.MeterValue, f.ChargingEnded, f.ReservationId);
                     request.chargingId = chargingId;
                     OneWayChargingResponse reply = PostOneWay<OneWayChargingRequest, OneWayChargingResponse>("StopCharging", p, request);
-                    if (reply != null && reply.cfgUpdate)
-                        UpdateConfiguration();
                     error = reply == null ? null : (int?)reply.error;
                 }
                 else
@@ -655,8 +648,6 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
             {
                 OneWayStatusUpdateRequestParameters s = (OneWayStatusUpdateRequestParameters)p;
                 s.Result = PostOneWay<OneWayStatusUpdateRequest, StatusUpdateResponse>("StatusUpdate", p, s.Request);
-                if (s.Result != null && s.Result.cfgUpdate)
-                    UpdateConfiguration();
             }
             else if (p is OneWayConfigurationRequestParameters)
             {
@@ -754,8 +745,6 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                         return oe;
                     }).ToList();
                     p.Result = PostOneWay<OneWayStoreEventsRequest, StoreEventsResponse>("StoreEvents", p, p.Request);
-                    if (p.Result != null && p.Result.cfgUpdate)
-                        UpdateConfiguration();
                     if (p.Result != null && p.Result.error == 0)
                         return true;
                     _log.Warn("OneWay.StoreEvents was answered with error {0}", p.Result == null ? "null" : p.Result.error.ToString());
@@ -925,11 +914,19 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
             return ChStatSettings.Current.MonitoringWSAddress.TrimEnd('/') + "/" + call;
         }
 
+        /// <summary>
+        /// An answer whose cfgUpdate is set means that the back office has new settings for the
+        /// station: they are fetched before the answer is handed back.
+        /// </summary>
         private static TT PostOneWay<T, TT>(string call, WebServiceParameters p, T request)
             where T : class
             where TT : class
         {
-            return JsonWebServiceCall.Post<T, TT>(OneWayUrl(call), p.CommunicationTimeoutSeconds, request);
+            TT reply = JsonWebServiceCall.Post<T, TT>(OneWayUrl(call), p.CommunicationTimeoutSeconds, request);
+            PropertyInfo cfgUpdate = typeof(TT).GetProperty("cfgUpdate");
+            if (reply != null && cfgUpdate != null && (bool)cfgUpdate.GetValue(reply, null))
+                UpdateConfiguration();
+            return reply;
         }
 
         /// <summary>
@@ -1066,7 +1063,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
         }
 
         /// <summary>
-        /// JSON body of the OneWay StartCharging and StopCharging calls (no DTO exists for them).
+        /// JSON body of the OneWay StartCharging and StopCharging calls.
         /// </summary>
         private class OneWayChargingRequest
         {
