@@ -1,6 +1,9 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 using Zenvibex.ObraNia.HomeChargingStation.Common.BE;
 using Zenvibex.ObraNia.HomeChargingStation.Common.Dal;
@@ -135,6 +138,22 @@ namespace Zenvibex.ObraNia.Tests
             Assert.True(StationDomain.Program.Join(20000), "the program has not ended");
             Assert.Single(StationState.Current.CurrentChargingData);
             Assert.Equal(1, StationDatabase.Scalar("select count(*) from Charging where \"End\" is null"));
+        }
+
+        [Fact]
+        public void TestWatchdogButtonStopsTheProgramAndLeavesTheWatchdogUnblocked()
+        {
+            if (InStation()) return;
+            StationDomain.StartProgram();
+            FileInfo log = new DirectoryInfo(Path.Combine(Path.GetDirectoryName(typeof(Station).Assembly.Location), "logs")).GetFiles().OrderBy(f => f.LastWriteTime).Last();
+            int before = File.ReadAllText(log.FullName).Length;
+            Form window = Application.OpenForms[0];
+            window.Invoke(new Action(((Button)window.Controls["btnTestWatchdog"]).PerformClick));
+
+            Assert.True(StationDomain.Program.Join(20000), "the program has not ended");
+            string written = File.ReadAllText(log.FullName).Substring(before);
+            Assert.Contains("OperationsManager.Quit from Operations.StopTheProgram", written);
+            Assert.DoesNotContain("Sending BlockWatchdog", written);
         }
 
         [Fact]

@@ -263,7 +263,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
         private void Operations_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             this.Text = "Closing...";
-            StopTheProgram(false, true);
+            // Mono's Application.Exit at the end of Quit raises Closing too; a program that has
+            // quit, on a button or otherwise, is not stopped again and its watchdog not blocked.
+            if (!OperationsManager.Instance.IsStopped)
+                StopTheProgram(false, true);
         }
 
         /// <summary>

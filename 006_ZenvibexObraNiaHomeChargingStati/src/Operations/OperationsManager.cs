@@ -80,6 +80,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
 
         public bool IsWebStarted { get; set; }
 
+        public bool IsStopped { get { return _isStopped; } }
+
         public void StartWeb()
         {
             try
