@@ -94,7 +94,7 @@ namespace Zenvibex.ObraNia.Tests
                 Assert.Equal(new[] { "soap:Sender", "PropertyConstraintViolation" }, Fault(Send(code, "changeConfiguration", "HeartBeatInterval", "often")));
 
                 Assert.Equal("Accepted", Result(Send(code, "remoteStartTransaction", Card, "1")));
-                Until(() => spot.ChargingStatus == ChargingStatusEnum.Charging, "the spot charges");
+                Until(() => spot.ChargingStatus == ChargingStatusEnum.Charging && spot.UserSession.ChargingId != 0, "the spot charges under a transaction id");
                 Assert.Equal("Accepted", Result(Send(code, "remoteStopTransaction", spot.UserSession.ChargingId.ToString())));
                 Until(() => spot.ChargingStatus == ChargingStatusEnum.StoppedCharging, "the charging has stopped");
             }

@@ -66,7 +66,9 @@ namespace Zenvibex.ObraNia.Tests
             ChargingSpot spot = station._chargingSpots[0];
             AddLocalUser(Card, "Ana");
             StationDomain.Swipe(Card);
-            Until(() => spot.ChargingStatus == ChargingStatusEnum.Charging, "the spot charges");
+            // The status is Charging before the start has set the current and written the record
+            // whose id the session then takes.
+            Until(() => spot.ChargingStatus == ChargingStatusEnum.Charging && spot.UserSession.ChargingId != 0, "the spot charges");
             return spot;
         }
 
@@ -93,9 +95,8 @@ namespace Zenvibex.ObraNia.Tests
 
             // The listener hands the socket the IEC "cable in car" flag going off.
             spot.Socket.SimulateCablePluggedOut();
-            Until(() => spot.ChargingStatus == ChargingStatusEnum.NotCharging, "the spot is free");
-            Assert.Null(spot.UserSession);
-            Assert.Equal(1, StationDatabase.Scalar("select count(*) from Charging c join \"User\" u on u.UserId = c.UserId where u.Name = 'Ana' and c.\"End\" is not null"));
+            Until(() => spot.ChargingStatus == ChargingStatusEnum.NotCharging && spot.UserSession == null, "the spot is free");
+            Until(() => StationDatabase.Scalar("select count(*) from Charging c join \"User\" u on u.UserId = c.UserId where u.Name = 'Ana' and c.\"End\" is not null") == 1, "the session is recorded");
             Assert.Empty(StationState.Current.CurrentChargingData);
         }
 
