@@ -30,7 +30,8 @@ namespace Zenvibex.ObraNia.BackOffice
                     int? userId = server.UserIdOf((string)call.Element(Ws + "identificationCode"));
                     result = userId.HasValue
                         ? new XElement(Ws + "UserAuthOnResponse", new XElement(Ws + "Error", 0),
-                            new XElement(Ws + "UserId", userId), new XElement(Ws + "UserIdentificationId", userId + 100))
+                            new XElement(Ws + "UserId", userId), new XElement(Ws + "UserIdentificationId", userId + 100),
+                            new XElement(Ws + "UICulture", "en-GB"))
                         : new XElement(Ws + "UserAuthOnResponse", new XElement(Ws + "Error", 1));
                     break;
                 case "BeforeStartedCharging":

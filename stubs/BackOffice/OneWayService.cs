@@ -29,7 +29,7 @@ namespace Zenvibex.ObraNia.BackOffice
                 case "Authenticate":
                     int? userId = server.UserIdOf((string)request.Element("IdentificationCode"));
                     answer = Json(Field("Error", userId.HasValue ? 0 : 1), Field("userId", userId), Field("identificationId", userId + 100),
-                        Field("uiCulture", null), Field("cfgUpdate", cfgUpdate));
+                        Field("uiCulture", userId.HasValue ? "en-GB" : null), Field("cfgUpdate", cfgUpdate));
                     break;
                 case "StartCharging":
                     answer = Json(Field("error", 0), Field("chargingId", server.NewChargingId()), Field("cfgUpdate", cfgUpdate));
