@@ -246,8 +246,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
             }
             finally
             {
-                // Mono's Application.Exit runs the window's Closing handler again, which quits
-                // again; only the first Quit exits, as the reentrant Exit does nothing on .NET.
+                // Only the first Quit exits: Mono's Application.Exit raises the window's Closing
+                // each time it runs, while a second Exit does nothing on .NET.
                 if (isFirstQuit)
                     Application.Exit();
             }
