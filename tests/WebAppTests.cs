@@ -177,7 +177,7 @@ namespace Zenvibex.ObraNia.Tests
             Until(() => spot.Socket.IsCablePluggedInCar, "the simulated cable is in the car");
             Assert.Equal(0, ErrorCode("saveidentification", "type=RFID&owner=Ana&code=04-A1-B2-C3&enabled=true&identificationId="));
             StationDomain.Swipe("04-A1-B2-C3");
-            Until(() => spot.ChargingStatus == ChargingStatusEnum.Charging, "the spot charges");
+            Until(() => spot.ChargingStatus == ChargingStatusEnum.Charging && spot.UserSession.ChargingId != 0, "the spot charges under a charging id");
             Assert.Equal(0, ErrorCode("stopcharging"));
             string month = "reportFilterYear=" + DateTime.Now.Year + "&reportFilterMonth=" + DateTime.Now.Month;
             JToken rows = null;
