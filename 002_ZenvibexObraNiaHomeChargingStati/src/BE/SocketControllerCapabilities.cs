@@ -16,7 +16,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
             // Hardware 2.x reports feedback as one flag; hardware 3.x does not.
             IsFeedbackRepresentedAsOneFlag = socketControllerVersion.HardwareMajor < 3;
             // Example: software 6.1 can lock the cable, 6.0 cannot.
-            CanLockCable = socketControllerVersion.SoftwareMajor >= 6 && socketControllerVersion.SoftwareMinor >= 1;
+            CanLockCable = socketControllerVersion.SoftwareMajor > 6 || (socketControllerVersion.SoftwareMajor == 6 && socketControllerVersion.SoftwareMinor >= 1);
         }
     }
 }
