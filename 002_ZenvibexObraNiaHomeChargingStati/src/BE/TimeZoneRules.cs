@@ -280,10 +280,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         return false;  // DaylightSaving rule is not supposed to be applied in the place because one bool value does NOT DO, it is startfor the year and end for hte year.
       var rdt = rule.StartOfDST;
       ds = DayOccurrence(utcTime.Year, rdt.Month, rdt.DayOfWeek, rdt.Occurrence).Add(rdt.Time);
-      ds = ds.AddMinutes(rule.UtcOffsetDuringDstMinutes * -1);  // the daylight saving apply for the Utc time presented
+      ds = ds.AddMinutes(rule.UtcOffsetDuringStandardTimeMinutes * -1);  // the daylight saving apply for the Utc time presented
       rdt = rule.EndOfDST;
       de = DayOccurrence(utcTime.Year, rdt.Month, rdt.DayOfWeek, rdt.Occurrence).Add(rdt.Time);
-      de = de.AddMinutes(rule.UtcOffsetDuringStandardTimeMinutes * -1); // utc offset is now different. End of Daylightsaving
+      de = de.AddMinutes(rule.UtcOffsetDuringDstMinutes * -1); // utc offset is now different. End of Daylightsaving
 
       return ds <= utcTime && utcTime < de;
     }
