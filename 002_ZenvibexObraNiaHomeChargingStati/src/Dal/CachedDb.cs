@@ -20,6 +20,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
         private bool _isRatioDailyChargeLoaded = false;
         private int _ratioDailyCharge = 0;
         private static object _lockInstance = new object();
+        private readonly object _timerLock = new object();
         private bool _disposed = false;
 
         private CachedDb()
@@ -83,7 +84,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
         /// </summary>
         public void RefreshDataAfter(int delaySeconds)
         {
-            lock (_queryTimer)
+            lock (_timerLock)
             {
                 if (_isQueryTimerSet)
                     return;
@@ -105,7 +106,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
             {
                 _log.ErrorException("", ex);
             }
-            lock (_queryTimer)
+            lock (_timerLock)
             {
                 // Cleared only after both queries finish, so requests made during a refresh are
                 // dropped too.
