@@ -730,7 +730,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
             {
                 DateTime utc = TimeZoneRules.NowUTC();
                 utc = utc.Date;
-                DateTime dayFrom = utc.Subtract(new TimeSpan(daysToCheck, 0, 0, 0));
+                DateTime dayFrom = utc.Subtract(new TimeSpan(daysToCheck - 1, 0, 0, 0));
 
                 string sql = @"SELECT        count (distinct date(" + Utils.DbObjectName("Start") + @"))
                                  FROM            Charging
@@ -831,9 +831,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
 
             sqlSelect += " group by DATE(TstampLocal), TariffTypeId";
 
-            // The upper bound "today" is the UTC date, but it is compared with TstampLocal. Around
-            // midnight, the local day being left out can differ by one.
-            DateTime today = TimeZoneRules.NowUTC().Date;
+            // The upper bound "today" is the local date, as it is compared with TstampLocal.
+            DateTime today = TimeZoneRules.ToLocalTime(TimeZoneRules.NowUTC()).Date;
 
             string debug;
             if (!lastSumDate.HasValue)
