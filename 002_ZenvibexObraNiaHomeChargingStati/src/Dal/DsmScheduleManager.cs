@@ -270,9 +270,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                     DsmSchedule activeSchedule = GetActiveSchedule(DateTime.Now);
                     if (activeSchedule == null)
                     {
-                        // With nothing active, the first entries are the earliest ones because the
-                        // lists were just sorted by GetActiveSchedule.
-                        var firstOneTime = _socketSchedules.OneTime.FirstOrDefault();
+                        // With nothing active, the candidates are the first cyclic entry and the first
+                        // one-time entry still to start; the lists were just sorted by GetActiveSchedule.
+                        var firstOneTime = GetScheduleAfter(_socketSchedules.OneTime, DateTime.Now);
                         var firstCyclic = _socketSchedules.Cyclic.FirstOrDefault();
 
                         DsmSchedule earliest = GetEarlierSchedule(firstOneTime, firstCyclic);
@@ -285,7 +285,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                     {
                         if (activeSchedule.ScheduleType == DsmScheduleTypeEnum.OneTime)
                         {
-                            DsmSchedule nextOneTime = GetScheduleAfter(_socketSchedules.OneTime, activeSchedule.ScheduleStart);
+                            DsmSchedule nextOneTime = GetScheduleAfter(_socketSchedules.OneTime, DateTime.Now);
                             // A one-time schedule that was found active always has ScheduleEnd, so
                             // .Value cannot fail here.
                             if (nextOneTime == null)
@@ -300,7 +300,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                             // While a cyclic schedule is active, the next change is whichever
                             // schedule starts next, one-time or cyclic. A one-time start wins when
                             // both start at the same time.
-                            var nextOneTime = GetScheduleAfter(_socketSchedules.OneTime, activeSchedule.ScheduleStart);
+                            var nextOneTime = GetScheduleAfter(_socketSchedules.OneTime, DateTime.Now);
                             var nextCyclic = GetScheduleAfter(_socketSchedules.Cyclic, activeSchedule.ScheduleStart);
                             DsmSchedule earliest = GetEarlierSchedule(nextOneTime, nextCyclic);
                             if (earliest == null)
@@ -597,9 +597,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                     int expiredSchedulesCount = 0;
 
                     // skip exipred schedules and the schedule that is in current period
-                    for (int idx = 0; idx < merged.Count - 1; idx++)
+                    for (int idx = 0; type == DsmScheduleTypeEnum.Cyclic && idx < merged.Count - 1; idx++)
                     {
-                        // A schedule that started in the past counts as expired only when its
+                        // A cyclic schedule that started in the past counts as expired only when its
                         // successor has also started. The one that began most recently before now
                         // is kept as the current period.
                         if ((merged[idx].ScheduleStart < DateTime.Now)
@@ -618,6 +618,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                     // Only the leading run counted above is removed, so the list keeps the
                     // schedule in force plus all future ones.
                     merged.RemoveRange(0, expiredSchedulesCount);
+                    if (type == DsmScheduleTypeEnum.OneTime)
+                        merged = RemoveOld(merged, DsmScheduleTypeEnum.OneTime);
 
                 }
 
