@@ -46,6 +46,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                 catch (Exception ex)
                 {
                     _log.ErrorException("", ex);
+                    throw;
                 }
                 finally
                 {
@@ -144,6 +145,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                 catch (Exception ex)
                 {
                     _log.ErrorException("", ex);
+                    throw;
                 }
                 finally
                 {
