@@ -45,17 +45,20 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.DbTasks
         /// </summary>
         public void WaitForTaskToComplete()
         {
-            // These early returns come before the rethrow below, so waiting on a finished task
-            // never throws its stored Exception.
+            // These early returns also rethrow the stored Exception of a finished task.
             if (Completed)
             {
                 _log.Warn("WaitForTaskToComplete: task {0} is already completed", TaskId);
+                if (Exception != null)
+                    throw new ApplicationException("Rethrowing from task #" + TaskId, this.Exception);
                 return;
             }
 
             if (Aborted)
             {
                 _log.Warn("WaitForTaskToComplete: task {0} is already aborted", TaskId);
+                if (Exception != null)
+                    throw new ApplicationException("Rethrowing from task #" + TaskId, this.Exception);
                 return;
             }
 
