@@ -339,6 +339,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
 
                 _downloadFinished = false;
                 _downloadWatch.Start();
+                if (_downloadTimer == null)
+                    _downloadTimer = new System.Threading.Timer(DownloadTimer_Tick, null, Timeout.Infinite, Timeout.Infinite);
                 _downloadTimer.Change(60*1000, 60 * 1000);
 
                 resp = request.GetResponse();
@@ -368,8 +370,12 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
             finally
             {
                 _downloadFinished = true;
-                _downloadTimer.Change(-1, -1);
-                _downloadTimer.Dispose();
+                if (_downloadTimer != null)
+                {
+                    _downloadTimer.Change(-1, -1);
+                    _downloadTimer.Dispose();
+                    _downloadTimer = null;
+                }
                 if (strm != null) strm.Close();
                 if (resp != null) resp.Close();
             }
