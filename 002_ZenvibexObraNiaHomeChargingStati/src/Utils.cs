@@ -1029,9 +1029,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
             if (time == null)
                 return "";
 
-            // The "o" format writes the value as it is. Kind Utc adds Z, Kind Local adds the local
-            // offset, and Kind Unspecified adds no zone.
-            return time.Value.ToString("o");
+            // Local and Unspecified values are converted to UTC by the station's time zone rules
+            // first, so the "o" format always writes the value with Z.
+            DateTime utc = time.Value.Kind == DateTimeKind.Utc ? time.Value : TimeZoneRules.ToUTC(time.Value);
+            return utc.ToString("o");
         }
     }
 }
