@@ -113,7 +113,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.Lights
         {
             if (_chargingSpots.ContainsKey(socketCode))
             {
-                _chargingSpots[socketCode] = newStatus;
+                lock (_lockUpdateLights) _chargingSpots[socketCode] = newStatus;
                 UpdateLights();
             }
         }
