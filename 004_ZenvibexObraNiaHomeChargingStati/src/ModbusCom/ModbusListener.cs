@@ -841,9 +841,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
 					}
 
 					short[] shortArrayToCopyFrom = Modbus.BytesToShorts(IORegisters, IecFlagsIdx, 2);
-					// Only bits 0-3 are kept, so only the first four entries of _IECFlagList can
-					// ever see a change. The mask loop still walks all 16 bits.
-					short IECFlags = (short)(shortArrayToCopyFrom[0] & 0x000F);
+					// All 16 bits are kept, one for each entry of _IECFlagList, and the mask loop
+					// walks all of them.
+					short IECFlags = shortArrayToCopyFrom[0];
 
 					ModbusReadingHealth IECHealth = new ModbusReadingHealth(IORegisters, IecFlagsIdx);
 					_readStats[1].Errors += IECHealth.Errors;
