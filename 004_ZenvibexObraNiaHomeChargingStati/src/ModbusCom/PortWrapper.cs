@@ -83,8 +83,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
                 _netPort.Handshake = _handshake;
                 _netPort.ReadTimeout = _readTimeout;
                 _netPort.WriteTimeout = _writeTimeout;
-                // Each Open adds another handler, so reopening the same port raises DataReceived
-                // once more per event.
+                // The handler is removed first, so reopening the same port subscribes it only once.
+                _netPort.DataReceived -= new SerialDataReceivedEventHandler(_netPort_DataReceived);
                 _netPort.DataReceived += new SerialDataReceivedEventHandler(_netPort_DataReceived);
                 _netPort.Open();
             }
@@ -436,10 +436,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
                 _openNetCfPort.InputLen = 1;
                 Byte[] inputByte = _openNetCfPort.Input;
                 if (inputByte.Length != 1) _log.Warn("_openNetCfPort.Input returned " + inputByte.Length + " bytes instead of expected 1 byte");
-                // An empty read returns 0, which the caller cannot tell apart from a real zero
-                // byte.
+                // An empty read means no byte arrived before the timeout.
                 if(inputByte.Length > 0) return inputByte[0];
-                else return 0;
+                else throw new TimeoutException("No byte received from OpenNetCF Port before timeout");
             }
         }
 
@@ -448,8 +447,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
             if (_useNetPort) _netPort.Write(buffer, offset, count);
             else
             {
-                // Sends the whole array and ignores offset and count.
-                _openNetCfPort.Output = buffer;
+                // Sends only the count bytes starting at offset.
+                byte[] outBuff = new byte[count];
+                Array.Copy(buffer, offset, outBuff, 0, count);
+                _openNetCfPort.Output = outBuff;
             }
         }
 
