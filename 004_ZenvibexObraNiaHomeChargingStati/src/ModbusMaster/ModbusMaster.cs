@@ -363,7 +363,18 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusMaster
                         try
                         {
                             TxString = BitConverter.ToString(message);
+                            _modePin.Value = PinValue.High;
+                            _pinWatch.Reset();
+                            _pinWatch.Start();
+                            while (_pinWatch.ElapsedMilliseconds < DelayBeforeWrite);
+
                             _port.Write(message, 0, message.Length);
+
+                            _pinWatch.Reset();
+                            _pinWatch.Start();
+                            while (_pinWatch.ElapsedMilliseconds < DelayAfterWrite);
+
+                            _modePin.Value = PinValue.Low;
                             GetResponse(ref response);
                         }
                         catch (Exception exc)
