@@ -154,7 +154,12 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.Rfid
 					this.StopListening("EventDrivenRfidReader.StartListening was called, but IsListening was already true. Stopping and the restarting...");
 				}
 
-				if (StartListeningPrivate(reason)) return true;
+				if (StartListeningPrivate(reason))
+				{
+					if (_restartListeningTimer != null)
+						_restartListeningTimer.Change(-1, -1);
+					return true;
+				}
 
 				_log.Debug("EventDrivenRfidReader: scheduled RetryStartListening in {0} ms", RetryIntervalMs);
 				// One timer is reused; Change restarts its countdown instead of adding a second
@@ -230,6 +235,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.Rfid
 			lock (_lockThis)
 			{
 				_log.Info("EventDrivenRfidReader.StopListening reason: " + reason);
+				if (_restartListeningTimer != null)
+					_restartListeningTimer.Change(-1, -1);
 				this.IsListening = false;
 				this._rfidPort.StopListeningForTag();
 				this._rfidPort.Close();
@@ -418,6 +425,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.Rfid
 			catch (Exception ex)
 			{
 				_log.ErrorException("Error in reading Petrol Card Number.", ex);
+				isOk = false;
 				this.OnErrorOccurred(ex);
 			}
 
