@@ -361,6 +361,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.Rfid
                                 // nismo dobili CRC napake
                                 incorrErrorCount = 0;
 
+                                // Clear a signal left by an earlier stop before checking the flag.
+                                _dataReceivedHandle.Reset();
+
                                 if (!this._isListening)
                                     return;
 
@@ -497,6 +500,12 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.Rfid
                 finally
                 {
                     _isReadCycleRunning = false;
+
+                    lock (_lockStartListening)
+                    {
+                        if (_readCycleThread == Thread.CurrentThread)
+                            IsListening = false;
+                    }
 
                     Utils.Info(_log, "ReadCycle - end");
                 }
