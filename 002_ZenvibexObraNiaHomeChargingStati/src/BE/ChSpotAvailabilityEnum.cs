@@ -30,8 +30,6 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.BE
         IsCharging = Charging,
         IsPreparing = ChargingPaused,
         OperationError = TemporaryError,
-        Unavailable = CriticalError,
-        /// <summary>Tested, never returned by GetChSpotStatus.</summary>
-        NotCharging = 10
+        Unavailable = CriticalError
     }
 }

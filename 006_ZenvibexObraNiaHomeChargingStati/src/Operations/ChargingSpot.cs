@@ -2733,7 +2733,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                     }
 
                     ChSpotStatus status = GetChSpotStatus();
-                    if (status.Status == ChSpotAvailabilityEnum.NotCharging)
+                    if (status.Status == ChSpotAvailabilityEnum.Available && Socket.IsCablePluggedInCar)
                         return ChSpotOperationStatusEnum.CablePluggedInCar;
 
                     return ChSpotOperationStatusEnum.NotCharging;
