@@ -330,6 +330,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                     _chargingSpot.UserSession = null;
                     displayIsOff = true;
                     _chargingSpot.IsIgnoringSocketEvents = false;
+                    return false;
                 }
                 finally
                 {
@@ -377,9 +378,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                     #endregion
                 }
 
-                // This block also runs after the main block returned false or threw, unless that
-                // happened in the finally block. So the contactor step depends only on CarReady or
-                // the iMiEV type, not on whether preparation succeeded.
+                // This block runs only when the main block neither returned nor threw. The
+                // contactor step then depends on CarReady or the iMiEV type.
                 bool turnContactorOn = false;
                 try
                 {
@@ -769,20 +769,23 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                             return;
                         }
 
-                        // If writing the current limit fails, the contactor is not turned off
-                        // here. The status, display and monitoring event report an IEC error.
+                        // If writing the current limit fails, the contactor is turned off and the
+                        // session ends. The status, display and monitoring event report an IEC error.
                         bool isSet = _chargingSpot.SetMaxCurrent(currentSettings.MaxCurrent);
                         if (!isSet)
                         {
                             EventType eventType = EventType.IECError;
                             message = "Modbus PresetSingleRegister failed.";
+                            _chargingSpot.Contactor.TurnOff(SocketLocking.Unlock, message);
                             _chargingSpot.SetChargingStatus(ChargingStatusEnum.ChargingErrors, "StartCharging: SetMaxCurrent couldn't write to IEC", false, eventType, message);
+                            _modbusListener.SetMaximumAllowedCurrent(_chargingSpot.Socket.SocketCode, 0);
 
                             displayIsOff = true;
 
                             LcdHelper.WriteFullScreen(_defaultLanguage.FullLcd_StationError);
 
                             MonitoringHelper.StoreEvent(eventType, _chargingSpot.Socket.SocketCode, message, _chargingSpot.ChargingStatus);
+                            _chargingSpot.SendEndOfChargingMessage(_chargingSpot.UserSession, "StartCharging could not write current limit");
                             _chargingSpot.UserSession = null;
                             _chargingSpot.IsIgnoringSocketEvents = false;
                             return;
