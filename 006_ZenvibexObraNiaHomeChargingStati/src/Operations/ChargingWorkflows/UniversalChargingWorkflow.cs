@@ -531,12 +531,14 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
 
                     var success = _chargingSpot.SetMaxCurrent(pMaxCurrent.MaxCurrent);
 
-                    // The UserSession is dropped, but unlike the other failure paths no turn-off
-                    // or zero-current message is sent here.
+                    // The UserSession is dropped, and as on the other failure paths the contactor
+                    // is turned off and the allowed current is set to zero.
                     if (!success)
                     {
                         var eventType = EventType.ModbusCommError;
                         desc = "Modbus PresetSingleRegister failed.";
+                        _chargingSpot.Contactor.TurnOff(SocketLocking.Unlock, "StartCharging: SetMaxCurrent couldn't write to IEC");
+                        _modbusListener.SetMaximumAllowedCurrent(_chargingSpot.Socket.SocketCode, 0);
                         _chargingSpot.SetChargingStatus(ChargingStatusEnum.Error, "StartCharging: SetMaxCurrent couldn't write to IEC", eventType: eventType, eventMessage: desc);
                         LcdHelper.WriteFullScreen(_defaultLanguage.FullLcd_StationError);
                         MonitoringHelper.StoreEvent(eventType, _chargingSpot.Socket.SocketCode, desc, _chargingSpot.ChargingStatus);
