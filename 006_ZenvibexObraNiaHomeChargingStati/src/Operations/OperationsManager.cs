@@ -120,11 +120,17 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
 
                     if (StationState.Current.WifiConnection.IsWifiOn)
                     {
-                        // Throws when the Wi-Fi adapter is not initialized; the catch in StartWeb
-                        // then skips the Ethernet server on port 8002 and IsWebStarted stays
-                        // false.
-                        AddWifiTcpIpServer(_wifi, _wifiWatchdog);
-                        _wifiWatchdog.Start();
+                        // Throws when the Wi-Fi adapter is not initialized; the error is logged
+                        // and the Ethernet server on port 8002 still starts.
+                        try
+                        {
+                            AddWifiTcpIpServer(_wifi, _wifiWatchdog);
+                            _wifiWatchdog.Start();
+                        }
+                        catch (Exception wifiEx)
+                        {
+                            _log.ErrorException("", wifiEx);
+                        }
                     }
                     else
                     {
@@ -214,10 +220,13 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                         StopWeb();
                         // On power loss the station gets PowerLoss instead of an orderly Stop, and
                         // runs after the web servers so no requests arrive during shutdown.
-                        if (hasPowerFailed)
-                            _station.PowerLoss();
-                        else
-                            _station.Stop(true);
+                        if (_station != null)
+                        {
+                            if (hasPowerFailed)
+                                _station.PowerLoss();
+                            else
+                                _station.Stop(true);
+                        }
                         // Pending database tasks are stopped before the queue is closed and
                         // disposed, and after the station has stopped and can no longer queue new
                         // work.
