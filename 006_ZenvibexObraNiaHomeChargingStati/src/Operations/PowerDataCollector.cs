@@ -157,7 +157,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                         _dataPointBuffer.Add (newDataPoint);
                         // A point is stored only when a full group has built up. Readings still
                         // waiting in the buffer do not appear on the chart.
-                        if (_dataPointBuffer.Count() == _dataPointsToAverage)
+                        if (_dataPointBuffer.Count() >= _dataPointsToAverage)
                             {
                             double calculatedAverage_power = 0;
                             double calculatedAverage_ticks = 0;
