@@ -291,8 +291,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                 catch (Exception exc)
                 {
                     _log.ErrorException("", exc);
-                    MonitoringHelper.StoreEvent(EventType.SocketInit, chSpotSettingsArray[i].SocketCode, "Could not initialize socket", this._chargingSpots[0].ChargingStatus);
+                    MonitoringHelper.StoreEvent(EventType.SocketInit, chSpotSettingsArray[i].SocketCode, "Could not initialize socket",
+                        this._chargingSpots[0] != null ? (ChargingStatusEnum?)this._chargingSpots[0].ChargingStatus : null);
                     RestartDevice(true, "Could not initialize socket", false);
+                    return;
                 }
             }
             _modbusListener.PowerLossDetected += ModbusListener_PowerLossDetected;
