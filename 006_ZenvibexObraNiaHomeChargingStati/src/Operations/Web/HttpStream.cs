@@ -73,9 +73,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.Web
                 if (_readBufferCount > 0) bytes = ReadUntilCrLf();
                 
                 // all CR LF not yet read form stream
-                if (bytes == null)
+                while (bytes == null)
                 {
                     int freeBytes = _readBuffer.Length - _readBufferCount;
+                    if (freeBytes == 0) break;
                     // Appends after the bytes already held, so the read is limited to the space
                     // left.
                     int readBytes = _networkStream.Read(_readBuffer, _readBufferCount, freeBytes);
@@ -95,8 +96,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.Web
                 }
                 else
                 {
-                    // Only one network read is tried per call, so a line split over more packets
-                    // throws here instead of waiting for more data.
+                    // The buffer filled up without a CRLF, so the line is too long to be read.
                     throw new ApplicationException("Could not find CRLF");
                 }
             }
