@@ -246,10 +246,11 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.Web
                 // Modes not listed here pass null EAP parameters.
                 switch (mode)
                 {
-                    case AuthenticationMode.WPA:
                     case AuthenticationMode.WPAPSK:
-                    case AuthenticationMode.WPA2:
                     case AuthenticationMode.WPA2PSK:
+                        break;
+                    case AuthenticationMode.WPA:
+                    case AuthenticationMode.WPA2:
                         // enable 802.1x EAP-TLS for WPA connections
                         eapParameters = new EAPParameters()
                         {
