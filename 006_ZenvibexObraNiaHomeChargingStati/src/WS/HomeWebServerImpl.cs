@@ -99,7 +99,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
 
         public static string GetTheDefaultFileName(string sLocalDirectory)
         {
-            StreamReader objReader;
+            StreamReader objReader = null;
             string sLine = "";
 
             try
@@ -119,6 +119,11 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
             {
                 Utils.Info(_log, "An Exception Occurred : " + ex.ToString());
             }
+            finally
+            {
+                if (objReader != null)
+                    objReader.Close();
+            }
 
             if (File.Exists(sLocalDirectory + sLine))
                 return sLine;
@@ -130,7 +135,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
         {
             // See if we can match the mime type to that of the requested file,
             // if not, return a default mime type
-            StreamReader objReader;
+            StreamReader objReader = null;
             string sLine = "";
             string sLineExtension = "";
             string sLineMimeType = "";
@@ -167,6 +172,11 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
             catch (Exception ex)
             {
                 Utils.Info(_log, "An Exception Occurred : " + ex.ToString());
+            }
+            finally
+            {
+                if (objReader != null)
+                    objReader.Close();
             }
 
             if (sLineMimeType == sRequestedFileExtension)
@@ -761,10 +771,11 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                     else
                         Operations.TimeKeeper.Instance.Start();
 
-                    needsStationRestart = Utils.SetDaylightSavingsSetting(stopTimeKeeper, _log);
-
-                    if (needsStationRestart)
+                    if (Utils.SetDaylightSavingsSetting(stopTimeKeeper, _log))
+                    {
+                        needsStationRestart = true;
                         _log.Info("Station will reboot because setting for daylight savings has changed");
+                    }
                 }
 
 
@@ -2061,7 +2072,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
 
         public static int StartSoftwareAutoupdate(System.Collections.Generic.Dictionary<string, string> queryString, Operations.Station station, string sessionId)
         {
-            if (ChStatSettings.Current.InitialAuthorizationRequiredOnWebApp && sessionId == null)
+            if (sessionId == null)
             {
                 return ErrorCode_InvalidSession;
             }
