@@ -38,6 +38,9 @@ namespace Zenvibex.ObraNia.Tests
             Assert.Equal(new DateTime(2026, 3, 29, 2, 0, 0), TimeZoneRules.TimeOfDstChange(2026, rule, true));
             Assert.True(TimeZoneRules.DoesUTCTranslateToDaylightSavingsTime(new DateTime(2026, 7, 1, 12, 0, 0), rule));
             Assert.False(TimeZoneRules.DoesUTCTranslateToDaylightSavingsTime(new DateTime(2026, 12, 1, 12, 0, 0), rule));
+            // 00:30 UTC is 01:30 local, before the spring change; 01:30 UTC is after the autumn one.
+            Assert.False(TimeZoneRules.DoesUTCTranslateToDaylightSavingsTime(new DateTime(2026, 3, 29, 0, 30, 0), rule));
+            Assert.False(TimeZoneRules.DoesUTCTranslateToDaylightSavingsTime(new DateTime(2026, 10, 25, 1, 30, 0), rule));
         }
 
         [Fact]
