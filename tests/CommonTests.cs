@@ -10,12 +10,12 @@ namespace Zenvibex.ObraNia.Tests
 {
     public class CommonTests
     {
-        private static void UseFreshStationFolder()
+        private static void UseFreshStationFolder(string settings = "<ChStatSettings />")
         {
             string dir = Path.Combine(Path.GetTempPath(), "obrania-common-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "NANDFlash", "Zenvibex"));
             Environment.CurrentDirectory = dir;
-            File.WriteAllText(Const.StationSettingsPath, "<ChStatSettings />");
+            File.WriteAllText(Const.StationSettingsPath, settings);
             ChStatSettings.ReloadCurrent();
         }
 
@@ -57,6 +57,13 @@ namespace Zenvibex.ObraNia.Tests
             oneTime.ScheduleType = DsmScheduleTypeEnum.Cyclic;
             Assert.Equal(10, oneTime.GetPlannedAmper(start.AddMinutes(65)));
             Assert.Null(oneTime.ScheduleEnd);
+
+            // A one-time schedule still running stays when a later one that has already ended is added.
+            UseFreshStationFolder("<ChStatSettings><ChargingSpots><ChSpotSettings><SocketCode>DSM</SocketCode></ChSpotSettings></ChargingSpots></ChStatSettings>");
+            DateTime now = DateTime.Now;
+            DsmScheduleManager.Add(new[] { new DsmSchedule { Id = 1, ChSocCode = "DSM", ScheduleType = DsmScheduleTypeEnum.OneTime, ScheduleStart = now.AddHours(-1), TimeSlotLength = 60, Amperes = new[] { 6, 10, 16 } } });
+            DsmScheduleManager.Add(new[] { new DsmSchedule { Id = 2, ChSocCode = "DSM", ScheduleType = DsmScheduleTypeEnum.OneTime, ScheduleStart = now.AddMinutes(-30), TimeSlotLength = 15, Amperes = new[] { 8 } } });
+            Assert.Equal(1, DsmScheduleManager.GetManager("DSM").GetActiveSchedule(DateTime.Now).Id);
         }
 
         [Fact]
