@@ -357,6 +357,17 @@ namespace Zenvibex.ObraNia.Tests
             Assert.StartsWith("HTTP/1.1 404", Http("GET /..\\..\\ChargingStationSettings.xml HTTP/1.1", out body));
             Assert.StartsWith("HTTP/1.1 404", Http("GET /nosuchaction.parseme HTTP/1.1", out body));
 
+            // A request line that arrives in two packets is read whole.
+            using (var client = new TcpClient("127.0.0.1", _port))
+            {
+                NetworkStream stream = client.GetStream();
+                byte[] first = Latin1.GetBytes("GET / HT"), rest = Latin1.GetBytes("TP/1.1\r\n\r\n");
+                stream.Write(first, 0, first.Length);
+                Thread.Sleep(300);
+                stream.Write(rest, 0, rest.Length);
+                Assert.StartsWith("HTTP/1.1 200", new StreamReader(stream, Latin1).ReadLine());
+            }
+
             Http("GET /dologin.parseme?pwd=admin&callback=jQuery1_2.$ok HTTP/1.1", out body);
             Assert.StartsWith("jQuery1_2.$ok({\"ErrorCode\":0,", body);
             Http("GET /dologin.parseme?pwd=admin&callback=alert(1)// HTTP/1.1", out body);
