@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
@@ -70,6 +71,10 @@ namespace Zenvibex.ObraNia.Tests
                 Assert.Empty(EventQueue.LoadEventsFromFile());
                 Assert.Equal(new[] { Const.SoftwareVersion, KnownCard }, server.Received.Where(r => r.Action == "Event").Select(r => r["EventValue"]));
                 Assert.Equal(((int)EventType.CardSwipedOnStation).ToString(), server.Received.Last()["EventType"]);
+                // OCPP and OneWay send the event's time as an ISO 8601 UTC string.
+                DateTime sent = DateTime.Parse(server.Received.Last()["TStamp"], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+                if (protocol != P.Zenvibex1_0)
+                    Assert.True(sent.Kind == DateTimeKind.Utc && (sent - TimeZoneRules.NowUTC()).Duration() < TimeSpan.FromMinutes(1), "event time " + sent);
 
                 // The station's clock keeps local time: the back office's time reaches it as local
                 // time (OneWay's goes through the station's own zone rules instead).
