@@ -488,8 +488,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                     _chargingSpot.UserSession.ContinueExistingCharging = true;
                     PowerDataCollector.Instance.ClearGraphData();
 
-                    bool isConnectedToServer;
-                    _chargingSpot.UserSession.MaxCableCurrent = _chargingSpot.ReadMaxCableCurrent("StartCharging", out isConnectedToServer);
+                    bool stopWorkflow;
+                    _chargingSpot.UserSession.MaxCableCurrent = _chargingSpot.ReadMaxCableCurrent("StartCharging", out stopWorkflow);
                     _log.Debug("MaxCableCurrent = " + _chargingSpot.UserSession.MaxCableCurrent);
 
                     if (_emergencyAbort)
@@ -560,11 +560,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                     }
 
                     float? currentMeterValue;
-                    _chargingSpot.ReadCurrentMeterValue("StartCharging", out currentMeterValue, out isConnectedToServer);
+                    _chargingSpot.ReadCurrentMeterValue("StartCharging", out currentMeterValue, out stopWorkflow);
 
 
-                    //NMCEM-770
-                    if (isConnectedToServer)
+                    if (stopWorkflow)
                     {
                         var reason = "Stopping StartCharging because we couldn't read meter value.";
                         _chargingSpot.Contactor.TurnOff(SocketLocking.Unlock, reason);
@@ -575,7 +574,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                     }
 
                     // currentMeterValue is nullable and read with .Value, so a null reading with
-                    // isConnectedToServer false throws here and ends in the outer catch, which
+                    // stopWorkflow false throws here and ends in the outer catch, which
                     // turns the contactor off and records an UnknownError event.
                     if (!_chargingSpot.UserSession.IsResumedAfterRestart)
                         _chargingSpot.UserSession.StartMeterValue = currentMeterValue.Value;
@@ -601,7 +600,6 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                     _chargingSpot.AcquireChargingId(currentMeterValue, resumeCharging, out serverError, out eventType2, out eventDesc);
 
 
-                    //NMCEM-770
                     if (serverError)
                     {
                         _chargingSpot.Contactor.TurnOff(SocketLocking.Unlock, eventDesc);
