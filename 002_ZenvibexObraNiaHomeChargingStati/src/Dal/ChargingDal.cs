@@ -168,7 +168,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                     string sql = "select tarifftypeid, cost, energyactive from consumedenergy where chargingid = " + chargingId.ToString();
 
                     int countAll = 0;
-                    int countLt = 0;
+                    int countHt = 0;
 
                     float sumCost = 0f;
                     float sumEnergyActive = 0f;
@@ -185,8 +185,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                                 {
                                     int tariffId = 0;
                                     tariffId = reader.GetInt16(0);
-                                    if (tariffId == 3)
-                                        countLt++;
+                                    if (tariffId == Const.HighTariffId)
+                                        countHt++;
                                 }
 
                                 if (!reader.IsDBNull(1))
@@ -206,7 +206,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
 
                     float percentLt = 0f;
                     if (countAll > 0)
-                        percentLt = ((float)(countAll - countLt)) / ((float)countAll);
+                        percentLt = ((float)(countAll - countHt)) / ((float)countAll);
 
                     sql = "update charging set ChargedAmount = ?, ChargingCosts = ?, PercentInLowTariff = ? where ChargingId = " + chargingId.ToString();
                     using (DbCommand cmdUpdate = dbAccess.GetCommand(sql))
@@ -643,7 +643,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
         }
 
         /// <summary>
-        /// Computes the percentage of energy consumed in the low tariff compared to all consumed energy
+        /// Computes the percentage of energy consumed in the high tariff compared to all consumed energy
         /// </summary>
         /// <returns>The %</returns>
         internal static int GetPercentOfHighTariffCharging(DbAccess dbAccess)
@@ -665,8 +665,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                     WHERE TstampLocal >= ?
                     GROUP BY TariffTypeId";
 
-                double summedHighTariff = 0d;
                 double summedLowTariff = 0d;
+                double summedHighTariff = 0d;
 
                 using (DbCommand cmd = dbAccess.GetCommand(sql))
                 {
@@ -693,18 +693,18 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                                     _log.ErrorException("Could not convert tariff to Int32", e);
                                 }
 
-                                if (tariffTypeId == 2)
-                                    summedHighTariff += dr.GetDouble(1);
-                                else if (tariffTypeId == 3)
+                                if (tariffTypeId == Const.LowTariffId)
                                     summedLowTariff += dr.GetDouble(1);
+                                else if (tariffTypeId == Const.HighTariffId)
+                                    summedHighTariff += dr.GetDouble(1);
                             }
                         }
                     }
                 }
 
-                if (summedLowTariff + summedHighTariff > 0)
+                if (summedHighTariff + summedLowTariff > 0)
                 {
-                    result = (int)Math.Round(100 * summedLowTariff / (summedLowTariff + summedHighTariff));
+                    result = (int)Math.Round(100 * summedHighTariff / (summedHighTariff + summedLowTariff));
                 }
             }
             catch (Exception e)
@@ -1143,7 +1143,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                                 }
 
                                 if (useMultipleTariffs)
-                                    if (tarTypeId == 2)
+                                    if (tarTypeId == Const.LowTariffId)
                                         ((ChargingGraphMTRow)graphResult[monthIndex - 1]).LT = val;
                                     else
                                         ((ChargingGraphMTRow)graphResult[monthIndex - 1]).HT = val;

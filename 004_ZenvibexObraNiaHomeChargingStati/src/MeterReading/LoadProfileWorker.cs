@@ -121,7 +121,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.MeterReading
 
             float costPerKwh = 0;
             TariffDetails tariff;
-            if (tariffTypeId == 2) tariff = ChStatSettings.Current.LowTariff;
+            if (tariffTypeId == Const.LowTariffId) tariff = ChStatSettings.Current.LowTariff;
             else tariff = ChStatSettings.Current.HighTariff;
 
             // Example: 2.5 with an energy price of 0.20 and a distribution charge of 0.05 gives
@@ -155,7 +155,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.MeterReading
                             }
                         }
                     }
-                    if (localTimeIsWeekendDay) return 2; //Low tariff
+                    if (localTimeIsWeekendDay) return Const.LowTariffId;
                     
                     DateTime date = localTime.Date;
                     DateTime highTariffStart = date.Add(Const.HighTariffStart);
@@ -163,18 +163,18 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.MeterReading
                     // The start time is inclusive and the end time exclusive. The window is built
                     // on the local date, so a window running past midnight does not wrap into the
                     // early hours of the next day.
-                    if (localTime < highTariffStart || localTime >= highTariffEnd) return 2; //Low tariff
-                    return 3; //High tariff
+                    if (localTime < highTariffStart || localTime >= highTariffEnd) return Const.LowTariffId;
+                    return Const.HighTariffId;
                     
                 }
-                else return 2; //Low tariff
+                else return Const.LowTariffId;
             }
             catch (Exception ex)
             {
                 // Any settings error falls through to low tariff instead of stopping the worker.
                 _log.ErrorException("", ex);
             }
-            return 2; //Low tariff
+            return Const.LowTariffId;
         }
         
         /// <summary>
