@@ -255,12 +255,12 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                     p.Value = user.Name;
                     dbCommand.Parameters.Add(p);
 
-                    var paramN = (int)user.IdentificationType;
+                    var identificationType = (int)user.IdentificationType;
                     p = dbCommand.CreateParameter();
                     // IdentificationType and Status are both sent as Int16.
                     p.DbType = System.Data.DbType.Int16;
                     p.Direction = System.Data.ParameterDirection.Input;                    
-                    p.Value = paramN;
+                    p.Value = identificationType;
                     dbCommand.Parameters.Add(p);
 
                     p = dbCommand.CreateParameter();

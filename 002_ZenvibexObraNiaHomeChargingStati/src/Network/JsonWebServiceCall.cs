@@ -51,9 +51,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Network
             }
             // The response object itself is never disposed here; only its stream is closed by the
             // reader.
-            var read = (HttpWebResponse)httpRequest.GetResponse();
+            var response = (HttpWebResponse)httpRequest.GetResponse();
             string responseString;
-            using (StreamReader reader = new StreamReader(read.GetResponseStream(), Encoding.UTF8))
+            using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
             {
                 responseString = reader.ReadToEnd();
             }
