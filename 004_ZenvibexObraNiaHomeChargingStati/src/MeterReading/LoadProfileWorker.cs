@@ -119,15 +119,15 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.MeterReading
         {
             if (energyActive == null) return 0;
 
-            float costPerKwh = 0;
+            float cost = 0;
             TariffDetails tariff;
             if (tariffTypeId == Const.LowTariffId) tariff = ChStatSettings.Current.LowTariff;
             else tariff = ChStatSettings.Current.HighTariff;
 
             // Example: 2.5 with an energy price of 0.20 and a distribution charge of 0.05 gives
             // 2.5 × 0.25 = 0.625.
-            costPerKwh = ((float)energyActive) * (tariff.EnergyPrice + tariff.DistributionCharge);
-            return costPerKwh;
+            cost = ((float)energyActive) * (tariff.EnergyPrice + tariff.DistributionCharge);
+            return cost;
         }
 
         /// <summary>

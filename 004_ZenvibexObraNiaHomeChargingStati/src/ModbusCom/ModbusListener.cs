@@ -1070,8 +1070,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
                                         // socket is stopped after more than 8 s above 120 % or
                                         // more than 98 s above 110 %.
                                         float ratio = (float)meterData.LastCurrent / (float)maxCurrent;
-                                        string stopLock = "";
-                                        string stopMsg = "Current was more than {0} percent over the allowed maximum ({1}) for {2:0}s. Will stop charging.";
+                                        string stopReason = "";
+                                        string stopReasonFormat = "Current was more than {0} percent over the allowed maximum ({1}) for {2:0}s. Will stop charging.";
                                         bool needsStop = false;
 
                                         // Above 120 % is also above 110 %, so both timers run
@@ -1083,7 +1083,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
                                             {
                                                 if (meterData.CurrentOver120PercentSince.ElapsedMilliseconds > MaximumTimeOver120Percent)
                                                 {
-                                                    stopLock = string.Format(stopMsg, "120", maxCurrent.ToString(),
+                                                    stopReason = string.Format(stopReasonFormat, "120", maxCurrent.ToString(),
                                                         meterData.CurrentOver120PercentSince.Elapsed.TotalSeconds.ToString());
                                                     needsStop = true;
                                                 }
@@ -1110,7 +1110,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
                                             {
                                                 if (meterData.CurrentOver110PercentSince.ElapsedMilliseconds > MaximumTimeOver110Percent)
                                                 {
-                                                    stopLock = string.Format(stopMsg, "110", maxCurrent.ToString(),
+                                                    stopReason = string.Format(stopReasonFormat, "110", maxCurrent.ToString(),
                                                         meterData.CurrentOver110PercentSince.Elapsed.TotalSeconds.ToString());
                                                     needsStop = true;
                                                 }
@@ -1132,7 +1132,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
 
                                         if (needsStop)
                                         {
-                                            _log.Warn(stopLock);
+                                            _log.Warn(stopReason);
                                             // Setting the limit to 0 makes the next ticks take the
                                             // maxCurrent < 1 branch. That skips all current
                                             // checking for the socket until
@@ -1149,7 +1149,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
                                                 return;
                                             }
 
-                                            ThreadPool.QueueUserWorkItem(meterData.OnCurrentTooHighMethod, stopLock);                                            
+                                            ThreadPool.QueueUserWorkItem(meterData.OnCurrentTooHighMethod, stopReason);                                            
                                         }
                                     }
 								}
@@ -1602,14 +1602,14 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.ModbusCom
                         {
                             // Byte offset for the one-phase socket: phase 1 gives 0, phase 2 gives
                             // 2, phase 3 gives 4. Values outside that range fall back to phase 1.
-                            int orderReg = (_meterMgrList[0].PhaseForOnePhaseSocket - 1) * 2;
-                            if (orderReg < 0 || orderReg + LoadGuardCurrentIdx >= IORegisters.Length)
+                            int phaseByteOffset = (_meterMgrList[0].PhaseForOnePhaseSocket - 1) * 2;
+                            if (phaseByteOffset < 0 || phaseByteOffset + LoadGuardCurrentIdx >= IORegisters.Length)
                             {
-                                orderReg = 0;
+                                phaseByteOffset = 0;
                                 _log.Warn("_meterMgrList[0].PhaseForOnePhaseSocket is invalid: " + _meterMgrList[0].PhaseForOnePhaseSocket);
                             }
 
-                            short current = BitConverter.ToInt16(IORegisters, LoadGuardCurrentIdx + orderReg);
+                            short current = BitConverter.ToInt16(IORegisters, LoadGuardCurrentIdx + phaseByteOffset);
                             // The register holds hundredths of an ampere, so 1234 becomes 12.34 A.
                             actualCurrentConsumptionAmps = current / 100.0f;
                         }

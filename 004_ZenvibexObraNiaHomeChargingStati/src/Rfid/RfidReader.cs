@@ -608,7 +608,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.Rfid
         {
             byte[] iso15693AuthAndRead = { 0xFF, 0x00, 0x03, 0x85, 0x01, 0x10, 0x99 };
             byte[] response;
-            byte[] data4bytes = new byte[19];
+            byte[] cardNumberBytes = new byte[19];
             bool ok = true;
 
             try
@@ -628,7 +628,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.Rfid
                         ok = false;
                     else
                     {
-                        Array.Copy(response1, 5, data4bytes, 0, 16);
+                        Array.Copy(response1, 5, cardNumberBytes, 0, 16);
                         // bere od naslova 14 dalje da se izgiba prehodu na nov key za prenosljivost
                         byte[] iso15693AuthAndRead3 = { 0xFF, 0x00, 0x03, 0x85, 0x02, 0x10, 0x9a };
                         byte[] response2 = SendMessage(iso15693AuthAndRead3, 6, true);
@@ -641,7 +641,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.Rfid
                             if (response3 == null)
                                 ok = false;
                             else
-                                Array.Copy(response3, 5, data4bytes, 16, 3);
+                                Array.Copy(response3, 5, cardNumberBytes, 16, 3);
                         }
                     }
                 }
@@ -656,7 +656,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.Rfid
             {
                 _petrolReadingTime.Stop();
                 Console.WriteLine("Reading time: " + _petrolReadingTime.ElapsedMilliseconds);
-                string stringId = System.Text.Encoding.ASCII.GetString(data4bytes, 0, data4bytes.Length);
+                string stringId = System.Text.Encoding.ASCII.GetString(cardNumberBytes, 0, cardNumberBytes.Length);
                 return stringId;
             }
             else
