@@ -335,8 +335,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Installer
                             {
                                 // An unparsable value is only logged, leaving the setting
                                 // unchanged; control then breaks out of the switch and returns false.
-                                CertificateCheckEnum ccErn = (CertificateCheckEnum)Enum.Parse(typeof(CertificateCheckEnum), value, true);
-                                sett.MonitoringWSCertificateCheck = ccErn;
+                                CertificateCheckEnum certificateCheck = (CertificateCheckEnum)Enum.Parse(typeof(CertificateCheckEnum), value, true);
+                                sett.MonitoringWSCertificateCheck = certificateCheck;
                                 return true;
                             }
                             catch (Exception)
