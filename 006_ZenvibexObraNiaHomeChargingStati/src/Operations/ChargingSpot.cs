@@ -2867,8 +2867,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
             // Headroom is the load-guard target minus the present house consumption. The cast
             // truncates toward zero, so 25 − 12.7 = 12.3 gives 12. If consumption exceeds the
             // target, the result is negative and the caller then floors it.
-            float totalHouseConsumption = _modbusListener.LoadGuard.MaxTargetCurrent - _modbusListener.LoadGuard.CurrentConsumptionAmps;
-            short maxCurrentSpotOptionLoadGuard = (short)(totalHouseConsumption);
+            float headroom = _modbusListener.LoadGuard.MaxTargetCurrent - _modbusListener.LoadGuard.CurrentConsumptionAmps;
+            short maxCurrentSpotOptionLoadGuard = (short)(headroom);
             return maxCurrentSpotOptionLoadGuard;
         }
 

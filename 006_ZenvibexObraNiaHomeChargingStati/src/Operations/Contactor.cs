@@ -351,10 +351,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                     bool presetSingleRegisterResult = _modbus.PresetSingleRegister(_slaveAddress, _setterRegister, registerValue);
 
                     if (presetSingleRegisterResult) {
-                        FeedbackStateEnum previousFeedbackState;
+                        FeedbackStateEnum feedbackState;
                         // Reads feedback first; if it already shows the target state the wait is
                         // skipped, because no change may ever be signalled.
-                        bool resultCheckFeedbackState = CheckFeedbackState("ChangeContactorState", out previousFeedbackState);
+                        bool resultCheckFeedbackState = CheckFeedbackState("ChangeContactorState", out feedbackState);
                         bool doWait = true;
                         if (resultCheckFeedbackState) {
                             if (shouldContactorTurnOn && State.FeedbackState == FeedbackStateEnum.B1)  {

@@ -172,9 +172,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                     return;
                 }
 
-                TimeSpan now = _startOfActiveAuthentication.Elapsed;
-                now = now.Add(new TimeSpan(0, 0, 10));
-                if (now < AuthenticationExpiredTime)
+                TimeSpan elapsed = _startOfActiveAuthentication.Elapsed;
+                elapsed = elapsed.Add(new TimeSpan(0, 0, 10));
+                if (elapsed < AuthenticationExpiredTime)
                 {
                     _authenticationTimer.Change((int)AuthenticationExpiredTime.TotalMilliseconds, -1);
                 }

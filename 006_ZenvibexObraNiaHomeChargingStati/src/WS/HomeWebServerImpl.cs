@@ -1257,11 +1257,11 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
             }
             else
             {
-                string queryHash = queryString["pwd"];
+                string password = queryString["pwd"];
 
-                bool hashOk = OtherSettings.Current.CheckPassword(queryHash);
+                bool passwordOk = OtherSettings.Current.CheckPassword(password);
 
-                if (hashOk)
+                if (passwordOk)
                 {
                     sd.SessionId = _sessionManager.GetNewSessionId();
                     sd.ErrorCode = 0;
@@ -1680,17 +1680,17 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                         }
                         else
                         {
-                            int[] date_hhmmss = new int[3];
-                            int[] time_mmss = new int[3];
+                            int[] dateParts = new int[3];
+                            int[] timeParts = new int[3];
                             try
                             {
                                 for (int i = 0; i < 3; i++)
                                 {
-                                    date_hhmmss[i] = Convert.ToInt32(dateTokens[i]);
+                                    dateParts[i] = Convert.ToInt32(dateTokens[i]);
                                 }
                                 for (int i = 0; i < 3; i++)
                                 {
-                                    time_mmss[i] = Convert.ToInt32(timeTokens[i]);
+                                    timeParts[i] = Convert.ToInt32(timeTokens[i]);
                                 }
                             }
                             catch (Exception ex)
@@ -1703,12 +1703,12 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                             {
                                 try
                                 {
-                                    DateTime newDateTime = new DateTime(date_hhmmss[2],
-                                                                        date_hhmmss[1],
-                                                                        date_hhmmss[0],
-                                                                        time_mmss[0],
-                                                                        time_mmss[1],
-                                                                        time_mmss[2]);
+                                    DateTime newDateTime = new DateTime(dateParts[2],
+                                                                        dateParts[1],
+                                                                        dateParts[0],
+                                                                        timeParts[0],
+                                                                        timeParts[1],
+                                                                        timeParts[2]);
 
                                     Utils.SetTime(_log, newDateTime, TimeZoneRules.IsDaylightSavingsTime(newDateTime));
                                 }
@@ -2154,9 +2154,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                 {
                     try
                     {
-                        string newPwdHash = queryString["pwd"];
+                        string newPassword = queryString["pwd"];
 
-                        OtherSettings.Current.SetNewPassword(newPwdHash);
+                        OtherSettings.Current.SetNewPassword(newPassword);
 
                         retVal = 0;
                     }

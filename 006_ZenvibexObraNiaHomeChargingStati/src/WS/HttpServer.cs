@@ -315,7 +315,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
         {
             //receive the whole request header into a buffer
             Dictionary<String, String> requestHeader = new Dictionary<string, string>();
-            HttpStream line = new HttpStream(_networkStream);
+            HttpStream httpStream = new HttpStream(_networkStream);
             Encoding headerEncoding = System.Text.Encoding.ASCII;
             List<String> requestHeaderList = new List<string>();
             string responseBody = "";
@@ -323,7 +323,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
 
             do
             {
-                lineString = line.ReadLine(headerEncoding);
+                lineString = httpStream.ReadLine(headerEncoding);
                 NetworkActivityStopwatch.Reset();
                 NetworkActivityStopwatch.Start();
                 if (lineString != "")
@@ -348,7 +348,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
             }
             bool isBadRequest;
 
-            string content = ReadContent(requestHeader, line, headerEncoding, out isBadRequest);
+            string content = ReadContent(requestHeader, httpStream, headerEncoding, out isBadRequest);
 
             if (isBadRequest)
                 return BadRequest();
@@ -605,7 +605,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
 
             //parse the received request header
             Dictionary<String, String> requestHeader = new Dictionary<string, string>();
-            HttpStream line = new HttpStream(_networkStream);
+            HttpStream httpStream = new HttpStream(_networkStream);
             Encoding headerEncoding = System.Text.Encoding.ASCII;
             try
             {
@@ -614,7 +614,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                 string lineString = "";
                 do
                 {
-                    lineString = line.ReadLine(headerEncoding);
+                    lineString = httpStream.ReadLine(headerEncoding);
                     NetworkActivityStopwatch.Reset();
                     NetworkActivityStopwatch.Start();
                     if (lineString != "")
@@ -838,7 +838,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                                 }
                             }
 
-                            bool receiveSoftwareResult = HomeWebServerImpl.ReceiveSoftware(line, headerEncoding, contentTypeStr, contentLength, _networkStream, Station.Instance);
+                            bool receiveSoftwareResult = HomeWebServerImpl.ReceiveSoftware(httpStream, headerEncoding, contentTypeStr, contentLength, _networkStream, Station.Instance);
                             getFileResult = HomeWebServerImpl.GetFile(requestedFile, action, modifiedSince, out contentType, out content, out fileModificationTime);
 
                             if (getFileResult == HomeWebServerImpl.GetFileResult.ReturningFile)

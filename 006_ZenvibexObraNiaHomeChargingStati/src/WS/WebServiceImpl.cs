@@ -309,10 +309,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
         private static string BuildXmlResponse(string soapAction, string data)
         {
             string soapResponseMessageStart = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><soap:Body>";
-            string soapExceptionMessage = "<{0}Response xmlns=\"{1}\"><{0}Result>{2}</{0}Result></{0}Response>";
+            string soapResultFormat = "<{0}Response xmlns=\"{1}\"><{0}Result>{2}</{0}Result></{0}Response>";
             string soapResponseMessageEnd = "</soap:Body></soap:Envelope>";
 
-            string responseMessage = soapResponseMessageStart + string.Format(soapExceptionMessage, soapAction, wsNamespace, data) + soapResponseMessageEnd;
+            string responseMessage = soapResponseMessageStart + string.Format(soapResultFormat, soapAction, wsNamespace, data) + soapResponseMessageEnd;
             return responseMessage;
         }
 

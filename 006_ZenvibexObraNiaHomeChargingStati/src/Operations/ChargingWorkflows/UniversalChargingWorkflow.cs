@@ -119,7 +119,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
                             _chargingSpot.Socket.SocketCode, _chargingSpot.UserSession.UserId, _chargingSpot.UserSession.IsTemporaryUserId);
                     }
 
-                    var chargingTurnedOff = false;
+                    var stopWorkflow = false;
 
                     if (_emergencyAbort)
                     {
@@ -139,9 +139,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations.ChargingWorkflows
 
                     //this can possibly turn off charging
                     //we need to calculate it here to prevent delays when IC Meter is reading
-                    _chargingSpot.CalcAndSetMaxCurrent(out chargingTurnedOff); 
+                    _chargingSpot.CalcAndSetMaxCurrent(out stopWorkflow); 
 
-                    if (chargingTurnedOff)
+                    if (stopWorkflow)
                     {
                         emergencyAbortingThatDidNotShowFullScreenMessage = true;
                         return false;
