@@ -165,7 +165,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
           // Custom characters for the default language must be loaded before Begin sets up the
           // 20x4 layout.
           _lcd.DefineLocalCharacters(defaultLanguage.CharacterMaps, defaultLanguage.CultureName, true, _log);
-          _lcd.Begin(20, 4);
+          _lcd.Begin(Const.LcdColumns, Const.LcdLines);
           // Starts the once a minute reinitialization only after the display exists, because
           // ReinitializeLcdDisplay uses _lcd directly.
           _reinitializationTimer.Change(_reinitializationTimerInterval, _reinitializationTimerInterval);
@@ -193,7 +193,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
     {
       lock (_lockInitialization)
       {
-        _lcd.Begin(20, 4);
+        _lcd.Begin(Const.LcdColumns, Const.LcdLines);
 
         //first clear and then write to again initialize the display correctly, otherwise it writes over the smaller text
         Write(_lastWrittenText);

@@ -2925,7 +2925,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                 debugInfo.Append("\r\n LoadGuard disabled");
                 // With load guard disabled, 64 matches the hard ceiling used below, so this term
                 // never decides the minimum.
-                maxCurrentSpotOptionLoadGuard = 64;
+                maxCurrentSpotOptionLoadGuard = Const.HardcodedMaxCurrent;
             }
 
             List<MaximumCurrentSettings> powerManagementSettings = GetAllPowerManagementTargets();
@@ -2948,7 +2948,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
             // maximum, the cable rating, the load-guard headroom and the lowest plan current. For
             // example, with cable 32, station 16, load guard 20 and plans 10 and 13, the result is
             // 10. UserSession.MaxCableCurrent.Value throws if the cable rating was never stored.
-            ushort chosenMaxCurrent = (ushort)Min(64, this.MaxChSpotCurrent,
+            ushort chosenMaxCurrent = (ushort)Min(Const.HardcodedMaxCurrent, this.MaxChSpotCurrent,
                 this.UserSession.MaxCableCurrent.Value, maxCurrentSpotOptionLoadGuard, maxCurrentSpotOption1);
             // This overwrites MaxCurrent on the highest-priority plan object. The returned
             // settings therefore carry that plan's type, schedule and TimeTillNextCheck, but the

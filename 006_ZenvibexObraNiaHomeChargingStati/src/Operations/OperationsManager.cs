@@ -102,7 +102,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                     // monitoring-centre server and the browser servers therefore never share a
                     // session manager.
                     TcpIpServer webServicetcp = new TcpIpServer(_sessionManager, true, false, _wifiWatchdog);
-                    webServicetcp.Start(8001);
+                    webServicetcp.Start(Const.WebServicePort);
                     _tcpServers.Add(webServicetcp);
                     #endregion
                 }
@@ -152,7 +152,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                 TcpIpServer webServertcp = new TcpIpServer(_sessionManager, false, false, _wifiWatchdog);
                 // Listens on 8002, the same port as the Wi-Fi browser server; the two are told
                 // apart by the Wi-Fi flag passed to TcpIpServer.
-                webServertcp.Start(8002);
+                webServertcp.Start(Const.WebServerPort);
                 _tcpServers.Add(webServertcp);
                 #endregion
 
@@ -172,7 +172,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
             if (wifi.IsInitialized)
             {
                 TcpIpServer server = new TcpIpServer(_sessionManager, false, true, wifiWatchdog);
-                server.Start(8002);
+                server.Start(Const.WebServerPort);
                 _tcpServers.Add(server);
 
                 return server;

@@ -1228,7 +1228,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                     for (int i = 0; i < chargingSchedule.Length; i++)
                     {
                         if (chargingSchedule[i] >= minChargingCurrent)
-                            retVal += Utils.AmpersToKWh(chargingSchedule[i], 230, isThreePhase);
+                            retVal += Utils.AmpersToKWh(chargingSchedule[i], Const.GridVoltage, isThreePhase);
                     }
                 }
 

@@ -230,7 +230,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                     int numberOfPhases = ChStatSettings.Current.IsChargingPowerThreePhase ? 3 : 1;
                     for (int j = 0; j < dsmSchedule.Power.Length; j++)
                     {
-                        tmpdsmSchedule.Amperes[j] = (int)((dsmSchedule.Power[j] * 1000f) / (230 * numberOfPhases));
+                        tmpdsmSchedule.Amperes[j] = (int)((dsmSchedule.Power[j] * 1000f) / (Const.GridVoltage * numberOfPhases));
                     }
                     dsmSchedules[i] = tmpdsmSchedule;
                 }
