@@ -346,12 +346,10 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Installer
                             break;
                         }
                     case "OtherSettings.CertPublicKey":
-                        var saveRes = MonitoringHelper.SetTrustedServerPublicKey(value, false);
-                        return saveRes;
+                        return MonitoringHelper.SetTrustedServerPublicKey(value, false);
 
                     case "OtherSettings.RemoveAllKeys":
-                        var resRemAll = MonitoringHelper.RemoveTrustedServerPublicKeys();
-                        return resRemAll;
+                        return MonitoringHelper.RemoveTrustedServerPublicKeys();
                     case "AuthenticationMethodVersion":
                         sett.AuthenticationMethodVersion = value;
                         return true;

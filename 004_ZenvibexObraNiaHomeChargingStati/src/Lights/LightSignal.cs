@@ -195,7 +195,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.Lights
         {
             // Register layout: intensity in bits 8 to 15, mode in bits 4 and 5. Example: intensity
             // 100 with red gives 100*256+16+32 = 25648.
-            int intensityBitsShift = (int)(_intensity << 8);
+            int intensityBitsShift = _intensity << 8;
 
             if (_circleBit0) intensityBitsShift |= 16;
             if (_circleBit1) intensityBitsShift |= 32;

@@ -658,8 +658,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
             DateTime now = DateTime.Now;
             // Milliseconds until the next full hour. At 10:15:30 this is (3600 − 930) × 1000 =
             // 2,670,000. At exactly hh:00:00 it returns a full 3,600,000.
-            int i = (3600 - (now.Minute * 60 + now.Second)) * 1000;
-            return i;
+            return (3600 - (now.Minute * 60 + now.Second)) * 1000;
         }
 
         private void EndInitialCharging(object state)

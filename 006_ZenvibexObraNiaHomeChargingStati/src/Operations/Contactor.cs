@@ -375,7 +375,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                             stopWatch.Start();
                             // Return value ignored: timeout and signalled feedback continue the
                             // same way, and callers read State afterwards.
-                            _resetEvent.WaitOne((int)waitingMs, false);
+                            _resetEvent.WaitOne(waitingMs, false);
                             stopWatch.Stop();
                             _log.Debug("ChangeContactorState finished waiting for feedback to change (actual waiting time: {0} ms)", stopWatch.ElapsedMilliseconds);
                         }

@@ -1341,8 +1341,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
                                         {
                                             _log.Error("DbTaskSaveChargingSchedule timed out.");
                                             res.ErrorCode = 8;
-                                            string allJson2 = JsonConvert.SerializeObject(res);
-                                            return allJson2;
+                                            return JsonConvert.SerializeObject(res);
                                         }
                                         else
                                             retVal = task.Result;

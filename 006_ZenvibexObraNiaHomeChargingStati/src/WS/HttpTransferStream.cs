@@ -85,7 +85,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.WS
             // send chunk size:
             string hex = count.ToString("X") + "\r\n";
             _log.Debug("SizeLine: " + hex);
-            byte[] hexbytes = Encoding.UTF8.GetBytes(hex.ToString());
+            byte[] hexbytes = Encoding.UTF8.GetBytes(hex);
             _networkStream.Write(hexbytes, 0, hexbytes.Length);
 
             _networkStream.Write(buffer, offset, count);
