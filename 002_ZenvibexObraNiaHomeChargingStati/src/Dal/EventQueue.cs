@@ -76,9 +76,6 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common.Dal
                     {
                         if (s == "")     // this marks event end
                         {
-                            string sss = "null";
-                            if (cse.SocketStatus != null) 
-                                sss = ((ChargingStatusEnum)cse.SocketStatus).ToString();
                             if (eventValue.Length >= Environment.NewLine.Length) eventValue.Replace(Environment.NewLine, "", 0, Environment.NewLine.Length);
                             if (eventValue.Length >= Environment.NewLine.Length) eventValue.Replace(Environment.NewLine, "", eventValue.Length - Environment.NewLine.Length, Environment.NewLine.Length);
                             cse.EventValue = eventValue.ToString();
