@@ -165,7 +165,7 @@ namespace Zenvibex.ObraNia.Tests
             File.WriteAllText(Zen + "OtherSettings.xml", "<OtherSettings><TrustedServerPublicKeys><string>OLDKEY</string></TrustedServerPublicKeys></OtherSettings>");
             QueuePackage(false,
                 "EthernetAdapter.DNS=10.0.0.53",
-                "MonitoringWSAddress=http://127.0.0.1:8/new",
+                "MonitoringWSAddress=http://127.0.0.1:8/new?site=2",
                 "MonitoringWSCertificateCheck=MatchServerPublicKey",
                 "OtherSettings.RemoveAllKeys=1",
                 "OtherSettings.CertPublicKey=NEWKEY",
@@ -181,7 +181,7 @@ namespace Zenvibex.ObraNia.Tests
             ChStatSettings.ReloadCurrent();
             ChStatSettings settings = ChStatSettings.Current;
             Assert.Equal("10.0.0.53", settings.EthernetAdapter.DNS);
-            Assert.Equal("http://127.0.0.1:8/new", settings.MonitoringWSAddress);
+            Assert.Equal("http://127.0.0.1:8/new?site=2", settings.MonitoringWSAddress);
             Assert.Equal(CertificateCheckEnum.MatchServerPublicKey, settings.MonitoringWSCertificateCheck);
             Assert.Equal("2", settings.AuthenticationMethodVersion);
             Assert.True(settings.PowerManagement.ServiceProvider.Enabled);

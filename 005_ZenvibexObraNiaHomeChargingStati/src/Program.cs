@@ -279,9 +279,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Installer
                 using (StreamReader sr = File.OpenText(updatedSettingsFile))
                 {
                     string line = null;
-                    // Each line has the form name=value. A line without '=' is skipped. Split also
-                    // cuts at any later '=', so only the text before the second '=' is used as the
-                    // value.
+                    // Each line has the form name=value. A line without '=' is skipped. Only the
+                    // first '=' splits, so the value keeps any later '='.
                     while ((line = sr.ReadLine()) != null)
                     {
                         if (line == "")
@@ -289,7 +288,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Installer
                             _log.Warn("Skipping empty line");
                             continue;
                         }
-                        string[] nameValue = line.Split('=');
+                        string[] nameValue = line.Split(new char[] { '=' }, 2);
                         if (nameValue.Count() < 2)
                         {
                             _log.Warn("Line doesn't have the correct format: " + line);
