@@ -44,9 +44,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
             {
                 _logLevel = logLevel;
 
-                // Reopening happens only when the name changes; calling again with the same name
-                // only changes the level.
-                if (_application != name)
+                // Opening happens when the name changes or no file is open yet; calling again with
+                // the same name only changes the level.
+                if (_application != name || _instance == null || !_instance._isInitialized)
                 {
                     _application = name;
 
