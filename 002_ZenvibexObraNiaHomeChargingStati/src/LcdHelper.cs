@@ -540,14 +540,14 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
     }
 
     /// <summary>
-    /// After this, any use of LcdDisplay throws. Timers and hardware are released only if a real
-    /// display was created.
+    /// After this, any use of LcdDisplay throws. Timers are released if a display was created,
+    /// and the hardware only if it was a real one.
     /// </summary>
     public static void DisposeResources()
     {
       _isDisposed = true;
 
-      if (_lcdProvider != null)
+      if (_lcd != null)
       {
         _log.Debug("Disposing LcdHelper");
 
@@ -557,9 +557,12 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Common
         if (_reinitializationTimer != null)
           _reinitializationTimer.Dispose();
 
-        _lcdProvider.Dispose();
-        _lcd = null;
-        _lcdProvider = null;
+        if (_lcdProvider != null)
+        {
+          _lcdProvider.Dispose();
+          _lcd = null;
+          _lcdProvider = null;
+        }
       }
     }
 
