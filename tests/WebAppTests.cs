@@ -305,7 +305,12 @@ namespace Zenvibex.ObraNia.Tests
                     }
                     catch (Exception) { } // closed before the station asked
                 }, null);
-                Assert.Equal(0, ErrorCode("autoupdate", "url=" + Uri.EscapeDataString(url + "ZIP/p.zip")));
+                // a download that fails puts the station back in operation
+                Assert.Equal(0, ErrorCode("autoupdate", "url=" + Uri.EscapeDataString("http://127.0.0.1:" + StationDomain.FreePort() + "/ZIP/p.zip")));
+                Until(() => StationState.Current.SwInstallation.Status == SwInstallationStatusEnum.DownloadFailed, "the download fails");
+                Until(() => Station.Instance._chargingSpots[0].ChargingStatus == ChargingStatusEnum.CablePluggedInCar, "the station is back in operation");
+                bool begun = false; // busy until the failed one has ended
+                Until(() => begun = begun || ErrorCode("autoupdate", "url=" + Uri.EscapeDataString(url + "ZIP/p.zip")) == 0, "the next download begins");
                 AssertQueued("p.zip");
             }
             finally

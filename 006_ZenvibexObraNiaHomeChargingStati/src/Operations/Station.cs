@@ -1720,6 +1720,8 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                     };
                     ThreadPool.QueueUserWorkItem(UnzipAndInstall, downloadStoppedEventArgs);
                 }
+                if (ret != (int)QueueSwInstallResponseRetcode.Ok)
+                    PutInOperation(new Common.BE.PutInOperationRequest { ChStatCode = ChStatSettings.Current.StationCode });
                 return ret;
             }
             catch (Exception e)
@@ -1793,6 +1795,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Operations
                 else
                 {
                     MonitoringHelper.StoreEvent(EventType.UnsuccessfulSoftwareInstallation, "", "Error code: " + errorCode + " " + errorMessage, _chargingSpots[0].ChargingStatus);
+                    PutInOperation(new Common.BE.PutInOperationRequest { ChStatCode = ChStatSettings.Current.StationCode });
                 }
             }
             catch (Exception exc)
