@@ -231,10 +231,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.MeterReading
                             else
                             {
                                 start = GetStartOfLoadProfileInterval(TimeZoneRules.NowUTC());
-                                // Uses local time to pick the tariff and UTC for the interval
-                                // start, so the two match only if DateTime.Now and TimeZoneRules
-                                // agree.
-                                tariffTypeId = GetTariffTypeId(DateTime.Now);
+                                tariffTypeId = GetTariffTypeId(TimeZoneRules.ToLocalTime(TimeZoneRules.NowUTC()));
                             }
 
                             float? currentMeterValue = null;
@@ -288,7 +285,7 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.MeterReading
                         else
                         {
                             //---this only occurs on application start
-                            tariffTypeId = GetTariffTypeId(DateTime.Now);
+                            tariffTypeId = GetTariffTypeId(TimeZoneRules.ToLocalTime(TimeZoneRules.NowUTC()));
 
                             float? currentMeterValue = null;
                             for (int i = 0; i < 3; i++) //retry up to 3 times on timeout exceptions, etc.
