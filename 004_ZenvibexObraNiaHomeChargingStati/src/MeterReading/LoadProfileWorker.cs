@@ -331,9 +331,9 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.MeterReading
                 finally
                 {
                     // The finally re-arms the timer even after an exception, so one bad run does
-                    // not stop the schedule.
+                    // not stop the schedule; a timer disposed meanwhile is left alone.
                     int nextTick = GetNextTimerTick();
-                    _dbUpdateTimer.Change(nextTick, Timeout.Infinite);
+                    if (!_disposed) _dbUpdateTimer.Change(nextTick, Timeout.Infinite);
                 }
             }
         }
@@ -350,19 +350,23 @@ namespace Zenvibex.ObraNia.HomeChargingStation.Peripherals.MeterReading
         }
 
         /// <summary>
-        /// Only the timer is released, and that is also done from the finalizer.
+        /// Only the timer is released, and that is also done from the finalizer. It waits for a
+        /// running timer callback, which re-arms the timer.
         /// </summary>
         private void Dispose(bool disposing)
         {
-            if (!_disposed)
+            lock (_updatingValues)
             {
-                _log.Debug("Disposing LoadProfileWorker");
-                try
+                if (!_disposed)
                 {
-                    _dbUpdateTimer.Dispose();
+                    _log.Debug("Disposing LoadProfileWorker");
+                    try
+                    {
+                        _dbUpdateTimer.Dispose();
+                    }
+                    catch { }
+                    _disposed = true;
                 }
-                catch { }
-                _disposed = true;
             }
             if (disposing)
             {
